@@ -1,0 +1,27 @@
+/*
+ * Groups the display settings into one immutable value that compares by content and changes only
+ * by copying with a with-expression.
+ */
+namespace dorvefen.hydra_connect.Agent.WireView;
+
+
+/// <summary>
+/// Nullable members may stay unset; scales, rotation and timing always need a value.
+/// </summary>
+public sealed record WireViewUiConfig(
+    int? DefaultScreen,
+    int CurrentScale,
+    int PowerScale,
+    int? LegacyTheme,
+    int DisplayRotation,
+    int TimeoutMode,
+    int CycleScreensMask,
+    int CycleTimeSeconds,
+    int TimeoutSeconds,
+    uint? PrimaryColor,
+    uint? SecondaryColor,
+    uint? HighlightColor,
+    uint? BackgroundColor,
+    int? BackgroundBitmapId,
+    int? FanBitmapId,
+    int? DisplayInversion);

@@ -1,0 +1,24 @@
+/*
+ * Command sent to start or control a run, pairing an action with an id that a result can carry
+ * back.
+ */
+using System.Text.Json.Serialization;
+
+namespace dorvefen.hydra_connect.Contracts;
+
+public sealed record Cb23CommandMessage(
+    string Type,
+    string Protocol,
+    string CommandId,
+    string Action)
+{
+    /// <summary>
+    /// Only the id and action vary; the type and protocol tag are fixed.
+    /// </summary>
+    public static Cb23CommandMessage Create(string commandId, string action) =>
+        new(
+            Type: "cb23_command",
+            Protocol: "dorvefen.hydra_connect/2",
+            CommandId: commandId,
+            Action: action);
+}
