@@ -31,7 +31,7 @@ public partial class DiagnosticsWindow : Window
             // This blocks every button until the finally block re-enables the window, even after a
             // failure.
             IsEnabled = false;
-            var diagnostics = await _controller.GetDiagnosticsAsync();
+            var diagnostics = await _controller.GetDiagnosticsAsync(CancellationToken.None);
             AgentVersionValue.Text = diagnostics.AgentVersion;
             ServerVersionValue.Text = $"{diagnostics.ServerVersion} · MIN AGENT {diagnostics.MinimumAgentVersion}";
             CompatibilityValue.Text = diagnostics.Compatibility;
@@ -110,7 +110,7 @@ public partial class DiagnosticsWindow : Window
         try
         {
             IsEnabled = false;
-            await _controller.DisconnectAllViewersAsync();
+            await _controller.DisconnectAllViewersAsync(CancellationToken.None);
             ActionMessage.Text = "ALL VIEWERS DISCONNECTED";
         }
         catch (Exception exception)

@@ -25,7 +25,7 @@ public partial class DiscordConnectWindow : Window
     {
         ArgumentNullException.ThrowIfNull(authorizationUri);
         ArgumentNullException.ThrowIfNull(cancellation);
-        var configuredApi = new Uri("https://api.example");
+        var configuredApi = new Uri(Configuration.AgentBuild.DefaultServerUrl);
         var configuredAuthority = configuredApi.GetLeftPart(UriPartial.Authority);
         // The address must use HTTPS, match the fixed API authority ignoring case and have exactly
         // the start path. Anything else throws before any UI is built.

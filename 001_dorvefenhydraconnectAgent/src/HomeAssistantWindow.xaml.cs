@@ -2,7 +2,7 @@
  * Edits the Home Assistant MQTT broker settings. The constructor fills the fields from the given
  * settings. Save builds a validated copy, asks for confirmation when TLS is off, then exposes the
  * copy through Result and sets DialogResult true. Closing the dialog any other way leaves Result
- * at its default.
+ * null.
  */
 using System.Windows;
 using System.Windows.Input;
@@ -20,7 +20,7 @@ public partial class HomeAssistantWindow : Window
     /// </summary>
     private readonly HomeAssistantSettings _original;
 
-    internal HomeAssistantSettings Result { get; private set; }
+    internal HomeAssistantSettings? Result { get; private set; }
 
     internal HomeAssistantWindow(HomeAssistantSettings settings)
     {
