@@ -7,7 +7,13 @@ using System.Collections.Generic;
 
 namespace dorvefen.hydra_connect.Contracts;
 
-public sealed record YCruncherCore(int Id, string Label, IReadOnlyList<YCruncherLogicalProcessor> Processors);
+public sealed record YCruncherCore(int Id, string Label, IReadOnlyList<YCruncherLogicalProcessor> Processors)
+{
+    /// <summary>
+    /// Threads a run starts on this core: its processor count, capped at 2 on SMT cores.
+    /// </summary>
+    public int RecommendedThreads { get; init; }
+}
 public sealed record YCruncherCommandMessage(string Type, string Protocol, string CommandId, string Action, string? RunId, YCruncherSettings? Settings)
 {
     public static YCruncherCommandMessage Create(string commandId, string action, string? runId = null, YCruncherSettings? settings = null) => new("ycruncher_command", "dorvefen.hydra_connect/2", commandId, action, runId, settings);

@@ -18,7 +18,13 @@ public sealed record YCruncherSettings(
     int SecondsTotal,
     IReadOnlyList<string>? AvxDisabledTests = null);
 
-public sealed record YCruncherLogicalProcessor(ushort Group, byte Number);
+public sealed record YCruncherLogicalProcessor(ushort Group, byte Number)
+{
+    /// <summary>
+    /// The Windows CPU set a run is pinned to for this processor; 0 when it could not be mapped.
+    /// </summary>
+    public ushort CpuSetId { get; init; }
+}
 
 public sealed record YCruncherAvxCapability(
     string Test,

@@ -34,6 +34,11 @@ public sealed record YCruncherStateMessage(
     [property: JsonPropertyName("logLines")] IReadOnlyList<string> LogLines,
     [property: JsonPropertyName("avxCapabilities")] IReadOnlyList<YCruncherAvxCapability>? AvxCapabilities = null)
 {
+    [JsonPropertyName("totalPhysicalCores")] public int TotalPhysicalCores { get; init; }
+    [JsonPropertyName("totalLogicalProcessors")] public int TotalLogicalProcessors { get; init; }
+    [JsonPropertyName("version")] public string? Version { get; init; }
+    [JsonPropertyName("supportedTests")] public IReadOnlyList<string> SupportedTests { get; init; } = [];
+
     /// <summary>
     /// Builds the state sent before any run exists, with Available false, State "unavailable",
     /// Sequence 0 and zero counters. The code argument is "checking" unless the caller passes

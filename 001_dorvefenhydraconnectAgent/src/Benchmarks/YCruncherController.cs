@@ -2,7 +2,9 @@
  * Keeps one shared state record, a bounded log and a change counter under _sync, and every visible
  * change increments _sequence so readers can spot updates. Refresh checks the installation and
  * core layout on a background task and publishes whether runs are possible. Execute either renews
- * or stops the active run, or validates a new request and starts Run on a long-running task.
+ * or stops the active run, or validates a new request and starts Run on a long-running task. Run
+ * writes the configuration, starts the verified binary pinned to the chosen cores and feeds its
+ * output to AcceptLine while the watchdog guards time, lease and memory.
  * AcceptLine turns tool output into the current test, pass lines, iteration counts and error
  * flags, and can request a stop. DisposeAsync blocks further work, stops any active run and waits
  * for the worker.
@@ -85,6 +87,8 @@ internal sealed partial class YCruncherController:IAsyncDisposable {
     // Installation failures publish an empty state; only allow-listed InvalidDataException
     // messages pass through as the code.
     try{installation=new YCruncherInstallation(appPack);}catch(InvalidDataException ex){lock(_sync){if(!_disposed&&!Active(_state.State))_state=YCruncherStateMessage.Empty(SafeFailureCode(ex,"check_failed"));}return;}catch(IOException){lock(_sync){if(!_disposed&&!Active(_state.State))_state=YCruncherStateMessage.Empty("check_failed");}return;}
+    // Released on every way out, so the binaries are never left locked.
+    using var owned=installation;
     // A failed query gives a count of 0, which is passed on to Build.
     uint coreCount;try{coreCount=_runtime.PhysicalCoreCount();}catch(Win32Exception){coreCount=0;}
     using var topology=_runtime.Topology();
@@ -110,10 +114,9 @@ internal sealed partial class YCruncherController:IAsyncDisposable {
      // must not be overwritten.
      if(_disposed||Active(_state.State)) return;
      // Memory fields are zeroed here; GetReadinessState computes them on each call.
-     _state=_state with{Available=available,Code=available?null:"check_failed",Cores=cores,TotalMemoryBytes=0,MaximumMemoryBytes=0,TotalPhysicalCores=checked((int)coreCount),TotalLogicalProcessors=mapping.Cores.SelectMany(c=>c.Processors).Count(),Version=installation?.Version,AvxCapabilities=installation?.Capabilities,SupportedTests=installation?.SupportedTests??Array.Empty<string>()};
+     _state=_state with{Available=available,State=available?"idle":"unavailable",Code=available?"ready":"check_failed",Cores=cores,TotalMemoryBytes=0,MaximumMemoryBytes=0,TotalPhysicalCores=checked((int)coreCount),TotalLogicalProcessors=mapping.Cores.SelectMany(c=>c.Processors).Count(),Version=installation?.Version,AvxCapabilities=installation?.Capabilities,SupportedTests=installation?.SupportedTests??Array.Empty<string>()};
      _sequence++;
     }
-    installation?.Dispose();
    });
   }
  }
@@ -142,8 +145,9 @@ internal sealed partial class YCruncherController:IAsyncDisposable {
    if(Active(_state.State)||(task is not null&&!task.IsCompleted)) return YCruncherResultMessage.Create(request.CommandId,false,"busy");
    if(!_state.Available) return YCruncherResultMessage.Create(request.CommandId,false,"unavailable");
    if(!YCruncherTests.SupportsSettings(request.Settings,_state.AvxCapabilities)) return YCruncherResultMessage.Create(request.CommandId,false,"invalid_command");
+   YCruncherMemory memory;
    try{
-    var memory=_runtime.ReadMemory();
+    memory=_runtime.ReadMemory();
     // Recomputes the same limit that GetReadinessState reports, against current memory figures.
     if(request.Settings.MemoryBytes>YCruncherPolicy.MaximumMemory(memory.Total,memory.Available,memory.CommitAvailable))return YCruncherResultMessage.Create(request.CommandId,false,"insufficient_memory");
    }catch(Win32Exception){return YCruncherResultMessage.Create(request.CommandId,false,"memory_query_failed");}
@@ -154,8 +158,8 @@ internal sealed partial class YCruncherController:IAsyncDisposable {
    var run=request.Settings with{Tests=request.Settings.Tests.Select(YCruncherTests.Normalize).ToArray(),CoreIds=request.Settings.CoreIds.ToArray(),AvxDisabledTests=request.Settings.AvxDisabledTests?.Select(YCruncherTests.Normalize).ToArray()};
    _mixedAvx=run.AvxDisabledTests is{Count:>0}&&run.AvxDisabledTests.Count<run.Tests.Count;_phasePassed.Clear();
    _lines.Clear();_cancelStart=false;_stopReason=null;
-   // Math.Max keeps the memory argument at least 1, since Refresh stores 0.
-   _watchdog=new YCruncherWatchdog(_timeProvider.GetTimestamp(),run.SecondsTotal,Math.Max(1,_state.TotalMemoryBytes),_timeProvider);
+   // The total memory read just above; the stored state holds 0 (Refresh zeroes it).
+   _watchdog=new YCruncherWatchdog(_timeProvider.GetTimestamp(),run.SecondsTotal,memory.Total,_timeProvider);
    // The command id becomes RunId, which later renew and stop requests must match.
    _state=_state with{State="starting",Code="validating",RunId=request.CommandId,StartedUtc=_timeProvider.GetUtcNow(),CompletedUtc=null,CurrentTest=null,Iterations=0,ErrorDetected=false,Settings=run};
    AddLineLocked("Y-CRUNCHER START REQUESTED");
@@ -215,9 +219,122 @@ internal sealed partial class YCruncherController:IAsyncDisposable {
   }
  }
  /// <summary>
- /// Caller must hold _sync.
+ /// Runs on its own thread until the run ends. The cores are checked against the current topology,
+ /// then each phase (AVX tests with the verified binary, AVX-disabled tests with the verified SSE3
+ /// binary) is started in turn; a mixed run repeats its phases, one pass each, until a stop reason
+ /// ends it. The first stop reason, or the failure, decides the final state, and the CB23 starts
+ /// suspended by Execute are resumed.
+ /// </summary>
+ private void Run(YCruncherSettings settings,string appPack,IReadOnlyList<YCruncherCore> expectedCores){
+  string? runId;lock(_sync)runId=_state.RunId;
+  var code="completed";
+  try{
+   var processors=SelectProcessors(settings,expectedCores);
+   var disabled=settings.AvxDisabledTests??[];
+   var phases=new[]{(Tests:settings.Tests.Except(disabled).ToArray(),DisableAvx:false),(Tests:settings.Tests.Intersect(disabled).ToArray(),DisableAvx:true)}.Where(p=>p.Tests.Length>0).ToArray();
+   do foreach(var(tests,disableAvx)in phases){code=RunPhase(settings,appPack,runId!,tests,disableAvx,processors);if(code!="completed")break;}
+   while(_mixedAvx&&code=="completed");
+  }catch(Exception ex)when(ex is InvalidDataException or IOException or UnauthorizedAccessException or Win32Exception){code=SafeFailureCode(ex,"process_failed");}
+  finally{
+   lock(_sync){
+    _job=null;
+    var final=_stopReason??code;
+    _state=_state with{State=final is "completed" or "time_limit" or "stopped"?"completed":"failed",Code=final,CompletedUtc=_timeProvider.GetUtcNow()};
+    var line="Y-CRUNCHER "+final.ToUpperInvariant();
+    AddLineLocked(YCruncherTests.IsSafeLogLine(line)?line:"Y-CRUNCHER FAILED");
+   }
+   _cb23.ResumeStartsAfterUpdateFailure();
+  }
+ }
+ /// <summary>
+ /// The expected cores must still be cores of the current topology, every requested id one of
+ /// them, and the chosen processors (one per core, or up to RecommendedThreads with SMT) in one
+ /// processor group with known CPU sets.
+ /// </summary>
+ private List<YCruncherLogicalProcessor> SelectProcessors(YCruncherSettings settings,IReadOnlyList<YCruncherCore> expectedCores){
+  uint coreCount;try{coreCount=_runtime.PhysicalCoreCount();}catch(Win32Exception){coreCount=0;}
+  using(var topology=_runtime.Topology()){
+   var current=YCruncherTopology.Build(topology,checked((int)coreCount)).Cores.Select(c=>string.Join(' ',c.Processors.Select(p=>(p.Group,p.Number)))).ToHashSet();
+   if(!expectedCores.All(c=>current.Contains(string.Join(' ',c.Processors.Select(p=>(p.Group,p.Number)))))) throw new InvalidDataException("topology_changed");
+  }
+  var processors=new List<YCruncherLogicalProcessor>();
+  foreach(var id in settings.CoreIds){
+   var core=expectedCores.FirstOrDefault(c=>c.Id==id)??throw new InvalidDataException("invalid_core");
+   processors.AddRange(core.Processors.Take(settings.Smt?Math.Max(1,core.RecommendedThreads):1));
+  }
+  if(processors.Select(p=>p.Group).Distinct().Count()!=1||processors.Any(p=>p.CpuSetId==0)) throw new InvalidDataException("processor_group_mapping_unverified");
+  return processors;
+ }
+ /// <summary>
+ /// One process: opens and keeps locked the verified binaries, writes the configuration, starts
+ /// the process and polls the watchdog until the process exits. Returns "completed" or the stop
+ /// or failure code.
+ /// </summary>
+ private string RunPhase(YCruncherSettings settings,string appPack,string runId,string[] tests,bool disableAvx,List<YCruncherLogicalProcessor> processors){
+  using var installation=new YCruncherInstallation(appPack,disableAvx);
+  if(!disableAvx&&settings.AvxDisabledTests is not null&&!installation.UsesAvx) throw new InvalidDataException("instruction_mode_unavailable");
+  // A mixed run's phase runs each of its tests once; otherwise the run's own total applies.
+  var configuration=WriteConfiguration(runId,settings,tests,processors,_mixedAvx?settings.SecondsPerTest*tests.Length:settings.SecondsTotal);
+  try{
+   IYCruncherProcess process;
+   lock(_sync){
+    if(_cancelStart) return _stopReason??"stopped";
+    _phasePassed.Clear();
+    foreach(var test in tests) AddLineLocked($"{test}: AVX {(installation.UsesAvx?"ON":"OFF")}");
+    _job=process=_runtime.Start(installation.ExecutablePath,configuration,processors.Select(p=>(uint)p.CpuSetId).ToArray(),line=>AcceptLine(line,runId));
+    if(_state.State=="starting"){_state=_state with{State="running",Code="running"};AddLineLocked("Y-CRUNCHER RUNNING");}
+   }
+   using(process){
+    while(!process.HasExited){
+     _wait(TimeSpan.FromMilliseconds(500));
+     string? reason;
+     try{var available=_runtime.ReadMemory().Available;lock(_sync)reason=_watchdog?.Check(_timeProvider.GetTimestamp(),available);}catch(Win32Exception){reason="monitor_failed";}
+     if(reason is not null)lock(_sync)if(_stopReason is null)RequestStopLocked(reason);
+    }
+    var exit=process.WaitForExit();
+    lock(_sync){
+     _job=null;
+     AddLineLocked("PROCESS EXIT CODE: "+(uint)exit);
+     if(_stopReason is not null) return _stopReason;
+     if(exit!=0) return "process_failed";
+     // A mixed run counts no iterations, so each test of the phase must have passed.
+     if(_mixedAvx&&!tests.All(_phasePassed.Contains)) throw new InvalidDataException("phase_result_unverified");
+    }
+    return "completed";
+   }
+  }finally{File.Delete(configuration);}
+ }
+ /// <summary>
+ /// Writes the stress-test configuration into the agent's folder under the user's temporary
+ /// folder, which must not be a reparse point.
+ /// </summary>
+ private static string WriteConfiguration(string runId,YCruncherSettings settings,string[] tests,List<YCruncherLogicalProcessor> processors,int secondsTotal){
+  var folder=Directory.CreateDirectory(Path.Combine(Path.GetTempPath(),AgentBuild.DataDirectoryName)).FullName;
+  if((File.GetAttributes(folder)&FileAttributes.ReparsePoint)!=0) throw new InvalidDataException("configuration_path_unsafe");
+  var path=Path.Combine(folder,$"ycruncher-{runId}.cfg");
+  using var writer=new StreamWriter(new FileStream(path,FileMode.CreateNew,FileAccess.Write,FileShare.None));
+  writer.Write($$"""
+   {
+       Action : "StressTest"
+       StressTest : {
+           AllocateLocally : "true"
+           LogicalCores : [{{string.Join(' ',processors.Select(p=>p.Number))}}]
+           TotalMemory : {{settings.MemoryBytes}}
+           SecondsPerTest : {{settings.SecondsPerTest}}
+           SecondsTotal : {{secondsTotal}}
+           StopOnError : "true"
+           Tests : [{{string.Join(' ',tests.Select(t=>$"\"{t}\""))}}]
+       }
+   }
+
+   """);
+  return path;
+ }
+ /// <summary>
+ /// Caller must hold _sync. Lines that are not safe log lines are dropped.
  /// </summary>
  private void AddLineLocked(string line){
+  if(!YCruncherTests.IsSafeLogLine(line)) return;
   _lines.Enqueue(line);
   while(_lines.Count>200)
    _lines.Dequeue();

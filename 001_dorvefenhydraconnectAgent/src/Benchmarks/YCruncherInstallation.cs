@@ -3,16 +3,34 @@
  * points, and chooses the executable from CPU features. Each required file is opened, checked
  * against its SHA-256 digest and kept open with read-only sharing until Dispose.
  */
+using System.Diagnostics;
 using System.Runtime.Intrinsics.X86;
 using System.Security.Cryptography;
 using dorvefen.hydra_connect.Agent;
 using dorvefen.hydra_connect.Agent.Configuration;
+using dorvefen.hydra_connect.Contracts;
 
 namespace dorvefen.hydra_connect.Agent.Benchmarks;
 
+internal interface IYCruncherInstallation:IDisposable {
+ string ExecutablePath{get;}
+ bool UsesAvx{get;}
+ string? Version{get;}
+ IReadOnlyList<YCruncherAvxCapability> Capabilities{get;}
+ IReadOnlyList<string> SupportedTests{get;}
+}
 internal sealed class YCruncherInstallation:IYCruncherInstallation,IDisposable {
  public string ExecutablePath{get;}
  public bool UsesAvx{get;}
+ /// <summary>
+ /// The executable's product version, or null when it carries none.
+ /// </summary>
+ public string? Version=>FileVersionInfo.GetVersionInfo(ExecutablePath).ProductVersion is{Length:>0}version?version:null;
+ /// <summary>
+ /// With the AVX build every test but BKT may run with or without AVX; without it all run off.
+ /// </summary>
+ public IReadOnlyList<YCruncherAvxCapability> Capabilities=>YCruncherTests.AvxCapabilities(UsesAvx);
+ public IReadOnlyList<string> SupportedTests=>YCruncherTests.All;
  private readonly List<FileStream> _lockedFiles=new();
  /// <summary>
  /// Every check throws InvalidDataException with a code as its message.
