@@ -55,6 +55,10 @@ internal sealed partial class YCruncherController:IAsyncDisposable {
   // Stays "checking" until a Refresh worker publishes its result.
   _state=YCruncherStateMessage.Empty("checking");
  }
+ /// <summary>
+ /// Starts from a given state; lets tests reach run states without the binaries.
+ /// </summary>
+ internal YCruncherController(ICb23Controller cb23,YCruncherStateMessage state):this(cb23){_state=state;}
  internal bool IsRunning{get{lock(_sync) return Active(_state.State);}}
  private static bool Active(string state)=>state is "starting" or "running" or "stopping";
  /// <summary>
