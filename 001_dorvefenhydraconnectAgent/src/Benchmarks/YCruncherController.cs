@@ -231,7 +231,7 @@ internal sealed partial class YCruncherController:IAsyncDisposable {
  /// </summary>
  private void Run(YCruncherSettings settings,string appPack,IReadOnlyList<YCruncherCore> expectedCores){
   string? runId;lock(_sync)runId=_state.RunId;
-  var code="completed";
+  var code="process_failed";
   try{
    var processors=SelectProcessors(settings,expectedCores);
    var disabled=settings.AvxDisabledTests??[];
