@@ -1351,7 +1351,7 @@ public sealed partial class AgentController : IAsyncDisposable
         {
             MaintenanceMode = true
         });
-        throw new ClassifiedConnectionException(ConnectionFaultDomain.Server,
+        throw new ClassifiedConnectionException(ConnectionFaultDomain.ServerResponse,
             "SERVER_MAINTENANCE", "Server maintenance is active.");
     }
 

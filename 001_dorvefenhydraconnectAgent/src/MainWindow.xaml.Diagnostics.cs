@@ -6,15 +6,13 @@ using System;
 using System.Diagnostics.Eventing.Reader;
 using System.Windows;
 using System.Windows.Controls;
-using connect_agent.Hydra;
-using connect_agent.Pal;
 
 namespace dorvefen.hydra_connect.Agent;
 
 /// <summary>
 /// Availability, endpoint and error are held side by side with nothing tying them together.
 /// </summary>
-public sealed record LocalMcpRuntimeState(bool Available, string Endpoint, string Error);
+public sealed record LocalMcpRuntimeState(bool Available, string Endpoint, string? Error = null);
 
 /// <summary>
 /// LastSampleUtc and ServerLatencyMs are nullable, so a snapshot can carry no sample time or

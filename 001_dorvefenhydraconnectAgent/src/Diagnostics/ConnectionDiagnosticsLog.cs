@@ -9,7 +9,6 @@
 using System.Collections.Generic;
 using System.Text;
 using System.Text.Json;
-using dorvefen.hydra_connect.Agent.Tls;
 using dorvefen.hydra_connect.Contracts;
 
 namespace dorvefen.hydra_connect.Agent.Diagnostics;
@@ -102,11 +101,11 @@ public sealed class ConnectionDiagnosticsLog
         // only raised for a repeat that is finally written.
         var entry = new ConnectionLogEntry(
             SchemaVersion: 1,
-            OccurredUtc: occurredUtc,
-            ComponentName: "CLIENT",
+            TimestampUtc: occurredUtc,
+            Component: "CLIENT",
             Channel: GetChannel(phase),
             AgentVersion: ProductVersion.Current,
-            AttemptSource: "CLIENT",
+            CorrelationSource: "CLIENT",
             ShortId: ConnectionAttempt.NormalizeShortId(attempt.ShortId),
             Phase: phase,
             Result: result,
@@ -115,18 +114,18 @@ public sealed class ConnectionDiagnosticsLog
             ServerOrigin: GetSafeOrigin(serverUrl),
             FaultDomain: failure.FaultDomain.ToString().ToUpperInvariant(),
             FailureCode: failure.FailureCode,
-            DurationMilliseconds: duration is null ? null : Math.Max(0, (long)duration.Value.TotalMilliseconds),
+            DurationMs: duration is null ? null : Math.Max(0, (long)duration.Value.TotalMilliseconds),
             HttpStatus: failure.HttpStatus,
             NativeErrorCode: failure.NativeErrorCode,
             WebSocketCloseStatus: failure.WebSocketCloseStatus,
             AbnormalClose: IsAbnormalClose(failure),
             ExceptionType: failure.ExceptionType,
-            RetryDelayMilliseconds: retryDelay is null ? null : Math.Max(0, (long)retryDelay.Value.TotalMilliseconds),
+            RetryDelayMs: retryDelay is null ? null : Math.Max(0, (long)retryDelay.Value.TotalMilliseconds),
             RepeatCount: 1);
 
         lock (_sync)
         {
-            if (failure.FaultDomain != FaultDomain.None)
+            if (failure.FaultDomain != ConnectionFaultDomain.None)
             {
                 // Set before the repeat check, so LastFault reflects even a failure whose line is
                 // suppressed.

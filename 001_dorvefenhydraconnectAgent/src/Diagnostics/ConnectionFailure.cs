@@ -244,7 +244,7 @@ public static class ConnectionFaultClassifier
 
         // Anything unmatched lands here, including a plain Exception.
         return new ConnectionFailure(
-            ConnectionFaultDomain.Client,
+            ConnectionFaultDomain.LocalAgentOrUser,
             "UNEXPECTED_CLIENT_EXCEPTION",
             ExceptionType: exception.GetType().Name);
     }

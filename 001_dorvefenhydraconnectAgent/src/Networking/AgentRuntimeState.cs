@@ -9,7 +9,7 @@ public sealed record AgentRuntimeState(
     string Message,
     bool ServerConnected,
     bool HydraAvailable,
-    string Detail,
+    string? Detail = null,
     DateTimeOffset? LastSampleUtc = null,
     int SensorCount = 0,
     string? HydraVersion = null,

@@ -232,7 +232,7 @@ public sealed class ServerApiClient
                 // other 503s become an HttpRequestException with the parsed message and the status
                 // code.
                 if (response.StatusCode == HttpStatusCode.ServiceUnavailable && IsMaintenanceUnavailable(detail))
-                    throw new ClassifiedConnectionException(ConnectionFaultDomain.Server, "SERVER_MAINTENANCE",
+                    throw new ClassifiedConnectionException(ConnectionFaultDomain.ServerResponse, "SERVER_MAINTENANCE",
                         "Server maintenance is active.");
                 throw new HttpRequestException(ParseErrorDetail(detail, (int)response.StatusCode),
                     null, response.StatusCode);

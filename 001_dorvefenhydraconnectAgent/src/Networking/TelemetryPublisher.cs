@@ -311,7 +311,7 @@ public sealed class TelemetryPublisher
                                     settings.ServerUrl,
                                     null,
                                     new ConnectionFailure(
-                                        ConnectionFaultDomain.Client,
+                                        ConnectionFaultDomain.LocalAgentOrUser,
                                         "HYDRA_DATA_STALE"));
                                 sourceStatus = SourceStatusMessage.Create(true, false, "data_stale");
                                 await PublishSourceStatusAsync();
@@ -423,7 +423,7 @@ public sealed class TelemetryPublisher
                                 settings.ServerUrl,
                                 null,
                                 new ConnectionFailure(
-                                    ConnectionFaultDomain.Local,
+                                    ConnectionFaultDomain.LocalAgentOrUser,
                                     hydraFailureCode,
                                     exceptionType: exception.GetType().Name));
                             sourceStatus = SourceStatusMessage.Create(
@@ -529,7 +529,7 @@ public sealed class TelemetryPublisher
         if (payload.Length > 1024 * 1024)
         {
             throw new ClassifiedConnectionException(
-                ConnectionFaultDomain.Code,
+                ConnectionFaultDomain.LocalAgentOrUser,
                 "CLIENT_PAYLOAD_TOO_LARGE",
                 "Normalized telemetry message exceeds 1 MiB.");
         }
@@ -727,7 +727,7 @@ public sealed class TelemetryPublisher
                 || message.Length + result.Count > buffer.Length)
             {
                 throw new ClassifiedConnectionException(
-                    ConnectionFaultDomain.Server,
+                    ConnectionFaultDomain.ServerResponse,
                     "INVALID_SERVER_CONTROL",
                     "Invalid server control message.");
             }
@@ -769,7 +769,7 @@ public sealed class TelemetryPublisher
 
     internal static ClassifiedConnectionException CreateUnsupportedControlException()
         => new(
-            ConnectionFaultDomain.Server,
+            ConnectionFaultDomain.ServerResponse,
             "UNSUPPORTED_SERVER_CONTROL",
             "Unsupported server control message.");
 
