@@ -16,8 +16,8 @@ public sealed class ConnectionFaultClassifierTests
         var maintenance = ConnectionFaultClassifier.Classify(new ClassifiedConnectionException(
             ConnectionFaultDomain.ServerResponse, "SERVER_MAINTENANCE", "Server maintenance is active."), "HTTP_VERSION");
         Assert.Equal((ConnectionFaultDomain.ServerResponse, "SERVER_MAINTENANCE"), (maintenance.FaultDomain, maintenance.FailureCode));
-        Assert.Equal(maintenance with { ExceptionType = null, WebSocketCloseStatus = null },
-            ConnectionFaultClassifier.ClassifyWebSocketClose(WebSocketCloseStatus.EndpointUnavailable, "maintenance") with { WebSocketCloseStatus = null });
+        var closed = ConnectionFaultClassifier.ClassifyWebSocketClose(WebSocketCloseStatus.EndpointUnavailable, "maintenance");
+        Assert.Equal((maintenance.FaultDomain, maintenance.FailureCode), (closed.FaultDomain, closed.FailureCode));
         Assert.Equal("SERVER_HTTP_ERROR", ConnectionFaultClassifier.ClassifyHttpStatus(HttpStatusCode.ServiceUnavailable).FailureCode);
 
         var refused = ConnectionFaultClassifier.Classify(

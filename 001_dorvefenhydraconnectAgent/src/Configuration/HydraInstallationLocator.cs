@@ -11,7 +11,7 @@ internal static class HydraInstallationLocator
 {
     private const string ProcessName = "HYDRA";
     private static readonly TimeSpan CacheLifetime = TimeSpan.FromSeconds(5);
-    private static (long Timestamp, string? Path)? _cached;
+    private static Cached? _cached;
 
     public static string? FindRunningExecutablePath()
     {
@@ -40,7 +40,9 @@ internal static class HydraInstallationLocator
             System.ComponentModel.Win32Exception or NotSupportedException)
         {
         }
-        _cached = (Stopwatch.GetTimestamp(), path);
+        _cached = new Cached(Stopwatch.GetTimestamp(), path);
         return path;
     }
+
+    private sealed record Cached(long Timestamp, string? Path);
 }
