@@ -64,7 +64,7 @@ public sealed class HydraLogSource : IHydraLogSource, IHydraDailyLogExporter
     private string? _lastExecutablePath;
     private string? _detectedRootPath;
 
-    public HydraLogSource(string? rootPath)
+    public HydraLogSource(string? rootPath = null)
     {
         // A blank path leaves the source permanently unavailable, because no provider is set.
         _configuredRootPath = string.IsNullOrWhiteSpace(rootPath) ? null : Path.GetFullPath(rootPath);

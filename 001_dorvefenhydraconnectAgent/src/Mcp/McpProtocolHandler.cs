@@ -138,7 +138,7 @@ public sealed partial class McpProtocolHandler
         IMcpControlProvider? controls = null, McpTelemetryHistory? history = null)
     {
         this.telemetry = telemetry;
-        _logs = logs ?? new HydraLogSource(null);
+        _logs = logs ?? new HydraLogSource();
         _controls = controls ?? new UnavailableMcpControlProvider();
         _history = history ?? new McpTelemetryHistory();
         _analysisAdmission = new SemaphoreSlim(2, 2);
