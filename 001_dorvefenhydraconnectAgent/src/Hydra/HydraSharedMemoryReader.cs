@@ -7,8 +7,9 @@
  *   offset 20         the payload: one UTF-8 JSON document (read by HydraSnapshotNormalizer)
  * A frame is taken only when the counter is even and the same before and after the copy; a reader
  * that keeps seeing it odd or changing for 200 ms gives up with TimeoutException. The named map
- * (Windows only) is opened on the first read and kept; a missing map is FileNotFoundException. The
- * internal constructor takes a map that is already open, such as a file-backed one.
+ * (Windows only) is opened for each read, so a HYDRA that is not running, or has exited, gives
+ * FileNotFoundException. The internal constructor takes a map that is already open, such as a
+ * file-backed one, and keeps it.
  */
 using System.IO.MemoryMappedFiles;
 using System.Text;
@@ -24,50 +25,47 @@ public sealed class HydraSharedMemoryReader
 {
     internal const int HeaderBytes = 20;
     private readonly string? _mapName;
-    private readonly object _sync = new();
-    private MemoryMappedFile? _map;
-    private MemoryMappedViewAccessor? _view;
+    private readonly MemoryMappedViewAccessor? _view;
 
     public HydraSharedMemoryReader(string mapName) => _mapName = mapName;
 
-    internal HydraSharedMemoryReader(MemoryMappedFile map) => _map = map;
+    internal HydraSharedMemoryReader(MemoryMappedFile map) =>
+        _view = map.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read);
 
     /// <summary>
     /// Null when the counter still equals previousWriteCounter or no frame was written yet.
     /// </summary>
     public HydraTelemetryMapSnapshot? ReadIfChanged(long? previousWriteCounter = null)
     {
-        lock (_sync)
-        {
-            var view = View();
-            var deadline = Environment.TickCount64 + 200;
-            while (true)
-            {
-                var counter = view.ReadInt64(0);
-                Thread.MemoryBarrier();
-                if (counter == 0 || counter == previousWriteCounter) return null;
-                if ((counter & 1) == 0)
-                {
-                    var ticks = view.ReadInt64(8);
-                    var length = view.ReadInt32(16);
-                    if (length < 0 || length > view.Capacity - HeaderBytes)
-                        throw new InvalidDataException("HYDRA telemetry map holds an invalid payload length.");
-                    var payload = new byte[length];
-                    view.ReadArray(HeaderBytes, payload, 0, length);
-                    Thread.MemoryBarrier();
-                    if (view.ReadInt64(0) == counter)
-                        return new HydraTelemetryMapSnapshot(Encoding.UTF8.GetString(payload), counter, ticks);
-                }
-                if (Environment.TickCount64 > deadline)
-                    throw new TimeoutException("HYDRA telemetry kept changing while it was read.");
-                Thread.Yield();
-            }
-        }
+        if (_view is not null) return Read(_view, previousWriteCounter);
+        using var map = MemoryMappedFile.OpenExisting(_mapName!, MemoryMappedFileRights.Read);
+        using var view = map.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read);
+        return Read(view, previousWriteCounter);
     }
 
-    private MemoryMappedViewAccessor View()
+    private static HydraTelemetryMapSnapshot? Read(MemoryMappedViewAccessor view, long? previousWriteCounter)
     {
-        _map ??= MemoryMappedFile.OpenExisting(_mapName!, MemoryMappedFileRights.Read);
-        return _view ??= _map.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read);
+        var deadline = Environment.TickCount64 + 200;
+        while (true)
+        {
+            var counter = view.ReadInt64(0);
+            Thread.MemoryBarrier();
+            if (counter == 0 || counter == previousWriteCounter) return null;
+            if ((counter & 1) == 0)
+            {
+                var ticks = view.ReadInt64(8);
+                var length = view.ReadInt32(16);
+                if (length < 0 || length > view.Capacity - HeaderBytes)
+                    throw new InvalidDataException("HYDRA telemetry map holds an invalid payload length.");
+                var payload = new byte[length];
+                view.ReadArray(HeaderBytes, payload, 0, length);
+                Thread.MemoryBarrier();
+                if (view.ReadInt64(0) == counter)
+                    return new HydraTelemetryMapSnapshot(Encoding.UTF8.GetString(payload), counter, ticks);
+            }
+            if (Environment.TickCount64 > deadline)
+                throw new TimeoutException("HYDRA telemetry kept changing while it was read.");
+            Thread.Yield();
+        }
     }
 }
