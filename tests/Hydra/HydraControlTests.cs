@@ -40,7 +40,10 @@ public sealed class HydraControlTests
         hydra.WriteFrame();
         var snapshot = new HydraSnapshotNormalizer().Normalize(new HydraSharedMemoryReader(hydra.Map).ReadIfChanged()!.Json);
 
-        var metadata = new HydraPerCoreMetadataReader(new HydraControlClient(hydra.PipeName)).TryRead(snapshot)!;
+        var client = new HydraControlClient(hydra.PipeName);
+        // The reader allows each call 1000 ms; a first call warms both ends up on a loaded machine.
+        client.Invoke("get_status", Json("{}"), 10_000);
+        var metadata = new HydraPerCoreMetadataReader(client).TryRead(snapshot)!;
         var augmented = HydraPerCoreMetadataAugmenter.Augment(snapshot, metadata, false, 0);
 
         double? Value(string id) => augmented.Sample.Readings[augmented.Catalog.Sensors.Single(sensor => sensor.Id == id).Index].Value;
