@@ -255,15 +255,15 @@ public sealed class ServerApiClient
         }
         catch (OperationCanceledException ex) when (token.IsCancellationRequested)
         {
-            ClassifiedConnectionException fault = ConnectionFaultClassifier.Classify(ex, phase, true);
+            ConnectionFailure failure = ConnectionFaultClassifier.Classify(ex, phase, true);
             _diagnostics.Write(attempt, phase, "CANCELLED", transport, serverUrl,
-                duration: Stopwatch.GetElapsedTime(started), fault: fault);
+                duration: Stopwatch.GetElapsedTime(started), failure: failure);
             throw;
         }
         catch (Exception ex)
         {
             _diagnostics.Write(attempt, phase, "FAILED", transport, serverUrl,
-                duration: Stopwatch.GetElapsedTime(started), fault: ConnectionFaultClassifier.Classify(ex, phase, false));
+                duration: Stopwatch.GetElapsedTime(started), failure: ConnectionFaultClassifier.Classify(ex, phase, false));
             throw;
         }
     }

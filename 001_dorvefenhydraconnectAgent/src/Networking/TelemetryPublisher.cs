@@ -15,6 +15,7 @@ using System.Text.Json;
 using dorvefen.hydra_connect.Agent.Configuration;
 using dorvefen.hydra_connect.Agent.Diagnostics;
 using dorvefen.hydra_connect.Agent.Hydra;
+using dorvefen.hydra_connect.Agent.RemoteDesktop;
 using dorvefen.hydra_connect.Agent.WireView;
 using dorvefen.hydra_connect.Contracts;
 
@@ -115,6 +116,8 @@ public sealed class TelemetryPublisher
                         "hydra-log-export-v1,hydra-log-export-zip-v1");
                 socket.Options.SetRequestHeader("X-Hydra-Correlation-Id", attempt.CorrelationId);
                 socket.Options.KeepAliveInterval = TimeSpan.FromSeconds(15);
+                // Keeps the handshake's response status in HttpStatusCode for the failure below.
+                socket.Options.CollectHttpResponseDetails = true;
                 report(new AgentRuntimeState("Connecting to server …", false, false));
 
                 await socket.ConnectAsync(builder.Uri, cancellationToken);
@@ -425,7 +428,7 @@ public sealed class TelemetryPublisher
                                 new ConnectionFailure(
                                     ConnectionFaultDomain.Local,
                                     hydraFailureCode,
-                                    exceptionType: exception.GetType().Name));
+                                    ExceptionType: exception.GetType().Name));
                             sourceStatus = SourceStatusMessage.Create(
                                 true,
                                 false,

@@ -1,0 +1,39 @@
+/*
+ * Starts the web server stand-in (StandInServer) from the command line: the first argument with
+ * "://" is the URL to serve (default http://127.0.0.1:5080); the others go to ASP.NET Core's
+ * configuration, e.g. --Kestrel:Certificates:Default:Path=... for https. Lines typed on standard
+ * input drive what the real server's operators and viewers would do:
+ *   maintenance on|off · viewers SHORTID N · watch SHORTID [PATH...] · export SHORTID [zip] · list
+ */
+using dorvefen.hydra_connect.ServerStandIn;
+
+await using var server = new StandInServer();
+await server.StartAsync(args.FirstOrDefault(arg => arg.Contains("://")) ?? "http://127.0.0.1:5080", args);
+Console.WriteLine($"Server stand-in on {server.Url}");
+_ = Task.Run(async () =>
+{
+    while (Console.ReadLine() is { } line)
+    {
+        string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        try
+        {
+            switch (words)
+            {
+                case ["maintenance", var mode]: server.State.MaintenanceMode = mode == "on"; break;
+                case ["viewers", var id, var count]: server.State.SetViewers(id, int.Parse(count)); break;
+                case ["watch", var id, .. var paths]: await server.State.Session(id)!.SendLogWatchAsync(paths); break;
+                case ["export", var id, .. var zip]: await server.State.Session(id)!.RequestLogExportAsync(requireZip: zip is ["zip"]); break;
+                case ["list"]:
+                    foreach (var registration in server.State.Registrations)
+                        Console.WriteLine($"{registration.ShortId} {registration.Nickname} viewers={registration.ActiveViewers} " +
+                            $"online={server.State.Session(registration.ShortId) is not null} received={server.State.Session(registration.ShortId)?.Received.Count}");
+                    foreach (var upload in server.State.Uploads)
+                        Console.WriteLine($"upload {upload.ShortId} {upload.FileName ?? upload.Error} {upload.Format} {upload.Body.Length} bytes");
+                    break;
+                default: Console.WriteLine("maintenance on|off · viewers SHORTID N · watch SHORTID [PATH...] · export SHORTID [zip] · list"); break;
+            }
+        }
+        catch (Exception exception) { Console.WriteLine(exception.Message); }
+    }
+});
+await server.WaitForShutdownAsync();
