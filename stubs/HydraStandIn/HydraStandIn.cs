@@ -147,10 +147,11 @@ public sealed class HydraStandIn : IDisposable
 
     private async Task ServeControlAsync(CancellationToken token)
     {
-        while (!token.IsCancellationRequested)
+        // The next instance listens before the connected one is handed on: when the last instance
+        // of a pipe name closes, the connections still queued for it are reset.
+        var pipe = CreateControlPipe();
+        while (true)
         {
-            var pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut,
-                NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             try
             {
                 await pipe.WaitForConnectionAsync(token);
@@ -160,9 +161,14 @@ public sealed class HydraStandIn : IDisposable
                 await pipe.DisposeAsync();
                 return;
             }
+            var next = CreateControlPipe();
             _ = AnswerAsync(pipe, token);
+            pipe = next;
         }
     }
+
+    private NamedPipeServerStream CreateControlPipe() => new(PipeName, PipeDirection.InOut,
+        NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
     private async Task AnswerAsync(NamedPipeServerStream pipe, CancellationToken token)
     {
