@@ -11,7 +11,7 @@ public sealed record WireViewWriteResultMessage(
     string DeviceId,
     bool Success,
     string Code,
-    string CurrentRevision
+    string? CurrentRevision
 ) {
     /// <summary>
     /// Arguments are stored unchecked, so any code string is accepted.
@@ -21,7 +21,7 @@ public sealed record WireViewWriteResultMessage(
         string deviceId,
         bool success,
         string code,
-        string currentRevision
+        string? currentRevision = null
     )
     {
         return new WireViewWriteResultMessage(

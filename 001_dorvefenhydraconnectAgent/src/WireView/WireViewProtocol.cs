@@ -283,7 +283,7 @@ public static class WireViewProtocol
                 data[offset + 4],
                 data[offset + 5],
                 data[offset + 6],
-                data[offset + 7]);
+                data[offset + 7], null, null, null, null, null, null, null);
         }
 
         return new WireViewDeviceConfig(

@@ -19,7 +19,7 @@ public sealed record WireViewSnapshot(
     int PowerCapabilityWatts,
     ushort? FaultStatus,
     ushort? FaultLog,
-    WireViewCalibrationSnapshot Calibration,
+    WireViewCalibrationSnapshot? Calibration,
     DateTimeOffset CapturedUtc,
     WireViewDeviceIdentity? Identity = null,
     WireViewDeviceConfig? Configuration = null,
