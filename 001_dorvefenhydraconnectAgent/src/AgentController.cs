@@ -129,7 +129,7 @@ public sealed partial class AgentController : IAsyncDisposable
         _wireViewConnection = AgentBuild.WireViewConnectorEnabled
             ? new WireViewConnectionGate(() => ConnectorsAuthorized)
             : null;
-        _telemetry = new(wireViewConnection: _wireViewConnection);
+        _telemetry = new(null, null, null, wireViewConnection: _wireViewConnection);
         if (_wireViewConnection is not null)
         {
             // The connector may act only while the client is registered and Discord-linked, no

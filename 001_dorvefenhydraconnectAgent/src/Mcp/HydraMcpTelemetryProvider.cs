@@ -14,7 +14,7 @@ public sealed class HydraMcpTelemetryProvider(TelemetrySnapshotSource? telemetry
     /// When no source is injected, one is built with no Wire View instance.
     /// </summary>
     private readonly TelemetrySnapshotSource _telemetry = telemetry
-        ?? new TelemetrySnapshotSource(wireView: null);
+        ?? new TelemetrySnapshotSource(wireViewReader: null);
 
     public NormalizedSnapshot Read() => _telemetry.Read();
 }
