@@ -66,32 +66,32 @@ public sealed class HomeAssistantTests : IAsyncLifetime
         await transport.PublishAsync(settings.DiscoveryTopic, plan.Configuration, true, CancellationToken.None);
         await transport.PublishAsync(settings.AvailabilityTopic, "online", true, CancellationToken.None);
 
-        var received = new BlockingCollection<MqttApplicationMessage>();
+        var received = new ConcurrentQueue<MqttApplicationMessage>();
         using var observer = new MqttClientFactory().CreateMqttClient();
-        observer.ApplicationMessageReceivedAsync += args => { received.Add(args.ApplicationMessage); return Task.CompletedTask; };
+        observer.ApplicationMessageReceivedAsync += args => { received.Enqueue(args.ApplicationMessage); return Task.CompletedTask; };
         await observer.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("localhost", _port).Build());
         await observer.SubscribeAsync(new MqttClientSubscribeOptionsBuilder().WithTopicFilter("#").Build());
 
-        MqttApplicationMessage Next(string topic)
+        MqttApplicationMessage Received(string topic, string? payload = null)
         {
-            while (received.TryTake(out var message, TimeSpan.FromSeconds(10)))
-                if (message.Topic == topic) return message;
+            for (var waited = 0; waited < 100; waited++, Thread.Sleep(100))
+                if (received.FirstOrDefault(message => message.Topic == topic &&
+                    (payload is null || message.ConvertPayloadToString() == payload)) is { } found)
+                    return found;
             throw new TimeoutException(topic);
         }
-        var discovery = Next(settings.DiscoveryTopic);
+        var discovery = Received(settings.DiscoveryTopic);
         Assert.True(discovery.Retain);
         Assert.Contains(HomeAssistantDiscovery.SensorKey("cpu.temp"), discovery.ConvertPayloadToString());
-        var availability = Next(settings.AvailabilityTopic);
-        Assert.True(availability.Retain);
-        Assert.Equal("online", availability.ConvertPayloadToString());
+        Assert.True(Received(settings.AvailabilityTopic, "online").Retain);
 
         foreach (var frame in plan.Frames(snapshot, true))
             await transport.PublishAsync(frame.Topic, frame.Payload, false, CancellationToken.None);
         var state = plan.Frames(snapshot, true).Single(frame => frame.Payload.Contains(HomeAssistantDiscovery.SensorKey("cpu.temp")));
-        Assert.Equal(55.5, JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(Next(state.Topic).ConvertPayloadToString())![HomeAssistantDiscovery.SensorKey("cpu.temp")].GetDouble());
+        Assert.Equal(55.5, JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(Received(state.Topic).ConvertPayloadToString())![HomeAssistantDiscovery.SensorKey("cpu.temp")].GetDouble());
 
         await transport.DisposeAsync();
-        Assert.Equal("offline", Next(settings.AvailabilityTopic).ConvertPayloadToString());
+        Received(settings.AvailabilityTopic, "offline");
     }
 
     [Fact]
