@@ -12,8 +12,10 @@ using System.Net;
 using System.Runtime.ExceptionServices;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
+using Microsoft.Extensions.Logging;
 using dorvefen.hydra_connect.Agent.Configuration;
 using dorvefen.hydra_connect.Agent.Hydra;
 using contracts = dorvefen.hydra_connect.Contracts;
@@ -98,6 +100,12 @@ public sealed class LocalMcpServer : IAsyncDisposable
     /// last call ends after admission was closed.
     /// </summary>
     private TaskCompletionSource? _callsDrained;
+
+    /// <summary>
+    /// Web defaults camel-case the handler's anonymous members and, unlike Protocol.Json, keep
+    /// null properties, so a JSON-RPC error for an unusable request keeps "id": null.
+    /// </summary>
+    private static readonly JsonSerializerOptions ResponseJson = new(JsonSerializerDefaults.Web);
 
     public static int Port => 3000;
     public static string Endpoint => AgentBuild.LocalMcpEndpoint;
@@ -237,8 +245,9 @@ public sealed class LocalMcpServer : IAsyncDisposable
         {
             using CancellationTokenSource requestTimeout = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, shutdown.Token);
             // The linked token fires on client abort or on the three-second source, and
-            // CancelAfter adds a five-second bound, so the earliest of these ends the read, parse
-            // and write.
+            // CancelAfter adds a five-second bound, so the earliest of these ends the read, the
+            // parse and the handler's cancellable analysis calls. The answer itself is written
+            // until the client aborts, so the result of a slow control call still reaches it.
             requestTimeout.CancelAfter(TimeSpan.FromSeconds(5));
             Stream body = context.Request.Body;
             while (true)
@@ -281,7 +290,10 @@ public sealed class LocalMcpServer : IAsyncDisposable
                 // The stream covers only the bytes read, not the rest of the rented array.
                 await using MemoryStream stream = new(buffer, 0, count, writable: false);
                 using JsonDocument document = await JsonDocument.ParseAsync(stream, cancellationToken: requestTimeout.Token);
-                McpHttpResult result = _handler.Handle(document.RootElement);
+                McpHttpResponse result = _handler.Handle(document.RootElement,
+                    new McpRequestContext(context.Request.Headers["MCP-Protocol-Version"],
+                        context.Request.Headers["Mcp-Method"], context.Request.Headers["Mcp-Name"]),
+                    requestTimeout.Token);
                 // A 202 result is sent with no body.
                 if (result.StatusCode == StatusCodes.Status202Accepted)
                 {
@@ -289,11 +301,12 @@ public sealed class LocalMcpServer : IAsyncDisposable
                     answered = true;
                     return;
                 }
+                context.Response.StatusCode = result.StatusCode;
                 context.Response.ContentType = "application/json; charset=utf-8";
                 // Set before serializing, so a cancellation during the write does not replace the
                 // status already chosen.
                 answered = true;
-                await JsonSerializer.SerializeAsync(context.Response.Body, result.Response!, McpJsonContext.Default.McpJsonRpcResponse, requestTimeout.Token);
+                await JsonSerializer.SerializeAsync(context.Response.Body, result.Body, ResponseJson, context.RequestAborted);
                 return;
             }
             finally
@@ -316,9 +329,9 @@ public sealed class LocalMcpServer : IAsyncDisposable
                 context.Response.StatusCode = StatusCodes.Status200OK;
                 answered = true;
                 context.Response.ContentType = "application/json; charset=utf-8";
-                McpJsonRpcResponse parseError = McpJsonRpcResponse.Error(JsonSerializer.SerializeToElement(null, McpJsonContext.Default.Object),
-                    McpJsonRpcError.Create(McpJsonRpcError.ParseError, "Parse error"));
-                await JsonSerializer.SerializeAsync(context.Response.Body, parseError, McpJsonContext.Default.McpJsonRpcResponse, shutdown.Token);
+                await JsonSerializer.SerializeAsync(context.Response.Body,
+                    new { jsonrpc = "2.0", id = (JsonElement?)null, error = new { code = -32700, message = "Parse error" } },
+                    ResponseJson, context.RequestAborted);
             }
         }
         catch (OperationCanceledException)
