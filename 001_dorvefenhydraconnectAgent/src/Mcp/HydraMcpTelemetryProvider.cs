@@ -11,10 +11,10 @@ namespace dorvefen.hydra_connect.Agent.Mcp;
 public sealed class HydraMcpTelemetryProvider(TelemetrySnapshotSource? telemetry = null) : IMcpTelemetryProvider
 {
     /// <summary>
-    /// When no source is injected, a default one is built.
+    /// When no source is injected, one is built with no Wire View instance.
     /// </summary>
     private readonly TelemetrySnapshotSource _telemetry = telemetry
-        ?? new TelemetrySnapshotSource(wireViewReader: null);
+        ?? new TelemetrySnapshotSource(wireView: null);
 
     public NormalizedSnapshot Read() => _telemetry.Read();
 }
