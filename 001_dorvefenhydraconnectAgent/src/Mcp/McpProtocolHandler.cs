@@ -1294,7 +1294,7 @@ public sealed partial class McpProtocolHandler
         // Descriptors come from the current catalog. For a sensor no longer in it, the loop falls
         // back to the first frame that still has it; with neither, name, group, unit and source
         // stay null.
-        var descriptors = current.Catalog.Sensors.ToDictionary(static sensor => sensor.Id, StringComparer.Ordinal);
+        var descriptors = current.Catalog.Sensors.ToDictionary(static sensor => sensor.Id, StringComparer.OrdinalIgnoreCase);
         var results = new List<object>();
         // Each frame is reduced once to the requested sensors keyed by ID, so the loop below uses
         // dictionary lookups instead of rescanning frames for every sensor.
@@ -1302,7 +1302,7 @@ public sealed partial class McpProtocolHandler
         {
             cancellationToken.ThrowIfCancellationRequested();
             return Sensors(frame).Where(sensor => sensorIds.Contains(sensor.Descriptor.Id))
-            .ToDictionary(static sensor => sensor.Descriptor.Id, StringComparer.Ordinal);
+            .ToDictionary(static sensor => sensor.Descriptor.Id, StringComparer.OrdinalIgnoreCase);
         }).ToArray();
         foreach (var sensorId in sensorIds.Order(StringComparer.Ordinal))
         {
@@ -1386,8 +1386,8 @@ public sealed partial class McpProtocolHandler
         // minimumAbsoluteDelta must be finite and at least 0; the default 0 keeps every changed
         // sensor.
         var minimumAbsoluteDelta = OptionalDouble(arguments, "minimumAbsoluteDelta", 0.0, 0.0, double.MaxValue);
-        var before = Sensors(from).ToDictionary(static sensor => sensor.Descriptor.Id, StringComparer.Ordinal);
-        var after = Sensors(to).ToDictionary(static sensor => sensor.Descriptor.Id, StringComparer.Ordinal);
+        var before = Sensors(from).ToDictionary(static sensor => sensor.Descriptor.Id, StringComparer.OrdinalIgnoreCase);
+        var after = Sensors(to).ToDictionary(static sensor => sensor.Descriptor.Id, StringComparer.OrdinalIgnoreCase);
         // Without sensorIds, every ID present in either frame is compared in ordinal order, so
         // sensors that appeared or vanished are included.
         var ids = sensorIds.Count > 0 ? sensorIds.Order(StringComparer.Ordinal) :

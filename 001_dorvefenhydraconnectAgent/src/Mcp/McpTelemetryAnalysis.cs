@@ -351,7 +351,7 @@ internal static partial class McpTelemetryAnalysis
         CancellationToken cancellationToken = default)
     {
         var accumulators = new Dictionary<string, (SensorDescriptor? Descriptor, List<double> Values, int Valid, int Stale)>(StringComparer.Ordinal);
-        var descriptorsById = new Dictionary<string, SensorDescriptor>(StringComparer.Ordinal);
+        var descriptorsById = new Dictionary<string, SensorDescriptor>(StringComparer.OrdinalIgnoreCase);
         // Catalogs shared by several frames are scanned once, deduplicated by their default
         // equality. The first descriptor found for an id wins.
         foreach (var catalog in frames.Select(frame => frame.Catalog).Distinct())
@@ -376,7 +376,7 @@ internal static partial class McpTelemetryAnalysis
             cancellationToken.ThrowIfCancellationRequested();
             // ToDictionary throws if one frame holds two requested sensors with the same id.
             var sensors = Sensors(frame).Where(sensor => sensorIds.Contains(sensor.Descriptor.Id))
-                .ToDictionary(sensor => sensor.Descriptor.Id, StringComparer.Ordinal);
+                .ToDictionary(sensor => sensor.Descriptor.Id, StringComparer.OrdinalIgnoreCase);
             foreach (var id in sensorIds)
             {
                 // A sample counts when the reading is valid and has a value. Stale readings are
