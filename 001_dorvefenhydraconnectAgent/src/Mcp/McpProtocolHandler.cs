@@ -2319,7 +2319,7 @@ public sealed partial class McpProtocolHandler
         "contains `schemaVersion` and `snapshotId`; pass a retained `snapshotId` to the\r\n" +
         "snapshot-aware read tools when several reads must describe the same publication.\r\n" +
         "`get_sensor_history` retains at most 15 minutes in memory and never persists it.\r\n" +
-        "Use `get_hydra_changes` with its returned `nextCursor` for bounded change reads." +
+        "Use `get_hydra_changes` with its returned `nextCursor` for bounded change reads.\r\n\r\n" +
         (AgentBuild.HydraControlEnabled
             ? "`get_hydra_control_catalog` documents every allowlisted CPU, NVIDIA and Radeon\r\n" +
               "control method. Read `getCapabilities` and `getRanges` before selecting values.\r\n" +
@@ -2327,7 +2327,7 @@ public sealed partial class McpProtocolHandler
               "Use `dryRun: true` before every HYDRA hardware write; a real SET additionally\r\n" +
               "requires `confirmHardwareWrite: true`. SET applies immediately, has no disconnect\r\n" +
               "rollback, can partially apply, and a timeout has an unknown outcome. Read actual\r\n" +
-              "state after every write or failure and never retry a timed-out SET automatically."
+              "state after every write or failure and never retry a timed-out SET automatically.\r\n\r\n"
             : "") +
         "Use `dryRun: true` before WireView writes, CB23 starts or y-cruncher starts.\r\n" +
         "y-cruncher still requires a lease renewal every two seconds after a real start.\r\n" +
