@@ -268,6 +268,8 @@ internal sealed partial class AgentUpdateManager : IAsyncDisposable
         // and the state change happen outside it.
         lock(_sync)
         {
+            // A refused reservation has nothing to undo, and the state stays as it is.
+            if(!_installationPreparationReserved) return;
             _installationPreparationReserved = false;
             update = _available;
             packagePath = _packagePath;
@@ -854,15 +856,16 @@ internal sealed partial class AgentUpdateManager : IAsyncDisposable
             _maintenanceStop.Cancel();
             maintenanceRecheck = _maintenanceRecheck;
         }
+        // However a task ended, the disposals below still run.
         if(_worker is not null)
         {
             try { await _worker; }
-            catch(OperationCanceledException) { }
+            catch(Exception) { }
         }
         if(maintenanceRecheck is not null)
         {
             try { await maintenanceRecheck; }
-            catch(OperationCanceledException) { }
+            catch(Exception) { }
         }
         _http.Dispose();
         lock(_sync)
