@@ -52,11 +52,11 @@ public sealed class AgentUpdateManagerTests : IAsyncLifetime
         await manager.DownloadOnMeteredConnectionAsync(default);
         Assert.Equal((AgentUpdatePhase.Ready, "1.2.3"), (manager.State.Phase, manager.State.Version));
         // An unchanged envelope (304) keeps the verified package without fetching it again.
+        _metered = false;
         await manager.CheckNowAsync(false, default);
         Assert.Equal(AgentUpdatePhase.Ready, manager.State.Phase);
         Assert.Equal([""], Updates.PackageRanges);
 
-        _metered = false;
         string partial = Path.Combine(_root, "b", "packages", "1.2.3", Updates.PackageName + ".partial");
         Directory.CreateDirectory(Path.GetDirectoryName(partial)!);
         File.WriteAllBytes(partial, Updates.Package![..1000]);
@@ -118,12 +118,23 @@ public sealed class AgentUpdateManagerTests : IAsyncLifetime
             UpdateInstallRequest request = PortableUpdateInstaller.ReadRequest(prepared.UpdaterProcess.ArgumentList.Single());
             Assert.Equal((install, Environment.ProcessId, prepared.ReadyEventName), (request.InstallRoot, request.ParentProcessId, request.ReadyEventName));
 
-            // The new client is a text file here, so it cannot start and reports no health.
+            // The installer replaces the files; the new client is a text file here, so it cannot start
+            // and reports no health, and the previous files come back.
+            var checkpoints = new List<string>();
             var started = new List<string>();
+            string? replacedClient = null;
             var installer = new PortableUpdateInstaller(new Dictionary<string, string> { [StandInUpdates.KeyId] = Updates.PublicKey },
-                new PortableUpdateInstallerTestHooks(StartPreviousClient: started.Add), _ => []);
+                new PortableUpdateInstallerTestHooks(name =>
+                {
+                    checkpoints.Add(name);
+                    if (name == "replaced") replacedClient = File.ReadAllText(Path.Combine(install, "Hydra Connect.exe"));
+                }, started.Add), _ => []);
             Assert.False(installer.Install(request));
+            Assert.Equal(["verified", "replaced", "rollback"], checkpoints);
+            Assert.Equal("client", replacedClient);
             Assert.Equal("old client", File.ReadAllText(Path.Combine(install, "Hydra Connect.exe")));
+            Assert.Equal("old updater", File.ReadAllText(Path.Combine(install, "Hydra Connect Updater.exe")));
+            Assert.False(File.Exists(Path.Combine(install, "lib", "core.dll")));
             Assert.Equal([Path.Combine(install, "Hydra Connect.exe")], started);
 
             manager.CancelInstallationPreparation();
