@@ -3,7 +3,8 @@
  * production https://hydra-connect.example), which can't be had here. It serves the server's
  * routes as the agent calls them, with their state kept in memory (StandInState): the v2 HTTP API
  * (ConnectionRoutes, DiscordRoutes, with the Discord sign-in page), the publishing WebSocket and
- * the log export upload (PublishRoutes). While maintenance is on, every route but the version
+ * the log export upload (PublishRoutes), and the update server's envelope and package routes for a
+ * release it signs itself (UpdateRoutes). While maintenance is on, every route but the version
  * answers 503 with the maintenance code. Tests start it in process on a loopback URL (port 0 picks
  * a free port, Url tells which); Program.cs starts it from the command line, and Kestrel's own
  * settings (Kestrel:Certificates:Default) give it a certificate for https.
@@ -17,6 +18,8 @@ public sealed class StandInServer : IAsyncDisposable
     private WebApplication? _app;
 
     public StandInState State { get; } = new();
+
+    public StandInUpdates Updates { get; } = new();
 
     /// <summary>The bound origin, e.g. http://127.0.0.1:41234, once started.</summary>
     public string Url { get; private set; } = "";
@@ -47,6 +50,7 @@ public sealed class StandInServer : IAsyncDisposable
         _app.MapConnectionRoutes(State);
         _app.MapDiscordRoutes(State);
         _app.MapPublishRoutes(State);
+        _app.MapUpdateRoutes(Updates);
         await _app.StartAsync();
         Url = _app.Urls.First().TrimEnd('/');
     }
