@@ -144,8 +144,8 @@ public sealed partial class AgentController : IAsyncDisposable
         HomeAssistant = new(new(),
             () => new HomeAssistantMqttTransport(),
             timeProvider: null,
-            status: GetHomeAssistantClientStatus,
-            isRetryEnabled: () => ConnectorsAuthorized);
+            clientStatus: GetHomeAssistantClientStatus,
+            isAuthorized: () => ConnectorsAuthorized);
         HomeAssistant.Changed += OnUpdateChanged;
         // Every telemetry snapshot fans out to the MQTT connector and to the tool-server history
         // through these two subscriptions.
@@ -411,8 +411,8 @@ public sealed partial class AgentController : IAsyncDisposable
         {
             _connectionLog.Write(connectionAttempt, "CLIENT_CONFIGURATION", "FAILED",
                 "LOCAL", requestedServerUrl,
-                faultSnapshot: ConnectionFaultClassifier.Classify(error,
-                "CLIENT_CONFIGURATION", serverHandoffStarted: false));
+                failure: ConnectionFaultClassifier.Classify(error,
+                "CLIENT_CONFIGURATION", cancellationRequested: false));
             throw;
         }
         await EnsureServerOperationsAvailableAsync(serverUrl, token, connectionAttempt);
@@ -442,8 +442,8 @@ public sealed partial class AgentController : IAsyncDisposable
                 "Delete the current registration before changing the server endpoint.");
             _connectionLog.Write(connectionAttempt, "CLIENT_CONFIGURATION", "FAILED",
                 "LOCAL", serverUrl,
-                faultSnapshot: ConnectionFaultClassifier.Classify(error,
-                "CLIENT_CONFIGURATION", serverHandoffStarted: false));
+                failure: ConnectionFaultClassifier.Classify(error,
+                "CLIENT_CONFIGURATION", cancellationRequested: false));
             throw error;
         }
         string? candidateAccessToken = null;
@@ -622,11 +622,11 @@ public sealed partial class AgentController : IAsyncDisposable
                     "awaiting_client", StringComparison.Ordinal))
                     throw new InvalidDataException(
                         "Server returned an invalid Discord pairing state.");
-                // Sleeps up to one second, or less when the proof arrives. A cancelled token ends
-                // the delay task without throwing here, and ThrowIfCancellationRequested at the
-                // top of the loop raises it.
-                await Task.WhenAny(Task.Delay(TimeSpan.FromSeconds(1), token),
-                    handoff.Proof);
+                // Sleeps up to one second, or less when the proof arrives; once it has arrived,
+                // the full second. A cancelled token ends the delay task without throwing here, and
+                // ThrowIfCancellationRequested at the top of the loop raises it.
+                var delay = Task.Delay(TimeSpan.FromSeconds(1), token);
+                await Task.WhenAny(delay, handoff.Proof.IsCompleted ? delay : handoff.Proof);
             }
             if (registration is null) throw new TimeoutException(
                 "Discord login expired. Start a new login.");
@@ -1069,6 +1069,115 @@ public sealed partial class AgentController : IAsyncDisposable
     }
 
     /// <summary>
+    /// The publishing worker. Unregistered, it waits for a configuration change; while an update is
+    /// being prepared it does not connect. Otherwise it asks the server for its version, waits out
+    /// maintenance, checks the registration and runs one publishing session with a token that the
+    /// next signalled change cancels. After a session ends or fails it reports the failure state and
+    /// waits with a backoff of 1 s doubling to 30 s, reset once a session lasted 30 seconds. A
+    /// rejected registration goes through RecoverRegistrationAsync. Nothing but shutdown ends it.
+    /// </summary>
+    private async Task RunAsync()
+    {
+        var backoff = TimeSpan.FromSeconds(1);
+        while (!_lifetime.IsCancellationRequested)
+        {
+            var configuration = GetConfigurationToken();
+            var settings = Settings;
+            var attempt = ConnectionAttempt.Create(settings.ShortId);
+            long started = Stopwatch.GetTimestamp();
+            string detail;
+            try
+            {
+                if (!settings.IsRegistered)
+                {
+                    Report(new("Not registered", false, false, State.Detail));
+                    await DelayOrConfigurationChange(Timeout.InfiniteTimeSpan);
+                    continue;
+                }
+                // The configuration token stays cancelled during preparation, so this wait uses
+                // the lifetime alone.
+                if (IsUpdatePreparationInProgress())
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(1), _lifetime.Token);
+                    continue;
+                }
+                using var session = CancellationTokenSource.CreateLinkedTokenSource(
+                    _lifetime.Token, configuration);
+                var version = await _api.GetSystemVersionAsync(settings.ServerUrl, session.Token,
+                    attempt);
+                SetLatestAgentVersion(version.LatestAgentVersion);
+                lock (_sync) _serverVersion = version.ServerVersion;
+                if (version.MaintenanceMode)
+                {
+                    Report(new("Server maintenance", false, false, null, null, 0, null)
+                    {
+                        MaintenanceMode = true
+                    });
+                    await DelayOrConfigurationChange(
+                        GetMaintenanceRetryDelay(version.MaintenanceRetryAfterSeconds));
+                    continue;
+                }
+                await _api.GetConnectionAsync(settings, session.Token, attempt);
+                await _publisher.RunConnectionAsync(settings, Report, session.Token, attempt);
+                detail = "The server closed the connection.";
+            }
+            catch (OperationCanceledException) when (_lifetime.IsCancellationRequested)
+            {
+                break;
+            }
+            catch (OperationCanceledException) when (configuration.IsCancellationRequested)
+            {
+                // A signalled change ends the session; the next pass reconnects with the new
+                // settings.
+                continue;
+            }
+            catch (Exception error) when (error is not OutOfMemoryException)
+            {
+                detail = error.Message;
+                if (ConnectionFaultClassifier.Classify(error, "SERVER_SESSION").FailureCode is
+                    "AUTHENTICATION_REJECTED" or "ENDPOINT_NOT_FOUND")
+                {
+                    try
+                    {
+                        await RecoverRegistrationAsync(settings, _lifetime.Token, attempt);
+                        continue;
+                    }
+                    catch (OperationCanceledException) when (_lifetime.IsCancellationRequested)
+                    {
+                        break;
+                    }
+                    catch (Exception recovery) when (recovery is not OutOfMemoryException)
+                    {
+                        detail = recovery.Message;
+                    }
+                }
+            }
+            if (Stopwatch.GetElapsedTime(started) >= TimeSpan.FromSeconds(30))
+                backoff = TimeSpan.FromSeconds(1);
+            Report(CreateConnectionFailureState(State, backoff, detail));
+            await DelayOrConfigurationChange(backoff);
+            backoff = TimeSpan.FromSeconds(Math.Min(30, backoff.TotalSeconds * 2));
+        }
+    }
+
+    /// <summary>
+    /// Asks HYDRA once for the monitoring default while it polls at the automatic threshold or
+    /// slower. Reading the snapshot or the request may fail in many ways (HYDRA absent, busy or
+    /// refusing); none of them may end the status loop, so every failure is dropped and the next
+    /// check retries.
+    /// </summary>
+    private async Task ApplyMonitoringDefaultAsync()
+    {
+        try
+        {
+            if (!_monitoringDefaults.ShouldApply(_telemetry.Read().Catalog.Source.PollingPeriodMs))
+                return;
+            await Task.Run(() => RequestPollingPeriod(HydraMonitoringDefaults.PollingPeriodMs));
+        }
+        catch (Exception error) when (error is not OutOfMemoryException) { }
+    }
+
+    /// <summary>
     /// Polls about every 100 ms. While allowed, it applies the monitoring default no more than once
     /// every 30 seconds. It reads the local snapshot only while State shows no server connection,
     /// and reports unavailability at most once per outage.
@@ -1145,7 +1254,7 @@ public sealed partial class AgentController : IAsyncDisposable
         var result = _mcpControls.InvokeHydraControl("set_polling_period",
             JsonSerializer.SerializeToElement(new { pollingPeriodMs, persist = false }));
         if (result.TryGetProperty("ok", out var accepted) && accepted.ValueKind == JsonValueKind.True)
-        { }
+        { _monitoringDefaults.MarkApplied(); }
     }
 
     /// <summary>
