@@ -1088,17 +1088,17 @@ public sealed partial class AgentController : IAsyncDisposable
             string detail;
             try
             {
-                if (!settings.IsRegistered)
-                {
-                    Report(new("Not registered", false, false, State.Detail));
-                    await DelayOrConfigurationChange(Timeout.InfiniteTimeSpan);
-                    continue;
-                }
                 // The configuration token stays cancelled during preparation, so this wait uses
                 // the lifetime alone.
                 if (IsUpdatePreparationInProgress())
                 {
                     await Task.Delay(TimeSpan.FromSeconds(1), _lifetime.Token);
+                    continue;
+                }
+                if (!settings.IsRegistered)
+                {
+                    Report(new("Not registered", false, false, State.Detail));
+                    await DelayOrConfigurationChange(Timeout.InfiniteTimeSpan);
                     continue;
                 }
                 using var session = CancellationTokenSource.CreateLinkedTokenSource(
