@@ -5,8 +5,7 @@
  * saved settings at start and after each successful operation; the switches that act at once
  * (privacy of a registered profile, bot access, MCP) show the saved value after every operation.
  * While an operation is awaited the window is disabled, and its outcome, or its exception message
- * upper-cased, shows in ActionMessage. The title bar button only hides the window; QUIT closes it,
- * which ends the program.
+ * upper-cased, shows in ActionMessage. Closing the window ends the program.
  */
 using System.Diagnostics;
 using System.Windows;
@@ -234,9 +233,7 @@ public partial class MainWindow : Window
     private void Diagnostics_Click(object sender, RoutedEventArgs e) =>
         new DiagnosticsWindow(_controller) { Owner = this }.ShowDialog();
 
-    private void Hide_Click(object sender, RoutedEventArgs e) => Hide();
-
-    private void Quit_Click(object sender, RoutedEventArgs e) => Close();
+    private void Close_Click(object sender, RoutedEventArgs e) => Close();
 
     private void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
