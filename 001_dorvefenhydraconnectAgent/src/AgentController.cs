@@ -1085,6 +1085,7 @@ public sealed partial class AgentController : IAsyncDisposable
             var settings = Settings;
             var attempt = ConnectionAttempt.Create(settings.ShortId);
             long started = Stopwatch.GetTimestamp();
+            bool probingRegistration = false;
             string detail;
             try
             {
@@ -1117,7 +1118,11 @@ public sealed partial class AgentController : IAsyncDisposable
                         GetMaintenanceRetryDelay(version.MaintenanceRetryAfterSeconds));
                     continue;
                 }
+                if (State.MaintenanceMode)
+                    Report(new("Connecting to server …", false, false, null, null, 0, null));
+                probingRegistration = true;
                 await _api.GetConnectionAsync(settings, session.Token, attempt);
+                probingRegistration = false;
                 await _publisher.RunConnectionAsync(settings, Report, session.Token, attempt);
                 detail = "The server closed the connection.";
             }
@@ -1134,8 +1139,10 @@ public sealed partial class AgentController : IAsyncDisposable
             catch (Exception error) when (error is not OutOfMemoryException)
             {
                 detail = error.Message;
-                if (ConnectionFaultClassifier.Classify(error, "SERVER_SESSION").FailureCode is
-                    "AUTHENTICATION_REJECTED" or "ENDPOINT_NOT_FOUND")
+                // Only the registration probe speaks for the registration; a rejection of the
+                // version check comes from something else on the way.
+                if (probingRegistration && ConnectionFaultClassifier.Classify(error,
+                    "SERVER_SESSION").FailureCode is "AUTHENTICATION_REJECTED" or "ENDPOINT_NOT_FOUND")
                 {
                     try
                     {

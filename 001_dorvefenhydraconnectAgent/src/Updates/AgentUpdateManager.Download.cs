@@ -59,6 +59,8 @@ internal sealed partial class AgentUpdateManager
         await _operation.WaitAsync(cancellationToken);
         try
         {
+            // A prepared installation keeps its package and its state until it is cancelled.
+            lock(_sync) if(_installationPreparationReserved) return;
             await operation(cancellationToken);
         }
         catch(OperationCanceledException) when(_lifetime.IsCancellationRequested)

@@ -158,10 +158,10 @@ internal sealed partial class AgentUpdateManager : IAsyncDisposable
             // Removes runner and request folders left behind by an earlier process before anything
             // else uses the cache.
             CleanupStaleExecutionArtifacts();
-            _cacheUsable = true;
             // A failure recorded by an earlier run becomes the starting state, and RunAsync then
             // waits 30 seconds instead of 5.
             _state = ReadPreviousFailure(_cacheRoot) ?? AgentUpdateState.Idle;
+            _cacheUsable = true;
         }
         catch(Exception exception) when(exception is IOException or
             UnauthorizedAccessException or InvalidDataException or NotSupportedException)
