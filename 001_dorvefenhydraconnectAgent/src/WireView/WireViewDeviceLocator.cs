@@ -1,8 +1,8 @@
 /*
  * Lists the USB serial ports present on this Windows machine without opening any of them, so it
  * can run while the agent itself holds a port open. The device registry names each USB device's
- * COM port under its "Device Parameters" key; a port counts as present when the serial-port map
- * lists it too. Each device gets a pseudonymous id, "WV-" and the first 12 hex digits of SHA-256
+ * COM port under its "Device Parameters" key; a port counts as present when its device instance is
+ * plugged in and the serial-port map lists it too. Each device gets a pseudonymous id, "WV-" and the first 12 hex digits of SHA-256
  * over its device instance path, so the same device keeps its id across restarts while its
  * physical identity is not shown. Whether the device answers as a WireView is checked when it is
  * read, not here.
@@ -31,7 +31,10 @@ public static class WireViewDeviceLocator
             foreach (var instanceId in hardware?.GetSubKeyNames() ?? [])
             {
                 using var parameters = hardware!.OpenSubKey(instanceId + @"\Device Parameters");
-                if (parameters?.GetValue("PortName") is string port && IsSafePortName(port) && present.Contains(port))
+                // Only a plugged-in instance has the volatile Control key; an unplugged one keeps its
+                // port name and could share it with the present device.
+                using var control = hardware.OpenSubKey(instanceId + @"\Control");
+                if (control is not null && parameters?.GetValue("PortName") is string port && IsSafePortName(port) && present.Contains(port))
                 {
                     var instancePath = $@"USB\{hardwareId}\{instanceId}".ToUpperInvariant();
                     devices.Add(new LocatedWireViewDevice(port.ToUpperInvariant(),
