@@ -2,9 +2,9 @@
  * Lists the USB serial ports present on this Windows machine without opening any of them, so it
  * can run while the agent itself holds a port open. The device registry names each USB device's
  * COM port under its "Device Parameters" key; a port counts as present when its device instance is
- * plugged in and the serial-port map lists it too. Each device gets a pseudonymous id, "WV-" and the first 12 hex digits of SHA-256
- * over its device instance path, so the same device keeps its id across restarts while its
- * physical identity is not shown. Whether the device answers as a WireView is checked when it is
+ * plugged in and the serial-port map lists it too. Each device gets a pseudonymous id, "WV-" and
+ * the first 12 hex digits of SHA-256 over its device instance path, so the same device keeps its id
+ * across restarts while its physical identity is not shown. Whether the device answers as a WireView is checked when it is
  * read, not here.
  */
 using System.Security.Cryptography;
