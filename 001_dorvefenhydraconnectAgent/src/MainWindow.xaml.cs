@@ -1,14 +1,16 @@
 /*
  * The agent's main window and the only caller of the controller's operations. The summary, the
- * update state and the WireView state are redrawn on every Changed, which the controller raises on
- * worker threads, so the handler moves to the Dispatcher. The input fields are filled from the
- * saved settings at start and after each successful operation; the switches that act at once
- * (privacy of a registered profile, bot access, MCP) show the saved value after every operation.
+ * update state, the WireView state and the Home Assistant state are redrawn on every Changed, which
+ * the controller raises on worker threads, so the handler moves to the Dispatcher. The input
+ * fields are filled from the saved settings at start and after each successful operation; the
+ * switches that act at once (privacy of a registered profile, start with Windows, bot access, MCP)
+ * show the saved value after every operation.
  * While an operation is awaited the window is disabled, and its outcome, or its exception message
  * upper-cased, shows in ActionMessage. Closing the window ends the program.
  */
 using System.Diagnostics;
 using System.Windows;
+using dorvefen.hydra_connect.Agent.Updates;
 using dorvefen.hydra_connect.Agent.WireView;
 using Microsoft.Win32;
 
@@ -44,11 +46,16 @@ public partial class MainWindow : Window
         McpAccessValue.Text = summary.McpAccess;
         UpdateValue.Text = _controller.UpdateState.Message;
         InstallButton.IsEnabled = _controller.UpdateState.CanInstall;
+        DownloadMeteredButton.IsEnabled = _controller.UpdateState.Phase == AgentUpdatePhase.DownloadPaused;
         WireViewValue.Text = !_controller.WireViewConnected
             ? _controller.WireViewConnectionRequested ? "CONNECTING" : "NOT CONNECTED"
             : _controller.WireViewSnapshot is { } reading
                 ? $"CONNECTED · {reading.PortName} · {reading.TotalPower:0} W"
                 : "CONNECTED";
+        var homeAssistant = _controller.HomeAssistant!.State;
+        HomeAssistantValue.Text = homeAssistant.Connected
+            ? $"{homeAssistant.Status} · {homeAssistant.SensorCount} SENSORS"
+            : homeAssistant.Status;
     }
 
     private void ShowSettings(bool inputs)
@@ -58,16 +65,18 @@ public partial class MainWindow : Window
         {
             ServerUrlBox.Text = settings.ServerUrl;
             NicknameBox.Text = settings.Nickname;
-            AutoStartBox.IsChecked = settings.AutoStart;
         }
         // Unregistered, PRIVATE is only an input for Save and Connect Discord.
         if (inputs || settings.IsRegistered) PrivateBox.IsChecked = settings.IsPrivate;
+        AutoStartBox.IsChecked = settings.AutoStart;
         BotBox.IsChecked = settings.DiscordBotEnabled;
         McpBox.IsChecked = settings.McpEnabled;
         AppPackValue.Text = settings.HydraAppPackPath.Length == 0 ? "NOT SET" : settings.HydraAppPackPath;
     }
 
-    private async Task RunAsync(Func<Task> operation, string done)
+    private Task RunAsync(Func<Task> operation, string done) => RunAsync(operation, () => done);
+
+    private async Task RunAsync(Func<Task> operation, Func<string> done)
     {
         bool succeeded = false;
         try
@@ -75,7 +84,7 @@ public partial class MainWindow : Window
             IsEnabled = false;
             await operation();
             succeeded = true;
-            ActionMessage.Text = done;
+            ActionMessage.Text = done();
         }
         catch (Exception exception)
         {
@@ -122,6 +131,13 @@ public partial class MainWindow : Window
             await RunAsync(() => _controller.SetProfilePrivacyAsync(PrivateBox.IsChecked == true,
                 CancellationToken.None), "PRIVACY SAVED");
     }
+
+    private async void AutoStart_Click(object sender, RoutedEventArgs e) =>
+        await RunAsync(() =>
+        {
+            _controller.SetAutoStart(AutoStartBox.IsChecked == true);
+            return Task.CompletedTask;
+        }, "START WITH WINDOWS SAVED");
 
     private async void RotateToken_Click(object sender, RoutedEventArgs e) =>
         await RunAsync(() => _controller.RotateAccessTokenAsync(CancellationToken.None), "ACCESS TOKEN ROTATED");
@@ -204,7 +220,7 @@ public partial class MainWindow : Window
 
     private async void DownloadMetered_Click(object sender, RoutedEventArgs e) =>
         await RunAsync(() => _controller.DownloadUpdateOnMeteredConnectionAsync(CancellationToken.None),
-            "UPDATE DOWNLOADED");
+            () => _controller.UpdateState.Message);
 
     /// <summary>
     /// Hands over to the updater: it signals the ready event once it holds the update, then waits
