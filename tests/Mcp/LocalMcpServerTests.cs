@@ -164,6 +164,13 @@ public sealed class LocalMcpServerTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task MonitoringIntervalIsReadWithoutALogin()
+    {
+        var read = await Tool("read_hydra_monitoring_control", new { method = "get_status", parameters = new { } });
+        Assert.Equal(1000, read.GetProperty("response").GetProperty("result").GetProperty("pollingPeriodMs").GetInt32());
+    }
+
+    [Fact]
     public async Task CpuControlReadIsAnsweredByHydra()
     {
         _hydra.CurveOptimizer[0] = -9;

@@ -1,8 +1,8 @@
 /*
  * The allowlist of HYDRA control methods that MCP may call, with the parameter schema of each.
- * It holds the methods the agent itself calls (the curve-optimizer and curve-shaper reads and the
- * monitoring interval write) and the capability, range and adapter reads the control workflow asks
- * for. Get looks a method up for one domain and access, Validate checks parameters against the
+ * It holds the methods the agent itself calls (the curve-optimizer and curve-shaper reads, the
+ * status read that reports the monitoring interval, and the monitoring interval write) and the
+ * capability, range and adapter reads the control workflow asks for. Get looks a method up for one domain and access, Validate checks parameters against the
  * method's schema, and ToolInputSchema describes the arguments of the domain tools.
  */
 using System.Text.Json;
@@ -32,6 +32,7 @@ internal static class HydraControlApi
         Read("radeon.getAdapters", "radeon", "Lists the Radeon adapters with their MCP-local gpuId aliases."),
         Read("radeon.getCapabilities", "radeon", "Reads which controls one Radeon adapter supports.", GpuParameters),
         Read("radeon.getRanges", "radeon", "Reads the live value ranges of one Radeon adapter.", GpuParameters),
+        Read("get_status", "monitoring", "Reads HYDRA's version and its global monitoring interval (pollingPeriodMs)."),
         new("set_polling_period", "monitoring", true,
             "Sets HYDRA's global monitoring interval; persist false avoids an immediate INI save.",
             Json(new
