@@ -3,8 +3,10 @@
  * "://" is the URL to serve (default http://127.0.0.1:5080); the others go to ASP.NET Core's
  * configuration, e.g. --Kestrel:Certificates:Default:Path=... for https. Lines typed on standard
  * input drive what the real server's operators and viewers would do:
- *   maintenance on|off · viewers SHORTID N · watch SHORTID [PATH...] · export SHORTID [zip] · list
- *   release VERSION FOLDER (publishes the files under FOLDER as a signed client update)
+ *   maintenance on|off (on also closes the live publishing sessions) · viewers SHORTID N
+ *   watch SHORTID [PATH...] · export SHORTID [zip] · list
+ *   release VERSION FOLDER (publishes the files under FOLDER as a signed client update on the
+ *   production channel, the one the agent asks for)
  */
 using dorvefen.hydra_connect.ServerStandIn;
 
@@ -20,13 +22,13 @@ _ = Task.Run(async () =>
         {
             switch (words)
             {
-                case ["maintenance", var mode]: server.State.MaintenanceMode = mode == "on"; break;
+                case ["maintenance", var mode]: await server.State.SetMaintenanceAsync(mode == "on"); break;
                 case ["viewers", var id, var count]: server.State.SetViewers(id, int.Parse(count)); break;
-                case ["watch", var id, .. var paths]: await server.State.Session(id)!.SendLogWatchAsync(paths); break;
-                case ["export", var id, .. var zip]: await server.State.Session(id)!.RequestLogExportAsync(requireZip: zip is ["zip"]); break;
+                case ["watch", var id, .. var paths]: await LiveSession(id).SendLogWatchAsync(paths); break;
+                case ["export", var id, .. var zip]: await LiveSession(id).RequestLogExportAsync(requireZip: zip is ["zip"]); break;
                 case ["release", var version, var folder]:
                     server.Updates.Publish(server.Url + "/", version, Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)
-                        .ToDictionary(file => Path.GetRelativePath(folder, file).Replace('\\', '/'), File.ReadAllBytes));
+                        .ToDictionary(file => Path.GetRelativePath(folder, file).Replace('\\', '/'), File.ReadAllBytes), "production");
                     Console.WriteLine($"release {version} {server.Updates.PackageName} key {StandInUpdates.KeyId} {server.Updates.PublicKey}");
                     break;
                 case ["list"]:
@@ -43,3 +45,6 @@ _ = Task.Run(async () =>
     }
 });
 await server.WaitForShutdownAsync();
+
+PublishSession LiveSession(string shortId) =>
+    server.State.Session(shortId) ?? throw new InvalidOperationException($"{shortId} has no live session.");

@@ -3,9 +3,11 @@
  * StandInServer.cs). It keeps everything in memory under one lock: the registrations with their
  * publisher secrets and access tokens, the Discord pairings, the live publishing sessions, the
  * log export requests sent to agents and the uploads that answered them, and the maintenance
- * switch. Secrets and ids are made from random bytes in the lengths the agent expects: 6-letter
- * short ids, 22-character pairing ids, 43-character base64url secrets, 64-hex upload tokens.
+ * switch, which ends the live sessions when it is turned on. Secrets and ids are made from random
+ * bytes in the lengths the agent expects: 6-letter short ids, 22-character pairing ids,
+ * 43-character base64url secrets, 64-hex upload tokens.
  */
+using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
 using dorvefen.hydra_connect.Contracts;
@@ -72,6 +74,20 @@ public sealed class StandInState
 
     /// <summary>While on, the version route reports it and every other route answers 503.</summary>
     public bool MaintenanceMode { get; set; }
+
+    /// <summary>
+    /// Turning maintenance on also ends the live publishing sessions, with the close (1001,
+    /// "maintenance") the agent takes for a server in maintenance.
+    /// </summary>
+    public async Task SetMaintenanceAsync(bool on)
+    {
+        MaintenanceMode = on;
+        if (!on) return;
+        PublishSession[] sessions;
+        lock (_sync) sessions = _sessions.Values.ToArray();
+        foreach (var session in sessions)
+            await session.CloseAsync(WebSocketCloseStatus.EndpointUnavailable, "maintenance");
+    }
 
     public IReadOnlyList<StandInRegistration> Registrations
     {

@@ -71,7 +71,7 @@ public sealed class TelemetryPublisherTests : IAsyncLifetime
         Assert.StartsWith("started", Encoding.UTF8.GetString(upload.Body));
         Assert.DoesNotContain(_settings.PublisherSecret, Encoding.UTF8.GetString(upload.Body));
 
-        await session.CloseAsync(WebSocketCloseStatus.EndpointUnavailable, "maintenance");
+        await _server.State.SetMaintenanceAsync(true);
         Assert.Equal("SERVER_MAINTENANCE", (await Assert.ThrowsAsync<ClassifiedConnectionException>(() => run)).FailureCode);
     }
 
