@@ -2,8 +2,9 @@
  * The allowlist of HYDRA control methods that MCP may call, with the parameter schema of each.
  * It holds the methods the agent itself calls (the curve-optimizer and curve-shaper reads, the
  * status read that reports the monitoring interval, and the monitoring interval write) and the
- * capability, range and adapter reads the control workflow asks for. Get looks a method up for one domain and access, Validate checks parameters against the
- * method's schema, and ToolInputSchema describes the arguments of the domain tools.
+ * capability, range and adapter reads the control workflow asks for. Get looks a method up for one
+ * domain and access, Validate checks parameters against the method's schema, and ToolInputSchema
+ * describes the arguments of the domain tools.
  */
 using System.Text.Json;
 
