@@ -9,6 +9,7 @@ using dorvefen.hydra_connect.Agent.Mcp;
 using dorvefen.hydra_connect.Agent.Networking;
 using dorvefen.hydra_connect.Agent.Updates;
 using dorvefen.hydra_connect.Agent.WireView;
+using dorvefen.hydra_connect.Contracts;
 using dorvefen.hydra_connect.Stubs;
 using Xunit;
 
@@ -50,7 +51,7 @@ public sealed class LocalMcpServerTests : IAsyncLifetime
         _http.Dispose();
     }
 
-    private LocalMcpServer Build(IHydraControlTransport control)
+    private LocalMcpServer Build(IHydraControlTransport control, YCruncherStateMessage? yCruncherState = null)
     {
         var source = new TelemetrySnapshotSource(new HydraSharedMemoryReader(_hydra.Map), null, null,
             new HydraPerCoreMetadataReader(new HydraControlClient(_hydra.PipeName)));
@@ -61,7 +62,9 @@ public sealed class LocalMcpServerTests : IAsyncLifetime
             () => new AgentRuntimeState("", false, true, HydraVersion: HydraStandIn.AppVersion),
             () => AgentUpdateState.Idle, _ => { }, _ => { }, source.WireViewBinding, new WireViewWriter(),
             new WireViewWriteGate(null), cb23, source.InvalidateWireViewConfiguration,
-            AgentBuild.YCruncherControlEnabled ? new YCruncherController(cb23) : null, new HydraControlGateway(control));
+            AgentBuild.YCruncherControlEnabled
+                ? yCruncherState is null ? new YCruncherController(cb23) : new YCruncherController(cb23, yCruncherState)
+                : null, new HydraControlGateway(control));
         return new LocalMcpServer(new HydraMcpTelemetryProvider(source), new HydraLogSource((string?)null),
             controls, _port, history);
     }
@@ -209,5 +212,17 @@ public sealed class LocalMcpServerTests : IAsyncLifetime
         await _server.StartAsync(CancellationToken.None);
         var read = await Tool("read_hydra_cpu_control", new { method = "cpu.curveShaper.get", parameters = new { } });
         Assert.Equal(5, read.GetProperty("response").GetProperty("result").GetProperty("values").GetArrayLength());
+    }
+
+    [Fact]
+    public async Task BenchmarkAnalysisTakesTheYCruncherRunWhenCb23NeverStarted()
+    {
+        var runId = Guid.NewGuid().ToString("N");
+        await _server.DisposeAsync();
+        _server = Build(new HydraControlClient(_hydra.PipeName), YCruncherStateMessage.Empty() with
+            { Available = true, State = "running", Code = "running", RunId = runId, StartedUtc = DateTimeOffset.UtcNow.AddSeconds(-5) });
+        await _server.StartAsync(CancellationToken.None);
+        var analysis = await Tool("get_benchmark_analysis", new { });
+        Assert.Equal(("ycruncher", runId), (analysis.GetProperty("kind").GetString(), analysis.GetProperty("runId").GetString()));
     }
 }

@@ -1575,10 +1575,11 @@ public sealed partial class McpProtocolHandler
                 "y-cruncher analysis is unavailable in this client.");
         // kind ycruncher always selects it. auto with a runId selects y-cruncher only when that
         // runId equals its current one, and auto without a runId only when it started later than
-        // CB23. Everything else, including kind cb23, uses CB23.
+        // CB23 or CB23 never started. Everything else, including kind cb23, uses CB23.
         var selectsYCruncher = kind is "ycruncher" || (kind is "auto" &&
             (requestedRunId is null
-                ? yCruncher?.StartedUtc is not null && yCruncher.StartedUtc > cb23.StartedUtc
+                ? yCruncher?.StartedUtc is not null &&
+                    (cb23.StartedUtc is null || yCruncher.StartedUtc > cb23.StartedUtc)
                 : string.Equals(yCruncher?.RunId, requestedRunId, StringComparison.Ordinal)));
         var actualRunId = selectsYCruncher ? yCruncher?.RunId : cb23.RunId;
         var actualStartedUtc = selectsYCruncher ? yCruncher?.StartedUtc : cb23.StartedUtc;
