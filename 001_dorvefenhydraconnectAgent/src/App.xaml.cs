@@ -89,8 +89,7 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// Serves one later start at a time until exit. TryDeliver throws on a link with a repeated
-    /// query key; that line is dropped like any other that is not a completion link.
+    /// Serves one later start at a time until exit; a line that is not a completion link is dropped.
     /// </summary>
     private static async Task ReceiveActivationsAsync(CancellationToken token)
     {
@@ -104,8 +103,7 @@ public partial class App : Application
                 using var reader = new StreamReader(pipe);
                 while (await reader.ReadLineAsync(token) is { } line)
                 {
-                    try { DiscordPairingHandoffBroker.TryDeliver(line); }
-                    catch (ArgumentException) { }
+                    DiscordPairingHandoffBroker.TryDeliver(line);
                 }
             }
             catch (IOException)

@@ -44,13 +44,15 @@ internal static class DiscordPairingHandoffBroker
         }
 
         // Each part is split at its first equals sign, and parts without one are dropped. A
-        // repeated key makes ToDictionary throw ArgumentException out of this method.
+        // repeated key is dropped too, so a link that repeats pairing or proof returns false.
         var query = uri.Query.TrimStart('?')
             .Split('&', StringSplitOptions.RemoveEmptyEntries)
             .Select(static part => part.Split('=', 2))
             .Where(static part => part.Length == 2)
-            .ToDictionary(static part => Uri.UnescapeDataString(part[0]),
-                static part => Uri.UnescapeDataString(part[1]), StringComparer.Ordinal);
+            .GroupBy(static part => Uri.UnescapeDataString(part[0]), StringComparer.Ordinal)
+            .Where(static group => group.Count() == 1)
+            .ToDictionary(static group => group.Key,
+                static group => Uri.UnescapeDataString(group.Single()[1]), StringComparer.Ordinal);
         // Both values must have their exact lengths. The waiter is removed before it is completed,
         // so a second link for the same pairing returns false.
         if (!query.TryGetValue("pairing", out var pairingId) || pairingId.Length != 22 ||

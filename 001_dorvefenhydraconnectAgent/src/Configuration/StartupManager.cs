@@ -111,7 +111,8 @@ public sealed class StartupManager
         // a null path with an ArgumentException.
         _ = Environment.ProcessPath
             ?? throw new InvalidOperationException("Executable path is unavailable.");
-        var userId = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
+        using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+        var userId = identity.Name;
         return CreateTaskSpecification(
             Environment.ProcessPath,
             userId);
@@ -155,7 +156,8 @@ public sealed class StartupManager
             {
                 _ = Environment.ProcessPath
                     ?? throw new InvalidOperationException("Executable path is unavailable.");
-                var userId = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
+                using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+                var userId = identity.Name;
                 RegisterScheduledTask(CreateTaskSpecification(Environment.ProcessPath, userId));
             }
 

@@ -328,7 +328,8 @@ public static class ConnectionFaultClassifier
 
             _ when numeric == 1006 => new ConnectionFailure(
                 ConnectionFaultDomain.ConnectorNetworkOrServer,
-                "WEBSOCKET_ABNORMAL_CLOSE"),
+                "WEBSOCKET_ABNORMAL_CLOSE",
+                WebSocketCloseStatus: numeric),
 
             _ => new ConnectionFailure(
                 ConnectionFaultDomain.ServerRuntimeOrPolicy,

@@ -780,9 +780,9 @@ internal sealed partial class AgentUpdateManager : IAsyncDisposable
             Path.DirectorySeparatorChar);
         directory = Path.GetFullPath(directory).TrimEnd(
             Path.DirectorySeparatorChar);
-        var volume = new DriveInfo(Path.GetPathRoot(cacheRoot)!);
         var localVolume = !cacheRoot.StartsWith(@"\\", StringComparison.Ordinal) &&
-            volume.DriveType is DriveType.Fixed or DriveType.Removable or DriveType.Ram;
+            new DriveInfo(Path.GetPathRoot(cacheRoot)!).DriveType is
+                DriveType.Fixed or DriveType.Removable or DriveType.Ram;
         if(!localVolume || !string.Equals(
             directory,
             cacheRoot, StringComparison.OrdinalIgnoreCase) &&

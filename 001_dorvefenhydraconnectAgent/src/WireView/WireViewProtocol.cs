@@ -166,18 +166,18 @@ public static class WireViewProtocol
         }
 
         // The shared offset advances 24, 24 and 16 bytes across the three reads, so their order
-        // decides which group becomes temperatures, currents and voltages.
+        // decides which group becomes the six voltages, the six currents and the four temperatures.
         var offset = 4;
-        var temperatures = ReadCalibrationValues(data, ref offset, 6);
+        var voltages = ReadCalibrationValues(data, ref offset, 6);
         var currents = ReadCalibrationValues(data, ref offset, 6);
-        var voltages = ReadCalibrationValues(data, ref offset, 4);
+        var temperatures = ReadCalibrationValues(data, ref offset, 4);
 
         return new WireViewCalibrationBank(
             BinaryPrimitives.ReadUInt16LittleEndian(data),
             data[2],
-            temperatures,
+            voltages,
             currents,
-            voltages);
+            temperatures);
     }
 
     /// <summary>
