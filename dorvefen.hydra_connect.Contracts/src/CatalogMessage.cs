@@ -11,5 +11,5 @@ public sealed record CatalogMessage(string Type, string Protocol, SourceDescript
     /// sensors.
     /// </summary>
     public static CatalogMessage Create(SourceDescriptor source, IReadOnlyList<SensorDescriptor> sensors)
-        => new("catalog", "dorvefen.hydra_connect/2", source, sensors);
+        => new("catalog", Contracts.Protocol.Version, source, sensors);
 }

@@ -2,8 +2,6 @@
  * Command sent to start or control a run, pairing an action with an id that a result can carry
  * back.
  */
-using System.Text.Json.Serialization;
-
 namespace dorvefen.hydra_connect.Contracts;
 
 public sealed record Cb23CommandMessage(
@@ -18,7 +16,7 @@ public sealed record Cb23CommandMessage(
     public static Cb23CommandMessage Create(string commandId, string action) =>
         new(
             Type: "cb23_command",
-            Protocol: "dorvefen.hydra_connect/2",
+            Protocol: Contracts.Protocol.Version,
             CommandId: commandId,
             Action: action);
 }

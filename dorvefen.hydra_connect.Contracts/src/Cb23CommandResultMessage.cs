@@ -1,8 +1,6 @@
 /*
  * Reply to one command, carrying the command's id back with a success flag and a code.
  */
-using System.Text.Json.Serialization;
-
 namespace dorvefen.hydra_connect.Contracts;
 
 public sealed record Cb23CommandResultMessage(
@@ -22,7 +20,7 @@ public sealed record Cb23CommandResultMessage(
         string code) =>
         new(
             Type: "cb23_command_result",
-            Protocol: "dorvefen.hydra_connect/2",
+            Protocol: Contracts.Protocol.Version,
             CommandId: commandId,
             Success: success,
             Code: code);

@@ -40,7 +40,7 @@ public sealed record Cb23StateMessage(
         IReadOnlyList<string>? logLines) =>
         new(
             Type: "cb23_state",
-            Protocol: "dorvefen.hydra_connect/2",
+            Protocol: Contracts.Protocol.Version,
             Available: available,
             State: state,
             RunId: runId,

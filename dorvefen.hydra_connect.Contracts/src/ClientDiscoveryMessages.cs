@@ -59,7 +59,7 @@ public sealed record DirectorySnapshotMessage(
     {
         return new DirectorySnapshotMessage(
             "directory_snapshot",
-            "dorvefen.hydra_connect/2",
+            Contracts.Protocol.Version,
             DateTimeOffset.UtcNow,
             connections);
     }

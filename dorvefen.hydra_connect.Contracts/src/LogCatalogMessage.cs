@@ -19,5 +19,5 @@ public sealed record LogCatalogMessage(
     /// Sets the type to "log_catalog" and stores the files list as given.
     /// </summary>
     public static LogCatalogMessage Create(IReadOnlyList<LogFileDescriptor> files)
-        => new("log_catalog", "dorvefen.hydra_connect/2", DateTimeOffset.UtcNow, files);
+        => new("log_catalog", Contracts.Protocol.Version, DateTimeOffset.UtcNow, files);
 }

@@ -27,7 +27,7 @@ public sealed record LogTailMessage(
         string content)
         => new(
             "log_tail",
-            "dorvefen.hydra_connect/2",
+            Contracts.Protocol.Version,
             path,
             sizeBytes,
             lastWriteUtc,

@@ -15,7 +15,7 @@ public sealed record LogWatchMessage(
     {
         return new LogWatchMessage(
             Type: "log_watch",
-            Protocol: "dorvefen.hydra_connect/2",
+            Protocol: Contracts.Protocol.Version,
             Paths: paths
         );
     }

@@ -11,5 +11,5 @@ public sealed record SampleMessage(string Type, string Protocol, DateTimeOffset 
     public SystemMemorySnapshot? SystemMemory { get; init; }
 
     public static SampleMessage Create(DateTimeOffset timestampUtc, IReadOnlyList<SensorReading> readings)
-        => new("sample", "dorvefen.hydra_connect/2", timestampUtc, readings);
+        => new("sample", Contracts.Protocol.Version, timestampUtc, readings);
 }

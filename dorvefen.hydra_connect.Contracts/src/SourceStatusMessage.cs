@@ -21,5 +21,5 @@ public sealed record SourceStatusMessage(
     /// Stamps DateTimeOffset.UtcNow at the moment of the call, so each call gets its own timestamp.
     /// </summary>
     public static SourceStatusMessage Create(bool connectorOnline, bool hydraAvailable, string? code = null)
-        => new("status", "dorvefen.hydra_connect/2", connectorOnline, hydraAvailable, DateTimeOffset.UtcNow, code);
+        => new("status", Contracts.Protocol.Version, connectorOnline, hydraAvailable, DateTimeOffset.UtcNow, code);
 }

@@ -16,7 +16,7 @@ public sealed record ViewerAuthResultMessage(
     {
         return new ViewerAuthResultMessage(
             Type: "viewer_auth_ok",
-            Protocol: "dorvefen.hydra_connect/2",
+            Protocol: Contracts.Protocol.Version,
             ShortId: shortId,
             Nickname: nickname
         );

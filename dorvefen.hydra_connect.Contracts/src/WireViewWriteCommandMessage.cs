@@ -30,7 +30,7 @@ public sealed record WireViewWriteCommandMessage(
     {
         return new WireViewWriteCommandMessage(
             Type: "wireview_write",
-            Protocol: "dorvefen.hydra_connect/2",
+            Protocol: Contracts.Protocol.Version,
             CommandId: commandId,
             DeviceId: deviceId,
             ExpectedRevision: expectedRevision,

@@ -26,7 +26,7 @@ public sealed record WireViewWriteResultMessage(
     {
         return new WireViewWriteResultMessage(
             Type: "wireview_write_result",
-            Protocol: "dorvefen.hydra_connect/2",
+            Protocol: Contracts.Protocol.Version,
             CommandId: commandId,
             DeviceId: deviceId,
             Success: success,

@@ -16,18 +16,18 @@ public sealed record YCruncherCore(int Id, string Label, IReadOnlyList<YCruncher
 }
 public sealed record YCruncherCommandMessage(string Type, string Protocol, string CommandId, string Action, string? RunId, YCruncherSettings? Settings)
 {
-    public static YCruncherCommandMessage Create(string commandId, string action, string? runId = null, YCruncherSettings? settings = null) => new("ycruncher_command", "dorvefen.hydra_connect/2", commandId, action, runId, settings);
+    public static YCruncherCommandMessage Create(string commandId, string action, string? runId = null, YCruncherSettings? settings = null) => new("ycruncher_command", Contracts.Protocol.Version, commandId, action, runId, settings);
     /// <summary>
     /// A start needs settings and no run id, while stop or renew need a run id that passes the
     /// command-id check and no settings. Because &amp;&amp; binds tighter than ||, each action's
     /// conditions are grouped on their own.
     /// </summary>
-    public bool IsValid() => Type == "ycruncher_command" && Protocol == "dorvefen.hydra_connect/2" && YCruncherTests.IsCommandId(CommandId) && (Action == "start" && RunId is null && YCruncherTests.IsValid(Settings) || Action is "stop" or "renew" && YCruncherTests.IsCommandId(RunId) && Settings is null);
+    public bool IsValid() => Type == "ycruncher_command" && Protocol == Contracts.Protocol.Version && YCruncherTests.IsCommandId(CommandId) && (Action == "start" && RunId is null && YCruncherTests.IsValid(Settings) || Action is "stop" or "renew" && YCruncherTests.IsCommandId(RunId) && Settings is null);
 }
 public sealed record YCruncherResultMessage(string Type, string Protocol, string CommandId, bool Success, string Code, string? RunId)
 {
     /// <summary>
     /// The result carries its own type string, and runId stays null unless it is passed.
     /// </summary>
-    public static YCruncherResultMessage Create(string id, bool success, string code, string? runId = null) => new("ycruncher_command_result", "dorvefen.hydra_connect/2", id, success, code, runId);
+    public static YCruncherResultMessage Create(string id, bool success, string code, string? runId = null) => new("ycruncher_command_result", Contracts.Protocol.Version, id, success, code, runId);
 }

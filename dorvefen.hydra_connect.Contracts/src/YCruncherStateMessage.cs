@@ -5,7 +5,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.Text.Json.Serialization;
 
 namespace dorvefen.hydra_connect.Contracts;
@@ -48,7 +47,7 @@ public sealed record YCruncherStateMessage(
     public static YCruncherStateMessage Empty(string code = "checking") =>
         new(
             Type: "ycruncher_state",
-            Protocol: "dorvefen.hydra_connect/2",
+            Protocol: Contracts.Protocol.Version,
             Available: false,
             State: "unavailable",
             Code: code,
