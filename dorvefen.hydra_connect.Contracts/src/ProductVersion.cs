@@ -19,9 +19,8 @@ public static class ProductVersion
 
         // Drops a leading v, then any build metadata after '+' and any prerelease tag after '-',
         // so "v1.4.2-beta+abc" becomes 1.4.2.
-        string[] parts = value.Trim().TrimStart('v', 'V').Split('+', 2)[0]
-            .Split('-', 2)[0].Split('.');
-        if (!Version.TryParse(string.Join('.', parts), out Version? parsed)) return false;
+        string core = value.Trim().TrimStart('v', 'V').Split('+', 2)[0].Split('-', 2)[0];
+        if (!Version.TryParse(core, out Version? parsed)) return false;
 
         // The revision is discarded and a missing build becomes 0, so "1.4" yields 1.4.0.
         version = new Version(parsed.Major, parsed.Minor, Math.Max(0, parsed.Build));
