@@ -2,11 +2,6 @@
  * Immutable records hold the updater's data, none with logic of its own, so any rule on their
  * values belongs to the code that builds or reads them.
  */
-using System.Formats.Tar;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Text.Json;
-
 namespace dorvefen.hydra_connect.Update;
 
 public sealed record ReleasePackageManifest(
