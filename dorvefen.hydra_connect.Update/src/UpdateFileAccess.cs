@@ -77,11 +77,10 @@ public static partial class UpdateFileAccess
     internal static IReadOnlyList<string> FindApplications(IReadOnlyList<string> paths)
     {
         if (paths.Count is 0 or > MaximumResources) return Array.Empty<string>();
-        const int uniqueEntries = 0;
         // The "N" format yields 32 hex characters, so a capacity of 33 leaves room for the
         // terminating null in the session key buffer.
         var key = new StringBuilder(Guid.NewGuid().ToString("N"), 33);
-        var status = RmStartSession(out var session, uniqueEntries, key);
+        var status = RmStartSession(out var session, 0, key);
         if (status != 0) return Array.Empty<string>();
         try
         {
