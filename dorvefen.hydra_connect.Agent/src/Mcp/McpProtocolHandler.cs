@@ -462,9 +462,9 @@ public sealed partial class McpProtocolHandler
         // stopping the same run does not.
         if (name is "control_cb23" or "control_ycruncher" &&
             arguments.ValueKind == JsonValueKind.Object &&
-            arguments.TryGetProperty("action", out var cb23Action) &&
-            cb23Action.ValueKind == JsonValueKind.String &&
-            cb23Action.GetString() == "stop")
+            arguments.TryGetProperty("action", out var action) &&
+            action.ValueKind == JsonValueKind.String &&
+            action.GetString() == "stop")
             return false;
         // A tool name missing from this list skips the version check entirely, so new tools that
         // reach the host must be added here.
@@ -705,10 +705,10 @@ public sealed partial class McpProtocolHandler
 
         if (write)
         {
-            // applyValidation holds the dryRun flag; true selects the report-only path below.
-            var applyValidation = OptionalBoolean(arguments, "dryRun", false);
+            // A dry run takes the report-only path below.
+            var dryRun = OptionalBoolean(arguments, "dryRun", false);
             var hardwareConfirmed = OptionalBoolean(arguments, "confirmHardwareWrite", false);
-            if (applyValidation)
+            if (dryRun)
             {
                 var state = _controls.GetClientState();
                 // executable starts from client state alone: authorized writes, a compatible and
@@ -1404,15 +1404,15 @@ public sealed partial class McpProtocolHandler
             var afterNumber = afterValue?.Reading.Valid == true ? afterValue.Reading.Value : null;
             // delta is the later value minus the earlier one, and null whenever either side lacks
             // a valid value.
-            var absoluteDelta = beforeNumber is null || afterNumber is null ? default(double?) : afterNumber.Value - beforeNumber.Value;
+            var delta = beforeNumber is null || afterNumber is null ? default(double?) : afterNumber.Value - beforeNumber.Value;
             // A sensor counts as changed when its valid value or its flags differ; two missing
             // values compare as equal.
-            var qualityChanged = beforeNumber != afterNumber || beforeValue?.Reading.Flags != afterValue?.Reading.Flags;
+            var changed = beforeNumber != afterNumber || beforeValue?.Reading.Flags != afterValue?.Reading.Flags;
             // Unless includeUnchanged is set, only changed sensors pass, and those with a numeric
             // delta must also reach the threshold; null deltas always pass. Example with threshold
             // 0.5: 50 to 50.4 is dropped, 50 to 51 is kept, and 50 to no value is kept.
-            if (!includeUnchanged && !(qualityChanged && (absoluteDelta is null ||
-                Math.Abs(absoluteDelta.Value) >= minimumAbsoluteDelta))) continue;
+            if (!includeUnchanged && !(changed && (delta is null ||
+                Math.Abs(delta.Value) >= minimumAbsoluteDelta))) continue;
             var descriptor = afterValue?.Descriptor ?? beforeValue?.Descriptor;
             // percentChange divides by the magnitude of the earlier value, so its sign follows the
             // delta; it is null for a zero start or a missing delta. Example: 40 to 50 gives 25,
@@ -1425,12 +1425,12 @@ public sealed partial class McpProtocolHandler
                 accuracy = descriptor is null ? null : Accuracy(descriptor),
                 fromValue = beforeNumber,
                 toValue = afterNumber,
-                delta = absoluteDelta,
-                percentChange = absoluteDelta is null || beforeNumber == 0 ? default(double?) :
-                    absoluteDelta.Value / Math.Abs(beforeNumber!.Value) * 100.0,
+                delta,
+                percentChange = delta is null || beforeNumber == 0 ? default(double?) :
+                    delta.Value / Math.Abs(beforeNumber!.Value) * 100.0,
                 fromFlags = beforeValue?.Reading.Flags,
                 toFlags = afterValue?.Reading.Flags,
-                changed = qualityChanged
+                changed
             });
         }
         // snapshotId names the to frame, so later reads can continue from it.
@@ -1740,7 +1740,7 @@ public sealed partial class McpProtocolHandler
                     CultureInfo.InvariantCulture, out var coefficient) &&
                 int.TryParse(result.Groups["exponent"].Value, NumberStyles.None, CultureInfo.InvariantCulture,
                     out var exponent) && exponent is >= 0 and <= 28 &&
-                TryScaleDecimal(coefficient, exponent, out var decimalValue))
+                TryScaleDecimal(coefficient, exponent, out var perSecond))
                 testResults.Add(new
                 {
                     test = result.Groups["test"].Value,
@@ -1748,7 +1748,7 @@ public sealed partial class McpProtocolHandler
                     coefficient,
                     exponent,
                     unit = result.Groups["unit"].Value,
-                    perSecond = decimalValue,
+                    perSecond,
                     display = line
                 });
             else
