@@ -414,7 +414,7 @@ public sealed partial class McpProtocolHandler
             // Compatibility failures report retryable false and name the single required host
             // version in the error data.
             return Error(id, modern ? -32602 : -32002, ex.Message, modern ? 400 : 200,
-                new { code = ex.Code, requiredHydraVersion = "2.3.2.5", retryable = false });
+                new { code = ex.Code, requiredHydraVersion = McpHydraCompatibility.RequiredVersion, retryable = false });
         }
         catch (Exception ex) when (ex is FileNotFoundException or IOException or TimeoutException
             or UnauthorizedAccessException or JsonException)
@@ -576,10 +576,10 @@ public sealed partial class McpProtocolHandler
             element = element.GetProperty("name");
             return element.GetString()!;
         }).ToArray();
-        // The history limits (900 s, 900 frames) and the per-domain read and write counts are
-        // literals, not read from McpTelemetryHistory or HydraControlApi, so they stay accurate
-        // only if kept in step by hand. websitePublicationPeriodMs follows the snapshot's polling
-        // period when the website follows monitoring (null without a frame) and is 1000 otherwise.
+        // The per-domain read and write counts are literals, not read from HydraControlApi, so
+        // they stay accurate only if kept in step by hand. websitePublicationPeriodMs follows the
+        // snapshot's polling period when the website follows monitoring (null without a frame) and
+        // is 1000 otherwise.
         return new
         {
             schemaVersion = SchemaVersion,
@@ -605,8 +605,8 @@ public sealed partial class McpProtocolHandler
             history = new
             {
                 @volatile = true,
-                retentionSeconds = 900,
-                maximumFrames = 900
+                retentionSeconds = McpTelemetryHistory.MaximumHistorySeconds,
+                maximumFrames = McpTelemetryHistory.MaximumFrames
             },
             features = new
             {
@@ -633,7 +633,7 @@ public sealed partial class McpProtocolHandler
                     {
                         read = 1,
                         write = 1,
-                        defaultPollingPeriodMs = 500,
+                        defaultPollingPeriodMs = HydraMonitoringDefaults.PollingPeriodMs,
                         websitePublicationPeriodMs = AgentBuild.WebsiteFollowsHydraMonitoring
                             ? frame?.Snapshot.Catalog.Source.PollingPeriodMs
                             : 1000,
@@ -1117,7 +1117,7 @@ public sealed partial class McpProtocolHandler
     private object BuildLogTail(JsonElement arguments)
     {
         EnsureOnlyArguments(arguments, "path", "tailLines", "maximumCharacters");
-        var path = RequiredString(arguments, "path", 512);
+        var path = RequiredString(arguments, "path", Protocol.MaximumLogPathLength);
         var tailLines = OptionalInteger(arguments, "tailLines", 200, 1, 2000);
         var maximumCharacters = OptionalInteger(arguments, "maximumCharacters", 50000, 256, 200000);
         var result = _logs.Read(path, tailLines, maximumCharacters);
@@ -1147,7 +1147,7 @@ public sealed partial class McpProtocolHandler
             ["hydraVersion"] = snapshot.Catalog.Source.AppVersion,
             ["mcpHydraCompatible"] = McpHydraCompatibility.IsCompatible(true, snapshot.Catalog.Source.AppVersion),
             ["mcpHydraCompatibilityCode"] = McpHydraCompatibility.Code(true, snapshot.Catalog.Source.AppVersion),
-            ["mcpRequiredHydraVersion"] = "2.3.2.5",
+            ["mcpRequiredHydraVersion"] = McpHydraCompatibility.RequiredVersion,
             ["cpuName"] = snapshot.Catalog.Source.CpuName,
             ["gpuName"] = snapshot.Catalog.Source.GpuName,
             ["pollingPeriodMs"] = snapshot.Catalog.Source.PollingPeriodMs,
@@ -1619,7 +1619,7 @@ public sealed partial class McpProtocolHandler
                 throughUtc = frames.LastOrDefault()?.Sample.TimestampUtc,
                 complete = frames.Count > 0 && frames[0].Sample.TimestampUtc <= actualStartedUtc.Value.AddSeconds(2) &&
                     frames[^1].Sample.TimestampUtc >= end.AddSeconds(-2),
-                retentionSeconds = 900
+                retentionSeconds = McpTelemetryHistory.MaximumHistorySeconds
             },
             telemetry = McpTelemetryAnalysis.Aggregate(frames, sensorIds, cancellationToken),
             coreHealth = McpTelemetryAnalysis.BuildCoreHealth(current,
@@ -2648,7 +2648,7 @@ public sealed partial class McpProtocolHandler
                 type = "object",
                 properties = new
                 {
-                    path = new { type = "string", maxLength = 512 },
+                    path = new { type = "string", maxLength = Protocol.MaximumLogPathLength },
                     tailLines = new { type = "integer", minimum = 1, maximum = 2000, @default = 200 },
                     maximumCharacters = new { type = "integer", minimum = 256, maximum = 200000, @default = 50000 }
                 },
