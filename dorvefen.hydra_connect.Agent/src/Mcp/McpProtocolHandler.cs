@@ -187,11 +187,7 @@ public sealed partial class McpProtocolHandler
         // No id means no result is owed: every notification, known or not, is acknowledged with
         // 202 Accepted and nothing is executed.
         if (id is null)
-        {
-            if (method is "notifications/initialized" or "notifications/cancelled")
-                return McpHttpResponse.Accepted;
             return McpHttpResponse.Accepted;
-        }
 
         // Unknown methods get -32601 (Method not found). Modern-protocol requests receive HTTP 404
         // for them, while older versions keep HTTP 200 with the error in the body. prompts/get is
@@ -573,8 +569,7 @@ public sealed partial class McpProtocolHandler
         var toolNames = AvailableToolDefinitions().Select(tool =>
         {
             var element = JsonSerializer.SerializeToElement(tool, Protocol.Json);
-            element = element.GetProperty("name");
-            return element.GetString()!;
+            return element.GetProperty("name").GetString()!;
         }).ToArray();
         // The per-domain read and write counts are literals, not read from HydraControlApi, so
         // they stay accurate only if kept in step by hand. websitePublicationPeriodMs follows the
