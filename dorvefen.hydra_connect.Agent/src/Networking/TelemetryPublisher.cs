@@ -74,7 +74,7 @@ public sealed class TelemetryPublisher
         // The attempt's correlation id is sent as a request header and appears on every
         // diagnostics entry of this session.
         attempt ??= ConnectionAttempt.Create(settings.ShortId);
-        var started = System.Diagnostics.Stopwatch.GetTimestamp();
+        var started = Stopwatch.GetTimestamp();
         // The label is used only in diagnostics. A parseable http URL gives WS; https, any other
         // scheme or an unparseable URL gives WSS.
         var webSocketTransport = Uri.TryCreate(settings.ServerUrl, UriKind.Absolute, out var transportUri)
@@ -399,9 +399,9 @@ public sealed class TelemetryPublisher
                     {
                         // If there has never been a success, the grace period counts as already
                         // elapsed, so the first error after connect is reported at once.
-                        var offlineGracePeriod = !lastHydraSuccessUtc.HasValue
+                        var gracePeriodElapsed = !lastHydraSuccessUtc.HasValue
                             || DateTimeOffset.UtcNow - lastHydraSuccessUtc.Value >= GetOfflineGracePeriod(lastPollingPeriodMs);
-                        if (offlineGracePeriod && !hydraUnavailableReported)
+                        if (gracePeriodElapsed && !hydraUnavailableReported)
                         {
                             hydraWasAvailable = false;
                             hydraHadUnavailableTransition = true;
