@@ -47,7 +47,7 @@ internal sealed class HydraLogExportWorker : IAsyncDisposable
         // fixed 90 seconds.
         var remaining = request.IssuedUtc is null
             ? request.ExpiresUtc - DateTimeOffset.UtcNow
-            : TimeSpan.FromSeconds(90);
+            : TimeSpan.FromSeconds(HydraLogExport.TimeoutSeconds);
         // CancelAfter rejects negative spans, so a request that has already expired gets 1 ms and
         // cancels almost at once; for example, an expiry 10 s ago gives 1 ms.
         cancellation.CancelAfter(remaining > TimeSpan.Zero ? remaining : TimeSpan.FromMilliseconds(1));
@@ -66,7 +66,7 @@ internal sealed class HydraLogExportWorker : IAsyncDisposable
                 // compression must later bring it under MaximumBytes; plain text is capped at
                 // MaximumBytes directly.
                 var sourceLimit = request.RequireZip
-                    ? 64 * 1024 * 1024
+                    ? HydraLogExport.MaximumSourceBytes
                     : request.MaximumBytes;
                 try
                 {
@@ -109,15 +109,15 @@ internal sealed class HydraLogExportWorker : IAsyncDisposable
             message.Content = new ByteArrayContent(sourceError is null ? upload! : []);
             message.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
             if (sourceError is not null)
-                message.Headers.Add("X-Hydra-Log-Error", sourceError);
+                message.Headers.Add(HydraLogExport.ErrorHeader, sourceError);
             else
             {
-                message.Headers.Add("X-Hydra-Log-File", log!.FileName);
+                message.Headers.Add(HydraLogExport.FileNameHeader, log!.FileName);
                 // The format follows reference identity: without zip, upload is the sanitized
                 // array itself, giving txt; compression returns another array, giving zip.
-                message.Headers.Add("X-Hydra-Log-Format", ReferenceEquals(upload, sanitized) ? "txt" : "zip");
-                message.Headers.Add("X-Hydra-Log-Modified", log.LastWriteUtc.ToUniversalTime().ToString("O"));
-                message.Headers.Add("X-Hydra-Log-Captured", log.CapturedUtc.ToUniversalTime().ToString("O"));
+                message.Headers.Add(HydraLogExport.FormatHeader, ReferenceEquals(upload, sanitized) ? "txt" : "zip");
+                message.Headers.Add(HydraLogExport.LastWriteHeader, log.LastWriteUtc.ToUniversalTime().ToString("O"));
+                message.Headers.Add(HydraLogExport.CapturedHeader, log.CapturedUtc.ToUniversalTime().ToString("O"));
             }
             using var response = await client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancellation.Token);
         }

@@ -218,7 +218,7 @@ public sealed class ServerApiClient
             using var request = new HttpRequestMessage(method, path);
             // Sends the correlation id of the same attempt whose events are written to the
             // diagnostics log.
-            request.Headers.TryAddWithoutValidation("X-Hydra-Correlation-Id", attempt.CorrelationId);
+            request.Headers.TryAddWithoutValidation(Protocol.CorrelationIdHeader, attempt.CorrelationId);
             if (body is not null)
                 request.Content = JsonContent.Create(body, options: Protocol.Json);
 

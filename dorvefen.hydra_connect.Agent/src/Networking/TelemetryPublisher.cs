@@ -106,15 +106,15 @@ public sealed class TelemetryPublisher
                 // Request headers must be set before ConnectAsync, because the handshake is the
                 // only request that carries them.
                 socket.Options.SetRequestHeader("Authorization", $"Bearer {settings.PublisherSecret}");
-                socket.Options.SetRequestHeader("X-Dorvefen-Agent-Version", ProductVersion.Current);
+                socket.Options.SetRequestHeader(Protocol.AgentVersionHeader, ProductVersion.Current);
                 // Export capabilities are advertised only when the log source can export daily
                 // logs. The receive loop rejects log_export requests that the worker will not
                 // start.
                 if (_logs is IHydraDailyLogExporter)
                     socket.Options.SetRequestHeader(
-                        "X-Hydra-Capabilities",
-                        "hydra-log-export-v1,hydra-log-export-zip-v1");
-                socket.Options.SetRequestHeader("X-Hydra-Correlation-Id", attempt.CorrelationId);
+                        HydraLogExport.CapabilityHeader,
+                        $"{HydraLogExport.Capability},{HydraLogExport.ZipCapability}");
+                socket.Options.SetRequestHeader(Protocol.CorrelationIdHeader, attempt.CorrelationId);
                 socket.Options.KeepAliveInterval = TimeSpan.FromSeconds(15);
                 // Keeps the handshake's response status in HttpStatusCode for the failure below.
                 socket.Options.CollectHttpResponseDetails = true;
@@ -529,7 +529,7 @@ public sealed class TelemetryPublisher
     private static async Task SendAsync<T>(ClientWebSocket socket, T message, CancellationToken cancellationToken)
     {
         var payload = JsonSerializer.SerializeToUtf8Bytes(message, Protocol.Json);
-        if (payload.Length > 1024 * 1024)
+        if (payload.Length > Protocol.MaximumMessageBytes)
         {
             throw new ClassifiedConnectionException(
                 ConnectionFaultDomain.LocalAgentOrUser,
@@ -664,10 +664,10 @@ public sealed class TelemetryPublisher
             // non-blank and at most 512 characters long. An empty list is accepted and clears the
             // watch set.
             if (watch is null
-                || watch.Protocol != "dorvefen.hydra_connect/2"
+                || watch.Protocol != Protocol.Version
                 || watch.Paths is null
                 || watch.Paths.Count > 10
-                || watch.Paths.Any(path => string.IsNullOrWhiteSpace(path) || path.Length > 512))
+                || watch.Paths.Any(path => string.IsNullOrWhiteSpace(path) || path.Length > Protocol.MaximumLogPathLength))
             {
                 throw CreateUnsupportedControlException();
             }
