@@ -60,7 +60,7 @@ internal sealed class HydraLogExportWorker : IAsyncDisposable
             {
                 if (!_settings.DiscordBotEnabled)
                     throw new HydraLogExportException("bot_disabled");
-                if (_source is not IHydraDailyLogExporter tailExporter)
+                if (_source is not IHydraDailyLogExporter dailyExporter)
                     throw new HydraLogExportException("unsupported_client");
                 // In zip mode the source may be up to 64 MiB (67,108,864 bytes), because
                 // compression must later bring it under MaximumBytes; plain text is capped at
@@ -70,7 +70,7 @@ internal sealed class HydraLogExportWorker : IAsyncDisposable
                     : request.MaximumBytes;
                 try
                 {
-                    log = tailExporter.ReadLatestDaily(sourceLimit, cancellation.Token);
+                    log = dailyExporter.ReadLatestDaily(sourceLimit, cancellation.Token);
                     exported = log.Bytes;
                     sanitized = HydraLogSource.SanitizeExport(exported, sourceLimit,
                         _settings.PublisherSecret,

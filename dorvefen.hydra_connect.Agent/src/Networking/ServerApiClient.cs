@@ -15,7 +15,6 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using dorvefen.hydra_connect.Agent.Diagnostics;
-using dorvefen.hydra_connect.Agent.RemoteDesktop;
 using dorvefen.hydra_connect.Agent.Configuration;
 using dorvefen.hydra_connect.Contracts;
 
