@@ -352,20 +352,18 @@ internal sealed partial class AgentUpdateManager : IAsyncDisposable
         // in place for a later resume.
         if(_maintenanceActive())
         {
-            var paused = new AgentUpdateState(
+            SetState(new AgentUpdateState(
                 AgentUpdatePhase.PausedMaintenance,
-                "UPDATE PAUSED · MAINTENANCE", update.Manifest.Version);
-            SetState(paused);
+                "UPDATE PAUSED · MAINTENANCE", update.Manifest.Version));
             return;
         }
         if(!allowMetered && _meteredOrUnknown())
         {
-            var paused = new AgentUpdateState(
+            SetState(new AgentUpdateState(
                 AgentUpdatePhase.DownloadPaused,
                 "DOWNLOAD PAUSED · METERED CONNECTION",
                 update.Manifest.Version,
-                ReleaseNotes: update.Manifest.ReleaseNotes);
-            SetState(paused);
+                ReleaseNotes: update.Manifest.ReleaseNotes));
             return;
         }
         // Each version gets its own folder, and the file name is the last segment of the package
@@ -418,38 +416,36 @@ internal sealed partial class AgentUpdateManager : IAsyncDisposable
             update.Manifest.Version, 0, update.Manifest.ReleaseNotes));
         // The download stops on caller cancellation, on disposal, when maintenance begins, or
         // after one hour, whichever comes first.
-        using var partialSource = CancellationTokenSource.CreateLinkedTokenSource(
+        using var downloadCancellation = CancellationTokenSource.CreateLinkedTokenSource(
             cancellationToken, _lifetime.Token, GetMaintenanceStopToken());
-        partialSource.CancelAfter(TimeSpan.FromHours(1));
+        downloadCancellation.CancelAfter(TimeSpan.FromHours(1));
         using var request = new HttpRequestMessage(HttpMethod.Get, update.PackageUri);
         // Requests only the missing tail, an open-ended range starting at the current length.
         if(existingLength > 0)
             request.Headers.Range = new(existingLength, null);
         using var response = await _http.SendAsync(
-            request, HttpCompletionOption.ResponseHeadersRead, partialSource.Token);
+            request, HttpCompletionOption.ResponseHeadersRead, downloadCancellation.Token);
         // A 503 body is read up to 16 KiB. The download pauses only if maintenance is active or
         // the body is recognized as a maintenance reply; otherwise the status check below rejects
         // the response.
-        if(response.StatusCode == System.Net.HttpStatusCode.ServiceUnavailable)
+        if(response.StatusCode == HttpStatusCode.ServiceUnavailable)
         {
             var body = await ReadBoundedAsync(
-                response.Content, 16 * 1024, partialSource.Token);
-            var encoding = System.Text.Encoding.UTF8;
-            var text = encoding.GetString(body);
-            if(_maintenanceActive() || ServerApiClient.IsMaintenanceUnavailable(text))
+                response.Content, 16 * 1024, downloadCancellation.Token);
+            if(_maintenanceActive() ||
+                ServerApiClient.IsMaintenanceUnavailable(Encoding.UTF8.GetString(body)))
             {
-                var paused = new AgentUpdateState(
+                SetState(new AgentUpdateState(
                     AgentUpdatePhase.PausedMaintenance,
-                    "UPDATE PAUSED · MAINTENANCE", update.Manifest.Version);
-                SetState(paused);
+                    "UPDATE PAUSED · MAINTENANCE", update.Manifest.Version));
                 return;
             }
         }
         var resumed = existingLength > 0 &&
-            response.StatusCode == System.Net.HttpStatusCode.PartialContent;
+            response.StatusCode == HttpStatusCode.PartialContent;
         // The server ignored the range and sent the whole file, so the download restarts from zero
         // and the file is opened with Create instead of Append.
-        if(existingLength > 0 && response.StatusCode == System.Net.HttpStatusCode.OK)
+        if(existingLength > 0 && response.StatusCode == HttpStatusCode.OK)
             existingLength = 0;
         else if(resumed &&
             (response.Content.Headers.ContentRange is not
@@ -464,7 +460,7 @@ internal sealed partial class AgentUpdateManager : IAsyncDisposable
         }
         // A full reply must be 200, with no content encoding, and any Content-Length must equal
         // the signed size.
-        if((!resumed && response.StatusCode != System.Net.HttpStatusCode.OK) ||
+        if((!resumed && response.StatusCode != HttpStatusCode.OK) ||
             response.Content.Headers.ContentEncoding.Count != 0 ||
             !resumed && response.Content.Headers.ContentLength is { } fullLength &&
             fullLength != update.Manifest.PackageSize)
@@ -476,7 +472,7 @@ internal sealed partial class AgentUpdateManager : IAsyncDisposable
         // When resuming, the hash is first fed the bytes already on disk, so the final digest
         // covers the whole file.
         if(existingLength > 0) AppendFileToHash(partial, hash);
-        await using(var source = await response.Content.ReadAsStreamAsync(partialSource.Token))
+        await using(var source = await response.Content.ReadAsStreamAsync(downloadCancellation.Token))
         {
             // WriteThrough and the explicit flushes push the bytes to disk, so a later resume does
             // not depend on data lost from a cache.
@@ -488,16 +484,15 @@ internal sealed partial class AgentUpdateManager : IAsyncDisposable
             var lastPercentage = -1;
             while(true)
             {
-                var read = await source.ReadAsync(buffer, partialSource.Token);
+                var read = await source.ReadAsync(buffer, downloadCancellation.Token);
                 if(read <= 0) break;
                 // The maintenance check runs before each chunk is written. Returning here closes
                 // the file and keeps the partial bytes for a later resume.
                 if(_maintenanceActive())
                 {
-                    var paused = new AgentUpdateState(
+                    SetState(new AgentUpdateState(
                         AgentUpdatePhase.PausedMaintenance,
-                        "UPDATE PAUSED · MAINTENANCE", update.Manifest.Version);
-                    SetState(paused);
+                        "UPDATE PAUSED · MAINTENANCE", update.Manifest.Version));
                     return;
                 }
                 downloaded += read;
@@ -505,7 +500,7 @@ internal sealed partial class AgentUpdateManager : IAsyncDisposable
                 // signed size.
                 if(downloaded > update.Manifest.PackageSize)
                     throw new InvalidDataException("The update package exceeds its signed size.");
-                await target.WriteAsync(buffer.AsMemory(0, read), partialSource.Token);
+                await target.WriteAsync(buffer.AsMemory(0, read), downloadCancellation.Token);
                 hash.AppendData(buffer, 0, read);
                 // For example, 250 of 1000 bytes gives 25. State is reported only when the whole
                 // percentage changes, so there are at most about a hundred updates.
@@ -518,7 +513,7 @@ internal sealed partial class AgentUpdateManager : IAsyncDisposable
                         update.Manifest.Version, percentage, update.Manifest.ReleaseNotes));
                 }
             }
-            await target.FlushAsync(partialSource.Token);
+            await target.FlushAsync(downloadCancellation.Token);
             target.Flush(flushToDisk: true);
         }
         // Both the byte count and the digest must match. A failure deletes the partial file, so
