@@ -9,6 +9,7 @@
 using System.Collections.Generic;
 using System.Text;
 using System.Text.Json;
+using dorvefen.hydra_connect.Agent.Configuration;
 using dorvefen.hydra_connect.Contracts;
 
 namespace dorvefen.hydra_connect.Agent.Diagnostics;
@@ -56,7 +57,7 @@ public sealed class ConnectionDiagnosticsLog
 
         DirectoryPath = Path.GetFullPath(directoryPath ?? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "dorvefen.hydra_connect",
+            AgentBuild.DataDirectoryName,
             "diagnostics"));
         _maximumFileBytes = maximumFileBytes;
         _maximumFiles = maximumFiles;

@@ -14,6 +14,7 @@ using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using dorvefen.hydra_connect.Agent.Configuration;
 using dorvefen.hydra_connect.Agent.Networking;
 using dorvefen.hydra_connect.Contracts;
 using dorvefen.hydra_connect.Update;
@@ -95,12 +96,12 @@ internal sealed partial class AgentUpdateManager : IAsyncDisposable
             maintenanceActive,
             WindowsNetworkCostPolicy.IsMeteredOrUnknown,
             new Uri("https://update-server.example/"),
-            "production",
+            UpdateTrust.Channel,
             ProductVersion.Current,
             UpdateTrust.Keys,
             Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "dorvefen.hydra_connect", "updates"),
+                AgentBuild.DataDirectoryName, "updates"),
             handler)
     {
     }
