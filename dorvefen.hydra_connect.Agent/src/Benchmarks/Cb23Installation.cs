@@ -48,8 +48,7 @@ internal sealed class Cb23Installation
             {
                 var info = new FileInfo(executable);
                 executableLength = info.Length;
-                var ticks = info.LastWriteTimeUtc.Ticks;
-                executableTicks = ticks;
+                executableTicks = info.LastWriteTimeUtc.Ticks;
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

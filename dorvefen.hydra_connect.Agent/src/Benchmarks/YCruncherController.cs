@@ -11,7 +11,6 @@
  */
 using System.ComponentModel;
 using System.Text.RegularExpressions;
-using dorvefen.hydra_connect.Agent;
 using dorvefen.hydra_connect.Agent.Configuration;
 using dorvefen.hydra_connect.Contracts;
 
@@ -106,7 +105,7 @@ internal sealed partial class YCruncherController:IAsyncDisposable {
     var legacy=cores.Count==0&&mapping.Cores.Count>0;
     if(legacy){
      var correlation=_runtime.Correlate(cpusets:Array.Empty<uint>());
-     var logical=mapping.Cores.SelectMany(c=>{var processors=c.Processors;return processors.Select(p=>p with{CpuSetId=checked((ushort)(correlation.TryGetValue((p.Group,p.Number),out var id)?id:0))});});
+     var logical=mapping.Cores.SelectMany(c=>c.Processors.Select(p=>p with{CpuSetId=checked((ushort)(correlation.TryGetValue((p.Group,p.Number),out var id)?id:0))}));
      cores=YCruncherPolicy.Schedule([logical],0);
     }
     // Cores with more than one processor are capped at 2 threads (4 becomes 2); single-processor

@@ -6,7 +6,6 @@
 using System.Diagnostics;
 using System.Runtime.Intrinsics.X86;
 using System.Security.Cryptography;
-using dorvefen.hydra_connect.Agent;
 using dorvefen.hydra_connect.Agent.Configuration;
 using dorvefen.hydra_connect.Contracts;
 
@@ -38,9 +37,9 @@ internal sealed class YCruncherInstallation:IYCruncherInstallation,IDisposable {
  internal YCruncherInstallation(string appPackPath,bool disableAvx=false){
   if(!AgentBuild.YCruncherControlEnabled) throw new InvalidDataException("feature_disabled");
   if(!HydraAppPackFolder.TryNormalizeExisting(appPackPath,out var appPack)) throw new InvalidDataException("app_pack_not_configured");
-  var upper=Path.Combine(appPack,"Ycruncher");
-  var root=Path.Combine(upper,"Binaries");
-  foreach(var path in new[]{appPack,upper,root})if(!Directory.Exists(path)||(File.GetAttributes(path)&FileAttributes.ReparsePoint)!=0)throw new InvalidDataException("installation_path_unsafe");
+  var ycruncherFolder=Path.Combine(appPack,"Ycruncher");
+  var root=Path.Combine(ycruncherFolder,"Binaries");
+  foreach(var path in new[]{appPack,ycruncherFolder,root})if(!Directory.Exists(path)||(File.GetAttributes(path)&FileAttributes.ReparsePoint)!=0)throw new InvalidDataException("installation_path_unsafe");
   var avx=!disableAvx&&SupportsKomari();
   UsesAvx=avx;
   // Without the AVX build, SSE3 is required.
