@@ -1,11 +1,10 @@
 /*
- * Declares the record type that holds everything logged about one connection attempt.
+ * One line of the connection diagnostics log: everything logged about one connection event.
  */
 namespace dorvefen.hydra_connect.Agent.Diagnostics;
 
 /// <summary>
-/// As a positional record it compares all fields by value, and its nullable members hold details an
-/// attempt may not have.
+/// The nullable members hold details an event may not have.
 /// </summary>
 public sealed record ConnectionLogEntry(
     int SchemaVersion,

@@ -1,5 +1,5 @@
 /*
- * Decides when a usage report is due and records when one was sent. With a positive interval the
+ * Decides when a publication is due and records when one was sent. With a positive interval the
  * decision is time-based, using monotonic timestamps from the given TimeProvider. With a zero or
  * negative interval, the three-argument check reports due only when the write counter or catalog
  * signature changed since the last MarkSent.

@@ -1,5 +1,5 @@
 /*
- * The second half of AgentUpdateManager. CheckAndDownloadAsync fetches the signed envelope of the
+ * Part of AgentUpdateManager. CheckAndDownloadAsync fetches the signed envelope of the
  * channel from the update origin, verifies it with the trusted keys, keeps it in the package cache
  * beside the package, and downloads the package it names through DownloadAsync; a version that is
  * not newer clears the cache instead. Every failure of a check or a download ends in the Failed
