@@ -1,16 +1,12 @@
 /*
- * Declares two immutable positional records whose value equality compares every field, so equal
- * snapshots compare equal.
+ * The status records the controller hands to the windows: the local MCP server's runtime state and
+ * the diagnostics snapshot the diagnostics window shows.
  */
-using System;
-using System.Diagnostics.Eventing.Reader;
-using System.Windows;
-using System.Windows.Controls;
 
 namespace dorvefen.hydra_connect.Agent;
 
 /// <summary>
-/// Availability, endpoint and error are held side by side with nothing tying them together.
+/// Whether the local MCP server is serving, its endpoint, and its last failure message, if any.
 /// </summary>
 public sealed record LocalMcpRuntimeState(bool Available, string Endpoint, string? Error = null);
 
