@@ -19,8 +19,6 @@ using dorvefen.hydra_connect.Agent.WireView;
 using dorvefen.hydra_connect.Agent.Benchmarks;
 using dorvefen.hydra_connect.Agent.HomeAssistant;
 using dorvefen.hydra_connect.Contracts;
-using Microsoft.Win32;
-using System.Buffers.Binary;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
@@ -28,7 +26,6 @@ using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace dorvefen.hydra_connect.Agent;
@@ -137,7 +134,7 @@ public sealed partial class AgentController : IAsyncDisposable
             _wireViewConnector = new(_telemetry, _wireViewConnection,
                 new WireViewConnectorSettingsStore(), () => ConnectorsAuthorized &&
                 !IsUpdatePreparationInProgress() && !_lifetime.IsCancellationRequested);
-            _wireViewConnector.Changed += OnUpdateChanged;
+            _wireViewConnector.Changed += OnComponentChanged;
         }
         // The status callback builds its snapshot under _sync. Retries are allowed only while
         // ConnectorsAuthorized holds.
@@ -146,7 +143,7 @@ public sealed partial class AgentController : IAsyncDisposable
             timeProvider: null,
             clientStatus: GetHomeAssistantClientStatus,
             isAuthorized: () => ConnectorsAuthorized);
-        HomeAssistant.Changed += OnUpdateChanged;
+        HomeAssistant.Changed += OnComponentChanged;
         // Every telemetry snapshot fans out to the MQTT connector and to the tool-server history
         // through these two subscriptions.
         _telemetry.SnapshotAvailable += HomeAssistant.Observe;
@@ -172,7 +169,7 @@ public sealed partial class AgentController : IAsyncDisposable
                 ? new HydraControlGateway(new HydraControlClient())
                 : null, _wireViewConnection);
         _mcp = new(_localTelemetry, _logs, _mcpControls, _mcpHistory);
-        _updates.Changed += OnUpdateChanged;
+        _updates.Changed += OnComponentChanged;
         // StartupManager decides the effective auto-start value from the saved preference and the
         // startup entry. When that value differs, the store is written directly, because no
         // Changed listener can be attached while the constructor is still running.
@@ -267,13 +264,13 @@ public sealed partial class AgentController : IAsyncDisposable
         _configurationChanged.Cancel();
         if (_wireViewConnector is not null)
         {
-            _wireViewConnector.Changed -= OnUpdateChanged;
+            _wireViewConnector.Changed -= OnComponentChanged;
             await _wireViewConnector.DisposeAsync();
         }
         if (HomeAssistant is not null)
         {
             _telemetry.SnapshotAvailable -= HomeAssistant.Observe;
-            HomeAssistant.Changed -= OnUpdateChanged;
+            HomeAssistant.Changed -= OnComponentChanged;
             await HomeAssistant.DisposeAsync();
         }
         // Worker failures, cancellation included, are swallowed, so shutdown always reaches the
@@ -286,7 +283,7 @@ public sealed partial class AgentController : IAsyncDisposable
         await _updates.DisposeAsync();
         if (yCruncherDisposal is not null) await yCruncherDisposal;
         await _cb23.DisposeAsync();
-        _updates.Changed -= OnUpdateChanged;
+        _updates.Changed -= OnComponentChanged;
         _configurationChanged.Dispose();
         _lifetime.Dispose();
         _settingsOperationGate.Dispose();
@@ -468,9 +465,8 @@ public sealed partial class AgentController : IAsyncDisposable
                     candidateAccessToken!, candidateDeviceFingerprint,
                     isPrivate, token, connectionAttempt);
                 connectionAttempt = connectionAttempt.WithShortId(registration.ShortId);
-                // The new settings start with an empty write token and an empty app-pack path. The
-                // two boolean arguments are false then true here, whereas the Discord path passes
-                // true for the first.
+                // The new settings start with an empty write token and an empty app-pack path, not
+                // linked to Discord and with bot access on.
                 var registered = new AgentSettings(serverUrl, registration.Nickname,
                     registration.ShortId, registration.PublisherSecret,
                     candidateAccessToken!, "", registration.ViewerUrl,
@@ -504,7 +500,7 @@ public sealed partial class AgentController : IAsyncDisposable
                 // The server's confirmed nickname, viewer URL and privacy replace the local
                 // values, so the stored profile mirrors what the server accepted.
                 var info = await _api.UpdateConnectionAsync(settings,
-                    new ConnectionUpdate(nickname, isPrivate), token, connectionAttempt!);
+                    new ConnectionUpdate(nickname, isPrivate), token, connectionAttempt);
                 SaveSettings(settings with { Nickname = info.Nickname, ViewerUrl = info.ViewerUrl,
                     IsPrivate = info.IsPrivate, AutoStart = autoStart,
                     HydraExecutablePath = hydraPath });
@@ -851,7 +847,7 @@ public sealed partial class AgentController : IAsyncDisposable
                 // running version is at least the server's minimum agent version. Otherwise it is
                 // INCOMPATIBLE.
                 compatibility = version.Protocol ==
-                    "dorvefen.hydra_connect/2" &&
+                    Protocol.Version &&
                     ProductVersion.IsAtLeast(ProductVersion.Current,
                         version.MinimumAgentVersion)
                     ? "COMPATIBLE" : "INCOMPATIBLE";
@@ -885,7 +881,7 @@ public sealed partial class AgentController : IAsyncDisposable
         string lastFault = fault is null ? "NONE" :
             $"{(fault.IsActive ? "ACTIVE" : "RESOLVED")} · {fault.Entry.FaultDomain}/{fault.Entry.FailureCode} · {fault.Entry.TimestampUtc:yyyy-MM-dd HH:mm:ss'Z'} · ID {fault.Entry.CorrelationId}";
         return new AgentDiagnostics(ProductVersion.Current, serverVersion, minimumAgentVersion,
-            compatibility, "dorvefen.hydra_connect/2",
+            compatibility, Protocol.Version,
             state.HydraAvailable, state.HydraVersion ?? "–", state.PollingPeriodMs, state.SensorCount,
             state.LastSampleUtc, path,
             _logs.RootPath ?? "NOT DETECTED", snapshots,
@@ -1374,7 +1370,7 @@ public sealed partial class AgentController : IAsyncDisposable
     /// </summary>
     internal static string GetRegistrationRecoveryAccessToken(AgentSettings settings)
     {
-        if (settings.AccessToken.Length != 43)
+        if (settings.AccessToken.Length != AgentSettings.TokenLength)
             throw new InvalidOperationException(
                 "Registration recovery requires the existing access token.");
         return settings.AccessToken;
@@ -1555,7 +1551,7 @@ public sealed partial class AgentController : IAsyncDisposable
         lock (_sync) return _updatePreparationInProgress;
     }
 
-    private void OnUpdateChanged() => Changed?.Invoke();
+    private void OnComponentChanged() => Changed?.Invoke();
 
     /// <summary>
     /// A null version becomes an empty string, and surrounding whitespace is trimmed.
