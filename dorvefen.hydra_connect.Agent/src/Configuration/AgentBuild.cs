@@ -1,8 +1,8 @@
 /*
  * Holds fixed constants and switches for the agent to read, plus computed members built on them.
  * LocalMcpEndpoint comes from LocalMcpPort. IsAllowedServer checks against DefaultServerUrl.
- * WebsitePublicationInterval and ScopeDeviceFingerprint branch on other switches, so changing one
- * constant or switch changes those results.
+ * WebsitePublicationInterval follows WebsiteFollowsHydraMonitoring, and ScopeDeviceFingerprint
+ * follows IsDevelopment.
  */
 using System.Security.Cryptography;
 using System.Text;

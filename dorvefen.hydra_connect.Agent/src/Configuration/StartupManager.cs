@@ -18,8 +18,8 @@ public sealed class StartupManager
     /// <summary>
     /// Name the task is registered, looked up and deleted under, always in the root folder "\".
     /// </summary>
-    internal static readonly string TaskName = "TorbeRel HYDRA Connect";
-    internal static readonly string LegacyShortcutName = "dorvefen.hydra_connect.lnk";
+    internal static readonly string TaskName = AgentBuild.StartupTaskName;
+    internal static readonly string LegacyShortcutName = AgentBuild.LegacyShortcutName;
 
     private const int TaskCreateOrUpdate = 6;
     private const int TaskActionExecute = 0;
@@ -214,9 +214,8 @@ public sealed class StartupManager
             if (task is null)
                 return false;
 
-            dynamic registeredTask = task;
-            if (!registeredTask.Enabled) return false;
-            definition = registeredTask.Definition;
+            if (!task.Enabled) return false;
+            definition = task.Definition;
             // A task with zero or several actions counts as a mismatch, which makes SetEnabled
             // re-register it with exactly one action.
             if (definition.Actions.Count != 1) return false;
