@@ -29,9 +29,9 @@ internal static class PublishRoutes
             if (!context.WebSockets.IsWebSocketRequest) return Error(400, "WebSocket required.");
             var headers = context.Request.Headers;
             var session = new PublishSession(shortId, await context.WebSockets.AcceptWebSocketAsync(), state,
-                headers["X-Dorvefen-Agent-Version"].ToString(),
+                headers[Protocol.AgentVersionHeader].ToString(),
                 headers[HydraLogExport.CapabilityHeader].ToString().Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries),
-                headers["X-Hydra-Correlation-Id"].ToString());
+                headers[Protocol.CorrelationIdHeader].ToString());
             state.SetSession(session);
             try { await session.ReceiveAsync(context.RequestAborted); }
             finally { state.RemoveSession(session); }
