@@ -56,9 +56,9 @@ public partial class App : Application
         _activationWait = ThreadPool.RegisterWaitForSingleObject(activation,
             (_, _) => Dispatcher.InvokeAsync(ShowMainWindow), null, Timeout.Infinite, false);
         _ = ReceiveActivationsAsync(_lifetime.Token);
-        int health = Array.IndexOf(e.Args, "--update-health");
-        if (health >= 0 && health + 2 < e.Args.Length)
-            _ = SendUpdateHealthAsync(_controller, e.Args[health + 1], e.Args[health + 2]);
+        int healthIndex = Array.IndexOf(e.Args, "--update-health");
+        if (healthIndex >= 0 && healthIndex + 2 < e.Args.Length)
+            _ = SendUpdateHealthAsync(_controller, e.Args[healthIndex + 1], e.Args[healthIndex + 2]);
     }
 
     private void ShowMainWindow()
