@@ -8,6 +8,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Windows;
+using dorvefen.hydra_connect.Agent.Configuration;
 
 namespace dorvefen.hydra_connect.Agent;
 
@@ -102,7 +103,7 @@ public partial class DiagnosticsWindow : Window
     {
         if (MessageBox.Show(this,
                 "Disconnect all viewers from this profile now?",
-                "Hydra Connect", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+                AgentBuild.DisplayName, MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
         {
             return;
         }

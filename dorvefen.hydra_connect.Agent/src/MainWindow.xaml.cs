@@ -10,6 +10,7 @@
  */
 using System.Diagnostics;
 using System.Windows;
+using dorvefen.hydra_connect.Agent.Configuration;
 using dorvefen.hydra_connect.Agent.Updates;
 using dorvefen.hydra_connect.Agent.WireView;
 using Microsoft.Win32;
@@ -144,7 +145,7 @@ public partial class MainWindow : Window
 
     private async void DeleteRegistration_Click(object sender, RoutedEventArgs e)
     {
-        if (MessageBox.Show(this, "Delete this profile from the server?", "Hydra Connect",
+        if (MessageBox.Show(this, "Delete this profile from the server?", AgentBuild.DisplayName,
                 MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
         {
             return;
