@@ -870,10 +870,10 @@ public sealed partial class AgentController : IAsyncDisposable
             }
         }
         string path = ResolveHydraExecutablePath() ?? "NOT DETECTED";
-        int snapshots = 0;
+        int logCount = 0;
         // Counts what _logs.List(500) returns. A file-access failure here replaces any earlier
         // detail text.
-        try { snapshots = _logs.List(500).Count; }
+        try { logCount = _logs.List(500).Count; }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException) { detail = error.Message; }
         var fault = _connectionLog.LastFault;
         // Joins ACTIVE or RESOLVED, the fault domain and code, the UTC timestamp and the
@@ -884,7 +884,7 @@ public sealed partial class AgentController : IAsyncDisposable
             compatibility, Protocol.Version,
             state.HydraAvailable, state.HydraVersion ?? "–", state.PollingPeriodMs, state.SensorCount,
             state.LastSampleUtc, path,
-            _logs.RootPath ?? "NOT DETECTED", snapshots,
+            _logs.RootPath ?? "NOT DETECTED", logCount,
             _connectionLog.CurrentLogPath, lastFault,
             state.ServerConnected, maintenanceMode, latencyMs, viewers,
             mcp.Available, detail);
