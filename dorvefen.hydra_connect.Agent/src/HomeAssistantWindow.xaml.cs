@@ -11,7 +11,7 @@ using dorvefen.hydra_connect.Agent.HomeAssistant;
 namespace dorvefen.hydra_connect.Agent;
 
 /// <summary>
-/// Native Home Assistant broker settings.
+/// The dialog that edits the Home Assistant MQTT broker settings.
 /// </summary>
 public partial class HomeAssistantWindow : Window
 {
