@@ -65,7 +65,7 @@ public static class WireViewProtocol
     /// <summary>
     /// Builds one snapshot from a vendor packet and a sensor packet, and throws before reading any
     /// field unless the sensor packet is 100 or 104 bytes. The firmware version stored in the
-    /// snapshot is vendor byte 2, and the slot after the global-valid flags is always null here.
+    /// snapshot is vendor byte 2, and its calibration is always null here.
     /// </summary>
     public static WireViewSnapshot Parse(
         string portName,
@@ -80,7 +80,7 @@ public static class WireViewProtocol
         {
             case CurrentSensorPacketLength:
             case LegacySensorPacketLength:
-                channelOffset = UidLength;
+                channelOffset = 12;
                 break;
             default:
                 throw new InvalidDataException(
@@ -96,28 +96,28 @@ public static class WireViewProtocol
             temperatures[i] = raw <= -1000 ? null : raw / 10.0;
         }
 
-        var powerReadings = new WireViewPowerReading[FaultCount];
+        var powerReadings = new WireViewPowerReading[6];
         for (var i = 0; i < powerReadings.Length; i++)
         {
             // Channel i takes 12 bytes starting at 12 + 12·i, so channel 5 ends at byte 83. Bytes
             // 2–3 of each record are skipped, and all three values are divided by 1000.
-            var offset = channelOffset + i * UidLength;
+            var offset = channelOffset + i * 12;
             powerReadings[i] = new WireViewPowerReading(
                 BinaryPrimitives.ReadInt16LittleEndian(sensorData.Slice(offset, 2)) / 1000.0,
                 BinaryPrimitives.ReadInt32LittleEndian(sensorData.Slice(offset + 4, 4)) / 1000.0,
                 BinaryPrimitives.ReadInt32LittleEndian(sensorData.Slice(offset + 8, 4)) / 1000.0);
         }
 
-        // The layouts diverge in the tail: the 100-byte packet keeps the averaging code as one
-        // byte at 94, while the 104-byte packet keeps it as a 32-bit value at 96.
+        // The layouts diverge in the tail: the 100-byte packet keeps the power capability code as
+        // one byte at 94, while the 104-byte packet keeps it as a 32-bit value at 96.
         var currentLayout = sensorData.Length == CurrentSensorPacketLength;
-        var averagingPeriodCode = currentLayout
-            ? sensorData[CurrentConfigPacketLength - 2]
+        var powerCapabilityCode = currentLayout
+            ? sensorData[94]
             : BinaryPrimitives.ReadInt32LittleEndian(
-                sensorData.Slice(CurrentConfigPacketLength, 4));
-        // Codes 0–3 map to 600, 450, 300 and 150, and any other code, including large 32-bit
+                sensorData.Slice(96, 4));
+        // Codes 0–3 map to 600, 450, 300 and 150 W, and any other code, including large 32-bit
         // legacy values, yields 0.
-        var averagingPeriod = averagingPeriodCode switch
+        var powerCapabilityWatts = powerCapabilityCode switch
         {
             0 => 600,
             1 => 450,
@@ -125,14 +125,14 @@ public static class WireViewProtocol
             3 => 150,
             _ => 0
         };
-        // Fault status and global-valid flags sit at 96 and 98 in the 100-byte packet and at 100
-        // and 102 in the 104-byte one, and both end inside the packet.
+        // Fault status and fault log sit at 96 and 98 in the 100-byte packet and at 100 and 102 in
+        // the 104-byte one, and both end inside the packet.
         var faultStatusOffset = currentLayout
-            ? CurrentConfigPacketLength
-            : CurrentSensorPacketLength;
-        var globalValidOffset = currentLayout
-            ? CurrentConfigPacketLength + 2
-            : CurrentSensorPacketLength + 2;
+            ? 96
+            : 100;
+        var faultLogOffset = currentLayout
+            ? 98
+            : 102;
 
         return new WireViewSnapshot(
             portName,
@@ -144,11 +144,11 @@ public static class WireViewProtocol
             BinaryPrimitives.ReadUInt32LittleEndian(sensorData.Slice(84, 4)) / 1000.0,
             BinaryPrimitives.ReadUInt32LittleEndian(sensorData.Slice(88, 4)) / 1000.0,
             BinaryPrimitives.ReadUInt16LittleEndian(sensorData.Slice(92, 2)) / 1000.0,
-            averagingPeriod,
+            powerCapabilityWatts,
             BinaryPrimitives.ReadUInt16LittleEndian(
                 sensorData.Slice(faultStatusOffset, 2)),
             BinaryPrimitives.ReadUInt16LittleEndian(
-                sensorData.Slice(globalValidOffset, 2)),
+                sensorData.Slice(faultLogOffset, 2)),
             null,
             capturedUtc);
     }
@@ -225,7 +225,7 @@ public static class WireViewProtocol
                 $"Unsupported WireView configuration packet length: {data.Length}.");
         }
 
-        var meterStatus = data[2];
+        var version = data[2];
         var fan = new WireViewFanConfig(
             data[36],
             data[37],
@@ -246,18 +246,17 @@ public static class WireViewProtocol
         WireViewUiConfig ui;
         if (data.Length == CurrentConfigPacketLength)
         {
-            // The current layout reads bytes 68–94, including bytes 72 and 74 indexed through the
-            // length constants. It leaves the fourth slot null, while legacy layouts leave the
-            // first slot null and supply only nine values.
+            // The current layout reads bytes 68–94. It leaves the fourth slot null, while legacy
+            // layouts leave the first slot null and supply only nine values.
             ui = new WireViewUiConfig(
                 data[68],
                 data[69],
                 data[70],
                 null,
                 data[71],
-                data[LegacyConfigV0PacketLength],
+                data[72],
                 data[73],
-                data[LegacyConfigV1PacketLength],
+                data[74],
                 data[75],
                 BinaryPrimitives.ReadUInt32LittleEndian(data.Slice(76, 4)),
                 BinaryPrimitives.ReadUInt32LittleEndian(data.Slice(80, 4)),
@@ -288,7 +287,7 @@ public static class WireViewProtocol
 
         return new WireViewDeviceConfig(
             BinaryPrimitives.ReadUInt16LittleEndian(data),
-            meterStatus,
+            version,
             DecodeDeviceString(data.Slice(3, 32)),
             fan,
             data[44],
@@ -360,7 +359,7 @@ public static class WireViewProtocol
             temperatures[i] = raw <= -1000 ? null : raw / 10.0;
         }
 
-        var channels = new WireViewPowerStatistics[FaultCount];
+        var channels = new WireViewPowerStatistics[6];
         for (var i = 0; i < channels.Length; i++)
         {
             // Channel 5 starts at 8 + 5·36 = 188 and ends at byte 223.
@@ -419,7 +418,7 @@ public static class WireViewProtocol
         int offset) =>
         new(
             ReadPowerReading(data, offset),
-            ReadPowerReading(data, offset + UidLength),
+            ReadPowerReading(data, offset + 12),
             ReadPowerReading(data, offset + 24));
 
     /// <summary>
