@@ -7,10 +7,8 @@
  * original block and verifies it. If that rollback cannot be verified, the result is a
  * WireViewRollbackException that carries both failures.
  */
-using System.Buffers;
 using System.IO;
 using System.Security.Cryptography;
-using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 
 namespace dorvefen.hydra_connect.Agent.WireView;
@@ -102,7 +100,7 @@ public sealed class WireViewWriter : IWireViewWriter
         // The Global\ prefix puts the mutex in the machine-wide namespace so processes in every
         // session serialize on it. A null result means the wait failed and becomes a
         // TimeoutException.
-        using var access = WireViewReader.TryAcquireAccess("Global\\Access_USB_Sensors", WireViewReader.AccessMutexTimeout)
+        using var access = WireViewReader.TryAcquireAccess(WireViewReader.AccessMutexName, WireViewReader.AccessMutexTimeout)
             ?? throw new TimeoutException("WireView access is busy.");
         using SafeFileHandle port = WireViewReader.OpenPort(portName);
         return ReadState(port, portName);
@@ -153,7 +151,7 @@ public sealed class WireViewWriter : IWireViewWriter
         if (!IsSafeRevision(expectedRevision)) throw new ArgumentException("Invalid WireView configuration revision.", nameof(expectedRevision));
         WireViewConfigurationEditor.Validate(operation);
 
-        using var access = WireViewReader.TryAcquireAccess("Global\\Access_USB_Sensors", WireViewReader.AccessMutexTimeout)
+        using var access = WireViewReader.TryAcquireAccess(WireViewReader.AccessMutexName, WireViewReader.AccessMutexTimeout)
             ?? throw new TimeoutException("WireView access is busy.");
         SafeFileHandle? port = null;
         try
@@ -278,7 +276,7 @@ public sealed class WireViewWriter : IWireViewWriter
     /// </summary>
     internal static void WriteConfiguration(SafeFileHandle port, ReadOnlySpan<byte> configuration)
     {
-        if (configuration.Length != 96)
+        if (configuration.Length != WireViewProtocol.CurrentConfigPacketLength)
             throw new InvalidDataException("Only the current 96-byte WireView configuration is writable.");
         for (int offset = 0; offset < configuration.Length; offset += MaximumConfigPayload)
         {
@@ -304,22 +302,22 @@ public sealed class WireViewWriter : IWireViewWriter
     }
 
     /// <summary>
-    /// Three exchanges run in order: a 3-byte hardware reply whose first two bytes must match fixed
+    /// Three exchanges run in order: a 3-byte vendor reply whose first two bytes must match fixed
     /// values and whose third is the firmware version, then a 12-byte identity, then the 96-byte
     /// configuration.
     /// </summary>
     private static WireViewWritableState ReadState(SafeFileHandle port, string portName, bool requireValidConfigCrc = false)
     {
-        byte[] hardware = WireViewReader.Exchange(port, 0x01, 3);
-        if (hardware[0] != 0xef || hardware[1] != 0x05)
+        byte[] vendor = WireViewReader.Exchange(port, WireViewProtocol.ReadVendorDataCommand, WireViewProtocol.VendorDataLength);
+        if (vendor[0] != WireViewProtocol.VendorId || vendor[1] != WireViewProtocol.ProductId)
             throw new InvalidDataException("The serial device is not a supported WireView Pro II.");
         // Firmware whose configuration packet length is not 96 raises NotSupportedException, which
         // the transaction maps to unsupported_firmware.
-        if (WireViewProtocol.GetConfigPacketLength(hardware[2]) != 96)
-            throw new NotSupportedException($"WireView firmware {hardware[2]} is not enabled for configuration writes.");
+        if (WireViewProtocol.GetConfigPacketLength(vendor[2]) != WireViewProtocol.CurrentConfigPacketLength)
+            throw new NotSupportedException($"WireView firmware {vendor[2]} is not enabled for configuration writes.");
 
-        byte[] identity = WireViewReader.Exchange(port, 0x02, 12);
-        byte[] configuration = WireViewReader.Exchange(port, 0x05, 96);
+        byte[] identity = WireViewReader.Exchange(port, WireViewProtocol.ReadUidCommand, WireViewProtocol.UidLength);
+        byte[] configuration = WireViewReader.Exchange(port, WireViewProtocol.ReadConfigCommand, WireViewProtocol.CurrentConfigPacketLength);
         WireViewProtocol.ParseConfig(configuration);
         if (requireValidConfigCrc && !WireViewProtocol.HasValidConfigCrc(configuration))
             throw new InvalidDataException("WireView configuration CRC validation failed.");
@@ -329,7 +327,7 @@ public sealed class WireViewWriter : IWireViewWriter
         LocatedWireViewDevice? located = WireViewDeviceLocator.FindDevices()
             .SingleOrDefault(candidate => string.Equals(candidate.PortName, portName, StringComparison.OrdinalIgnoreCase))
             ?? throw new InvalidOperationException("The WireView device binding changed during the read.");
-        return new WireViewWritableState(portName.ToUpperInvariant(), hardware[2], Convert.ToHexString(identity), configuration)
+        return new WireViewWritableState(portName.ToUpperInvariant(), vendor[2], Convert.ToHexString(identity), configuration)
         {
             DeviceId = located.DeviceId
         };
