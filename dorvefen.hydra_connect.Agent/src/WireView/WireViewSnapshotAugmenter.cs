@@ -61,10 +61,10 @@ public static class WireViewSnapshotAugmenter
         // rail count shifts the index of every later sensor and changes the signature.
         for (var index = 0; index < wireView.Rails.Count; index++)
         {
-            var one = index + 1;
-            Update($"wireview.rail{one}.voltage", $"Rail {one} Voltage", "V", 3, wireView.Rails[index].Voltage);
-            Update($"wireview.rail{one}.current", $"Rail {one} Current", "A", 3, wireView.Rails[index].Current);
-            Update($"wireview.rail{one}.power", $"Rail {one} Power", "W", 3, wireView.Rails[index].Power);
+            var number = index + 1;
+            Update($"wireview.rail{number}.voltage", $"Rail {number} Voltage", "V", 3, wireView.Rails[index].Voltage);
+            Update($"wireview.rail{number}.current", $"Rail {number} Current", "A", 3, wireView.Rails[index].Current);
+            Update($"wireview.rail{number}.power", $"Rail {number} Power", "W", 3, wireView.Rails[index].Power);
         }
         UpdateFaults();
         UpdateConfiguration(wireView.Configuration, wireView.ConfigurationStale);
@@ -244,10 +244,10 @@ public static class WireViewSnapshotAugmenter
         {
             for (var index = 0; index < values.Count; index++)
             {
-                var one = index + 1;
+                var number = index + 1;
                 var value = values[index];
-                Update($"{prefix}.{kindId}.{one}.offset", $"{bankName} {kindName} {one} Offset", "", 0, value.Offset);
-                Update($"{prefix}.{kindId}.{one}.gain_offset", $"{bankName} {kindName} {one} Gain Offset", "", 0, value.GainOffset);
+                Update($"{prefix}.{kindId}.{number}.offset", $"{bankName} {kindName} {number} Offset", "", 0, value.Offset);
+                Update($"{prefix}.{kindId}.{number}.gain_offset", $"{bankName} {kindName} {number} Gain Offset", "", 0, value.GainOffset);
             }
         }
     }
