@@ -1,6 +1,5 @@
 /*
- * Carries a complete settings snapshot as one immutable value, and positional record equality
- * compares every field in turn.
+ * The settings decoded from a WireView configuration block.
  */
 namespace dorvefen.hydra_connect.Agent.WireView;
 

@@ -1,5 +1,6 @@
 /*
- * Nests one immutable minimum/maximum/average triple for each rail, plus one for the total.
+ * The device's statistics: temperatures and a minimum/maximum/average triple for each rail, plus
+ * one for the total.
  */
 using System.Collections.Generic;
 

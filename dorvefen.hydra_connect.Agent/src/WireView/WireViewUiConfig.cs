@@ -1,6 +1,5 @@
 /*
- * Groups the display settings into one immutable value that compares by content and changes only
- * by copying with a with-expression.
+ * The display settings decoded from a WireView configuration block.
  */
 namespace dorvefen.hydra_connect.Agent.WireView;
 
