@@ -1,6 +1,6 @@
 /*
- * Turns a snapshot of sensor catalog and sample data into MQTT discovery and state messages for a
- * home-automation hub. A PublicationPlan is built once per settings. It hashes each standard
+ * Turns a snapshot of sensor catalog and sample data into MQTT discovery and state messages for
+ * Home Assistant. A PublicationPlan is built once per settings. It hashes each standard
  * sensor id into a stable key, sorts the keys and groups them into numbered state topics, then
  * builds one discovery document whose components point at those topics. Frames is called per
  * publish. It resolves each key to a value, a status string or null, using only readings that are
@@ -73,8 +73,7 @@ internal static class HomeAssistantDiscovery
     /// </summary>
     public static string Config(HomeAssistantSettings settings, NormalizedSnapshot snapshot)
     {
-        PublicationPlan plan = CreatePlan(settings, snapshot);
-        return plan.Configuration;
+        return CreatePlan(settings, snapshot).Configuration;
     }
 
     /// <summary>
@@ -158,7 +157,7 @@ internal static class HomeAssistantDiscovery
                 foreach (string id in ids.Distinct(StringComparer.Ordinal))
                 {
                     if (!catalogIds.Contains(id)) continue;
-                    return sensors.TryGetValue(id, out SensorDescriptor? d) && ReadingValue(d, unit) is { } raw
+                    return sensors.TryGetValue(id, out SensorDescriptor? descriptor) && ReadingValue(descriptor, unit) is { } raw
                         ? Round(raw, 1) : null;
                 }
                 return null;
@@ -259,7 +258,7 @@ internal static class HomeAssistantDiscovery
         {
             SensorDescriptor sensor = binding.Sensor;
             string key = binding.Key;
-            Dictionary<string, object?> c = new()
+            Dictionary<string, object?> component = new()
             {
                 ["platform"] = "sensor",
                 ["unique_id"] = $"{settings.NodeId}_{key}",
@@ -278,47 +277,47 @@ internal static class HomeAssistantDiscovery
                     }
                 }
             };
-            // Catalog and template units use "C", but the hub is sent the "°C" symbol. That symbol
-            // also selects the temperature device class below.
+            // Catalog and template units use "C", but Home Assistant is sent the "°C" symbol. That
+            // symbol also selects the temperature device class below.
             string? unit = sensor.Unit == "C" ? "°C" : sensor.Unit;
             if (!string.IsNullOrWhiteSpace(unit))
             {
-                c["unit_of_measurement"] = unit;
+                component["unit_of_measurement"] = unit;
                 // Math.Clamp keeps the suggested precision within 0–6 even if a descriptor carries
                 // an out-of-range Decimals value.
-                c["suggested_display_precision"] = Math.Clamp(sensor.Decimals, 0, 6);
+                component["suggested_display_precision"] = Math.Clamp(sensor.Decimals, 0, 6);
             }
             switch (unit)
             {
                 case "°C":
-                    c["device_class"] = "temperature";
+                    component["device_class"] = "temperature";
                     break;
                 case "V":
-                    c["device_class"] = "voltage";
+                    component["device_class"] = "voltage";
                     break;
                 case "A":
-                    c["device_class"] = "current";
+                    component["device_class"] = "current";
                     break;
                 case "W":
-                    c["device_class"] = "power";
+                    component["device_class"] = "power";
                     break;
                 case "Hz" or "MHz" or "GHz":
-                    c["device_class"] = "frequency";
+                    component["device_class"] = "frequency";
                     break;
             }
             switch (sensor.Id)
             {
                 case "cpu.ppt" or "cpu.tdc" or "cpu.edc":
-                    c["json_attributes_topic"] = shard.Topic;
+                    component["json_attributes_topic"] = shard.Topic;
                     // Exposes the sibling "_limit" value from the same shard payload as a "limit"
                     // attribute.
-                    c["json_attributes_template"] = $"{{{{ {{'limit': value_json.get('{key}_limit')}} | tojson }}}}";
+                    component["json_attributes_template"] = $"{{{{ {{'limit': value_json.get('{key}_limit')}} | tojson }}}}";
                     break;
             }
             // Software and Status entities are marked diagnostic, not primary measurements.
             if (sensor.Group == "Software" || sensor.Group == "Status")
-                c["entity_category"] = "diagnostic";
-            components.Add(key, c);
+                component["entity_category"] = "diagnostic";
+            components.Add(key, component);
         }
         return Bounded(JsonSerializer.Serialize(new
         {
