@@ -88,7 +88,7 @@ internal sealed class HomeAssistantSettingsStore
     private readonly string _path;
     public HomeAssistantSettingsStore(string? path = null) =>
         _path = path ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "dorvefen.hydra_connect", "home-assistant.json");
+            AgentBuild.DataDirectoryName, "home-assistant.json");
 
     public HomeAssistantSettings Load()
     {
