@@ -4,7 +4,6 @@
  * payloads. ConnectAsync must succeed before PublishAsync, which throws while disconnected.
  * DisconnectAsync does nothing when there is no connection, and DisposeAsync releases the client.
  */
-using System.Net.Sockets;
 using MQTTnet;
 using MQTTnet.Protocol;
 
@@ -32,7 +31,7 @@ internal sealed class HomeAssistantMqttTransport : IHomeAssistantTransport, IAsy
             .WithWillQualityOfServiceLevel(MqttQualityOfServiceLevel.AtLeastOnce);
 
         if (settings.UseTls)
-            options.WithTlsOptions(options => options.UseTls());
+            options.WithTlsOptions(tls => tls.UseTls());
         // An empty username connects without credentials; Validate already rejects a password
         // without a username.
         if (settings.Username.Length > 0)

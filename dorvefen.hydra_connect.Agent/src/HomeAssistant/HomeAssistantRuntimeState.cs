@@ -1,5 +1,5 @@
 /*
- * Carries the smart-home connection's status text, connected flag and sensor count.
+ * Carries the Home Assistant connection's status text, connected flag and sensor count.
  */
 namespace dorvefen.hydra_connect.Agent.HomeAssistant;
 
