@@ -141,9 +141,9 @@ public static class LibreHardwareSnapshotAugmenter
         }
         CatalogMessage catalog = CatalogMessage.Create(hydra.Catalog.Source, sensors);
         SampleMessage sample = SampleMessage.Create(hydra.Sample.TimestampUtc, readings);
-        // The schema is the uppercase hex SHA-256 of the catalog's JSON, so it changes with any
+        // The signature is the uppercase hex SHA-256 of the catalog's JSON, so it changes with any
         // descriptor change but never with sample values.
-        string schema = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(catalog, Protocol.Json))));
-        return new NormalizedSnapshot(catalog, sample, schema);
+        string signature = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(catalog, Protocol.Json))));
+        return new NormalizedSnapshot(catalog, sample, signature);
     }
 }
