@@ -42,15 +42,9 @@ public sealed record McpClientState(
 
     public string McpHydraCompatibilityCode => McpHydraCompatibility.Code(HydraAvailable, HydraVersion);
 
-    /// <summary>
-    /// Fixed value that does not depend on the detected HydraVersion.
-    /// </summary>
-    public string McpRequiredHydraVersion => "2.3.2.5";
+    public string McpRequiredHydraVersion => McpHydraCompatibility.RequiredVersion;
 }
 
-/// <summary>
-/// Version and ProgressPercent may be null.
-/// </summary>
 public sealed record McpClientUpdateState(
     string Phase,
     string? Version,
