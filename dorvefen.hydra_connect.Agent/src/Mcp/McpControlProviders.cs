@@ -68,30 +68,30 @@ internal sealed class LocalMcpControlProvider(
     /// </summary>
     public McpClientState GetClientState()
     {
-        var s = settings();
-        var r = runtime();
-        var u = update();
+        var agentSettings = settings();
+        var runtimeState = runtime();
+        var updateState = update();
         // A blank or whitespace-only path counts as not configured: the folder is reported as null
         // and AppPackConfigured as false.
-        string? appPack = string.IsNullOrWhiteSpace(s.HydraAppPackPath) ? null : s.HydraAppPackPath;
+        string? appPack = string.IsNullOrWhiteSpace(agentSettings.HydraAppPackPath) ? null : agentSettings.HydraAppPackPath;
         // The update phase is sent as its enum name in lower case.
         return new McpClientState(
             ProductVersion.Current,
             AgentBuild.IsDevelopment ? "development" : "production",
-            s.ServerUrl,
-            s.IsRegistered,
-            s.DiscordLinked,
-            s.IsRegistered ? s.Nickname : null,
-            s.IsRegistered ? s.ShortId : null,
-            s.IsRegistered ? s.IsPrivate : null,
-            r.ServerConnected,
-            r.MaintenanceMode,
-            r.HydraAvailable,
-            r.HydraVersion,
-            s.AutoStart,
+            agentSettings.ServerUrl,
+            agentSettings.IsRegistered,
+            agentSettings.DiscordLinked,
+            agentSettings.IsRegistered ? agentSettings.Nickname : null,
+            agentSettings.IsRegistered ? agentSettings.ShortId : null,
+            agentSettings.IsRegistered ? agentSettings.IsPrivate : null,
+            runtimeState.ServerConnected,
+            runtimeState.MaintenanceMode,
+            runtimeState.HydraAvailable,
+            runtimeState.HydraVersion,
+            agentSettings.AutoStart,
             appPack is not null,
             appPack,
-            new McpClientUpdateState(u.Phase.ToString().ToLowerInvariant(), u.Version, u.ProgressPercent, u.CanInstall)
+            new McpClientUpdateState(updateState.Phase.ToString().ToLowerInvariant(), updateState.Version, updateState.ProgressPercent, updateState.CanInstall)
         );
     }
 
@@ -185,10 +185,10 @@ internal sealed class LocalMcpControlProvider(
         // Re-reads the binding to confirm that it landed on the requested port (ignoring case)
         // with a known device id.
         var state = wireViewBinding.GetState();
-        var bound2 = string.Equals(state.ActivePort, portName, StringComparison.OrdinalIgnoreCase) && state.ActiveDeviceId is not null;
+        var confirmed = string.Equals(state.ActivePort, portName, StringComparison.OrdinalIgnoreCase) && state.ActiveDeviceId is not null;
         return new McpWireViewBindingResult(
-            bound2,
-            bound2 ? "bound" : "device_mismatch",
+            confirmed,
+            confirmed ? "bound" : "device_mismatch",
             state.ActivePort,
             state.ActiveDeviceId);
     }
