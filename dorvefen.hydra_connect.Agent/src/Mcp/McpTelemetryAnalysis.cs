@@ -226,7 +226,7 @@ internal static partial class McpTelemetryAnalysis
         var sensors = Sensors(frame);
         // Only usable, nonzero readings whose id passes IsActiveLimit count. A zero value from a
         // throttle or fault sensor is treated as inactive.
-        object?[] activeGroups = sensors
+        object?[] activeLimits = sensors
             .Where(sensor => Usable(sensor.Reading) && sensor.Reading!.Value != 0 &&
                              IsActiveLimit(sensor.Descriptor.Id))
             .Select(Metric)
@@ -258,7 +258,7 @@ internal static partial class McpTelemetryAnalysis
             .Where(sensor => sensor.Descriptor.Id.Contains(".amd.metrics.limiter.", StringComparison.Ordinal))
             .Select(Metric)
             .ToArray();
-        object?[] raw = sensors
+        object?[] gpuPptCeilings = sensors
             .Where(sensor => sensor.Descriptor.Id.StartsWith("gpu.", StringComparison.Ordinal) &&
                              (sensor.Descriptor.Id.EndsWith(".ppt_sustained", StringComparison.Ordinal) ||
                               sensor.Descriptor.Id.EndsWith(".ppt_short", StringComparison.Ordinal)))
@@ -267,10 +267,10 @@ internal static partial class McpTelemetryAnalysis
         // The note text is part of the output and tells the consumer how to read the groups.
         return new
         {
-            hasActiveLimits = activeGroups.Length > 0, activeCount = activeGroups.Length,
-            active = activeGroups, pressure = cpuMeasurements, cpuCeilings = cpuLimitCeilings,
+            hasActiveLimits = activeLimits.Length > 0, activeCount = activeLimits.Length,
+            active = activeLimits, pressure = cpuMeasurements, cpuCeilings = cpuLimitCeilings,
             configured = configuredCeilings, firmwareLimiterWindows = diagnostics,
-            gpuPptCeilings = raw,
+            gpuPptCeilings,
             note = "CPU/GPU ceilings and PPT/TDC/EDC/FIT are not active-limit signals. Radeon firmware limiter percentages describe independent accumulation windows, not an instantaneous active mask; do not sum them. Board and socket power are separate measurements, not additive components."
         };
     }
@@ -306,7 +306,7 @@ internal static partial class McpTelemetryAnalysis
 
         // Errors are keyed by core id. Errors for cores that have no matching sensors are never
         // reported, because records come only from sensor groups.
-        var cErrors = CountCoreErrors(yCruncher);
+        var coreErrors = CountCoreErrors(yCruncher);
         var records = cores.Select(pair =>
         {
             var core = pair.Key;
@@ -321,11 +321,11 @@ internal static partial class McpTelemetryAnalysis
             // cpu.co03, then cpu.core03.curve_optimizer.
             var curveOptimizer = Find(sensors, $"cpu.core{core:00}.co", $"cpu.co{core:00}",
                 $"cpu.core{core:00}.curve_optimizer");
-            var hasCError = cErrors.GetValueOrDefault(core) > 0;
+            var hasCoreError = coreErrors.GetValueOrDefault(core) > 0;
             // Precedence: any error gives critical; then a usable temperature at 90 or above gives
             // critical, at 85 or above gives warning. A missing or unusable temperature gives
             // unknown, and anything else is healthy.
-            var status = hasCError ? "critical" :
+            var status = hasCoreError ? "critical" :
                 Usable(temp?.Reading) && temp.Reading!.Value >= 90 ? "critical" :
                 Usable(temp?.Reading) && temp.Reading!.Value >= 85 ? "warning" :
                 !Usable(temp?.Reading) ? "unknown" : "healthy";
@@ -333,7 +333,7 @@ internal static partial class McpTelemetryAnalysis
             {
                 coreId = core, status, temperature = Metric(temp), effectiveClock = Metric(effectiveClock), clock = Metric(clock),
                 utilization = Metric(c0), voltage = Metric(voltage), power = Metric(power), curveOptimizer = Metric(curveOptimizer),
-                curveOptimizerAvailable = curveOptimizer is not null && Usable(curveOptimizer.Reading), yCruncherErrorCount = cErrors.GetValueOrDefault(core)
+                curveOptimizerAvailable = curveOptimizer is not null && Usable(curveOptimizer.Reading), yCruncherErrorCount = coreErrors.GetValueOrDefault(core)
             };
         }).ToArray();
         // curveOptimizerSourceAvailable is true when at least one core has a usable curve
@@ -350,7 +350,7 @@ internal static partial class McpTelemetryAnalysis
         IReadOnlySet<string> sensorIds,
         CancellationToken cancellationToken = default)
     {
-        var accumulators = new Dictionary<string, (SensorDescriptor? Descriptor, List<double> Values, int Valid, int Stale)>(StringComparer.Ordinal);
+        var accumulators = new Dictionary<string, (SensorDescriptor? Descriptor, List<double> Values, int Missing, int Stale)>(StringComparer.Ordinal);
         var descriptorsById = new Dictionary<string, SensorDescriptor>(StringComparer.OrdinalIgnoreCase);
         // Catalogs shared by several frames are scanned once, deduplicated by their default
         // equality. The first descriptor found for an id wins.
@@ -390,7 +390,7 @@ internal static partial class McpTelemetryAnalysis
                     }
                     else if (current.Descriptor is null)
                     {
-                        current = (sensor.Descriptor, current.Values, current.Valid, current.Stale);
+                        current = (sensor.Descriptor, current.Values, current.Missing, current.Stale);
                     }
                     // Values is a shared list, so adding to it updates the stored entry directly.
                     current.Values.Add(number);
@@ -404,9 +404,8 @@ internal static partial class McpTelemetryAnalysis
                 }
                 else if (accumulators.TryGetValue(id, out var current))
                 {
-                    // The tuple field named Valid counts frames where the sensor is absent,
-                    // invalid or has no value, and is reported as missingSamples.
-                    accumulators[id] = (current.Descriptor, current.Values, current.Valid + 1, current.Stale);
+                    // Frames where the sensor is absent, invalid or has no value count as missing.
+                    accumulators[id] = (current.Descriptor, current.Values, current.Missing + 1, current.Stale);
                 }
             }
         }
@@ -419,7 +418,7 @@ internal static partial class McpTelemetryAnalysis
             return (object)new {
                 id = item.Key, source = item.Value.Descriptor is null ? null : Source(item.Value.Descriptor),
                 unit = item.Value.Descriptor?.Unit, accuracy = item.Value.Descriptor is null ? null : Accuracy(item.Value.Descriptor),
-                samples = values.Count, missingSamples = item.Value.Valid, staleSamples = item.Value.Stale,
+                samples = values.Count, missingSamples = item.Value.Missing, staleSamples = item.Value.Stale,
                 minimum = values.Count == 0 ? (double?)null : values.Min(), maximum = values.Count == 0 ? (double?)null : values.Max(),
                 average = values.Count == 0 ? (double?)null : values.Average()
             };
