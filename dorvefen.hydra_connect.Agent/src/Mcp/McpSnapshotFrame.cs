@@ -281,7 +281,7 @@ public sealed class McpTelemetryHistory
             // retention, when it was received at least the retention ago, or while the count
             // exceeds capacity. Only the head is tested, so a frame deeper in the list with an
             // older sample time stays until it reaches the front.
-            if (!timestampExpired && (!monotonicExpired || countExceeded) && !countExceeded) break;
+            if (!timestampExpired && !monotonicExpired && !countExceeded) break;
             _frames.RemoveFirst();
             _byId.Remove(first.Value.SnapshotId);
             _receivedAt.Remove(first.Value.SnapshotId);
