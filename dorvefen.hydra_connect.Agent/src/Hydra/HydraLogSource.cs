@@ -145,7 +145,7 @@ public sealed class HydraLogSource : IHydraLogSource, IHydraDailyLogExporter
         }
         // Logs are operational text. A NUL means binary content.
         if (bytes.AsSpan().Contains((byte)0)) throw new ArgumentException("The selected HYDRA log is not a text file.", nameof(relativePath));
-        var text = System.Text.Encoding.UTF8.GetString(bytes);
+        var text = Encoding.UTF8.GetString(bytes);
         if (skipped > 0)
         {
             // When the head was cut, the first, probably partial line is dropped. A window with no
@@ -164,8 +164,8 @@ public sealed class HydraLogSource : IHydraLogSource, IHydraDailyLogExporter
             // Keeps the last maximumCharacters characters, then drops up to the first newline. A
             // single line longer than the limit is returned cut at its start.
             content = content[^maximumCharacters..];
-            var startsOnNewLine = content.IndexOf('\n');
-            content = startsOnNewLine >= 0 ? content[(startsOnNewLine + 1)..] : content;
+            var firstNewLine = content.IndexOf('\n');
+            content = firstNewLine >= 0 ? content[(firstNewLine + 1)..] : content;
             truncated = true;
         }
         // The line count is the number of newlines plus one, and 0 for empty content.
@@ -181,7 +181,7 @@ public sealed class HydraLogSource : IHydraLogSource, IHydraDailyLogExporter
     public HydraDailyLog ReadLatestDaily(int maximumBytes, CancellationToken token)
     {
         // The accepted range is 1 byte to 64 MiB.
-        if (maximumBytes <= 0 || maximumBytes > 67_108_864)
+        if (maximumBytes <= 0 || maximumBytes > HydraLogExport.MaximumSourceBytes)
             throw new ArgumentOutOfRangeException(nameof(maximumBytes));
         var root = RootPath;
         if (root is null || !Directory.Exists(root)) throw new HydraLogExportException("log_unavailable");
@@ -321,8 +321,8 @@ public sealed class HydraLogSource : IHydraLogSource, IHydraDailyLogExporter
     {
         // The entry name must still pass the daily-file check.
         if (!HydraLogExport.IsDailyFile(file.FileName)) throw new HydraLogExportException("read_failed");
-        if (sanitized.Length > 67_108_864) throw new HydraLogExportException("source_too_large");
-        if (maximumBytes is <= 0 or > 67_108_864)
+        if (sanitized.Length > HydraLogExport.MaximumSourceBytes) throw new HydraLogExportException("source_too_large");
+        if (maximumBytes is <= 0 or > HydraLogExport.MaximumArchiveBytes)
             throw new ArgumentOutOfRangeException(nameof(maximumBytes));
         using var buffer = new BoundedZipStream(maximumBytes, token);
         try
