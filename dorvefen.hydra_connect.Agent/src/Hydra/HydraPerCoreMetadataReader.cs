@@ -396,7 +396,7 @@ internal static class HydraPerCoreMetadataAugmenter
             {
                 return;
             }
-            if (descriptors.Count >= 5000)
+            if (descriptors.Count >= Contracts.Protocol.MaximumSensors)
             {
                 truncated = true;
                 return;
