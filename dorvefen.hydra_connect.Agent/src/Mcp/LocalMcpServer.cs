@@ -7,7 +7,6 @@
  * admission and waits for counted calls to finish before Kestrel is stopped and disposed.
  */
 using System.Buffers;
-using System.IO;
 using System.Net;
 using System.Runtime.ExceptionServices;
 using System.Text.Json;
@@ -23,8 +22,7 @@ using contracts = dorvefen.hydra_connect.Contracts;
 namespace dorvefen.hydra_connect.Agent.Mcp;
 
 /// <summary>
-/// Every member throws a new InvalidOperationException with the same message, so each control
-/// operation fails in the same way through this provider.
+/// Refuses every control operation with the same "unavailable" error.
 /// </summary>
 internal sealed class UnavailableMcpControlProvider : IMcpControlProvider
 {
@@ -240,10 +238,10 @@ public sealed class LocalMcpServer : IAsyncDisposable
         byte[] buffer = ArrayPool<byte>.Shared.Rent(MaximumRequestBytes + 1);
         int count = 0;
         bool answered = false;
-        using CancellationTokenSource shutdown = new(TimeSpan.FromSeconds(3));
+        using CancellationTokenSource deadline = new(TimeSpan.FromSeconds(3));
         try
         {
-            using CancellationTokenSource requestTimeout = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, shutdown.Token);
+            using CancellationTokenSource requestTimeout = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, deadline.Token);
             // The linked token fires on client abort or on the three-second source, and
             // CancelAfter adds a five-second bound, so the earliest of these ends the read, the
             // parse and the handler's cancellable analysis calls. The answer itself is written
