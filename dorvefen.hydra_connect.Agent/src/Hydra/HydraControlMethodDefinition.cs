@@ -1,6 +1,5 @@
 /*
- * Immutable positional record; callers that omit the timeout get 30,000 ms, which is thirty
- * seconds.
+ * One allowlisted HYDRA control method; callers that omit the timeout get thirty seconds.
  */
 using System.Text.Json;
 

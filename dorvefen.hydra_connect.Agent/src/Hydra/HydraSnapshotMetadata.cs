@@ -1,14 +1,9 @@
 /*
- * Immutable records for one snapshot: HydraSnapshotMetadata holds the source, sensor counts and
+ * HYDRA's metadata for one snapshot: HydraSnapshotMetadata holds the source, sensor counts and
  * GPU entries, and nests a HydraRuntimeMetadata record as its State.
  */
-using System.Collections.Generic;
-
 namespace dorvefen.hydra_connect.Agent.Hydra
 {
-    /// <summary>
-    /// Every field is nullable, so any tuning flag, mode string or poll result code may be absent.
-    /// </summary>
     public sealed record HydraRuntimeMetadata(
         bool? HybridOc,
         bool? AmdPbo2,
@@ -23,7 +18,7 @@ namespace dorvefen.hydra_connect.Agent.Hydra
         bool? DramPmicUsesHeldSamples);
 
     /// <summary>
-    /// DeclaredSensorCount may be null, while ActualSensorCount always holds a value.
+    /// DeclaredSensorCount is the count HYDRA states, ActualSensorCount the number of sensors it sent.
     /// </summary>
     public sealed record HydraSnapshotMetadata(
         string Source,

@@ -1,14 +1,9 @@
 /*
- * A single immutable record giving a port's device identity and firmware, and which configuration,
- * statistics and calibration data were present at capture.
+ * A port's device identity and firmware, and which configuration, statistics and calibration data
+ * were present at capture.
  */
-using System;
-
 namespace dorvefen.hydra_connect.Agent.Hydra
 {
-    /// <summary>
-    /// Only VendorId and ProductId may be null.
-    /// </summary>
     public sealed record WireViewSnapshotMetadata(
         string PortName,
         DateTimeOffset CapturedUtc,

@@ -1,6 +1,6 @@
 /*
- * Immutable record with value equality; all three fields are nullable, so a request value that is
- * absent stays null.
+ * The MCP-Protocol-Version, Mcp-Method and Mcp-Name headers of one request; an absent header stays
+ * null.
  */
 namespace dorvefen.hydra_connect.Agent.Mcp;
 
