@@ -11,7 +11,7 @@ namespace dorvefen.hydra_connect.Agent.Mcp;
 public sealed class HydraMcpTelemetryProvider(TelemetrySnapshotSource? telemetry = null) : IMcpTelemetryProvider
 {
     /// <summary>
-    /// When no source is injected, one is built with no Wire View instance.
+    /// When no source is injected, one is built with its own Wire View reader.
     /// </summary>
     private readonly TelemetrySnapshotSource _telemetry = telemetry
         ?? new TelemetrySnapshotSource(wireViewReader: null);
