@@ -26,7 +26,7 @@ public static class WireViewSnapshotAugmenter
         // 5000 is a cap on the total sensor count, shared with the existing sensors. With 4990
         // existing descriptors, remaining is 10: only the first ten Update calls below add
         // sensors, and the rest set truncated.
-        var remaining = 5000 - descriptors.Count;
+        var remaining = Protocol.MaximumSensors - descriptors.Count;
         // Starts from the incoming flag, so a snapshot that was already truncated stays marked
         // truncated.
         var truncated = hydra.SensorsTruncated;
@@ -95,7 +95,7 @@ public static class WireViewSnapshotAugmenter
         {
             // Once the cap is reached, each further call only records truncation. Sensors already
             // added stay, and later ones are dropped.
-            if (descriptors.Count >= 5000)
+            if (descriptors.Count >= Protocol.MaximumSensors)
             {
                 truncated = true;
                 return;
