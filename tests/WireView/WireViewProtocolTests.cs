@@ -78,7 +78,7 @@ public sealed class WireViewProtocolTests
 
         var legacy = WireViewProtocol.ParseConfig(Packet(72, (64, [1, 2, 3, 1, 2, 0x0F, 5, 60])));
         Assert.Equal(new WireViewUiConfig(null, 1, 2, 3, 1, 2, 0x0F, 5, 60, null, null, null, null, null, null, null), legacy.Ui);
-        Assert.Equal(((int?)null, (int?)null), (legacy.AveragingCode, legacy.AveragingPeriodMilliseconds));
+        Assert.Equal((null, null), (legacy.AveragingCode, legacy.AveragingPeriodMilliseconds));
         Assert.False(WireViewProtocol.HasValidConfigCrc(new byte[72]));
     }
 
