@@ -30,7 +30,7 @@ public sealed partial class McpProtocolHandler
     /// RequireCompatibleHydra reads it directly to check the host version without recording a
     /// frame.
     /// </summary>
-    private IMcpTelemetryProvider telemetry;
+    private readonly IMcpTelemetryProvider _telemetry;
 
     /// <summary>
     /// Stamped into every tool result by AddContractMetadata and the ToolError overloads, into
@@ -137,7 +137,7 @@ public sealed partial class McpProtocolHandler
     public McpProtocolHandler(IMcpTelemetryProvider telemetry, Hydra.IHydraLogSource? logs = null,
         IMcpControlProvider? controls = null, McpTelemetryHistory? history = null)
     {
-        this.telemetry = telemetry;
+        _telemetry = telemetry;
         _logs = logs ?? new HydraLogSource();
         _controls = controls ?? new UnavailableMcpControlProvider();
         _history = history ?? new McpTelemetryHistory();
@@ -479,7 +479,7 @@ public sealed partial class McpProtocolHandler
         string? version;
         try
         {
-            version = telemetry.Read().Catalog.Source.AppVersion;
+            version = _telemetry.Read().Catalog.Source.AppVersion;
         }
         catch (Exception ex) when (ex is IOException or TimeoutException or
             UnauthorizedAccessException or JsonException)
@@ -832,7 +832,7 @@ public sealed partial class McpProtocolHandler
     /// Every current read passes through history, so each call records a frame whose SnapshotId
     /// later tools can reference.
     /// </summary>
-    private McpSnapshotFrame ReadCurrentSnapshot() => _history.Record(telemetry.Read());
+    private McpSnapshotFrame ReadCurrentSnapshot() => _history.Record(_telemetry.Read());
 
     /// <summary>
     /// An omitted or empty snapshotId reads and records a new snapshot. A given ID must be exactly
