@@ -65,7 +65,7 @@ public sealed partial class McpProtocolHandler
     /// </summary>
     private const int MaximumSelectedSensors = 5000;
 
-    private readonly Hydra.IHydraLogSource _logs;
+    private readonly IHydraLogSource _logs;
     private readonly IMcpControlProvider _controls;
     private readonly McpTelemetryHistory _history;
     private readonly SemaphoreSlim _analysisAdmission;
@@ -134,7 +134,7 @@ public sealed partial class McpProtocolHandler
     /// instance held here, so handlers that must honor each other's IDs need the same
     /// McpTelemetryHistory passed in.
     /// </summary>
-    public McpProtocolHandler(IMcpTelemetryProvider telemetry, Hydra.IHydraLogSource? logs = null,
+    public McpProtocolHandler(IMcpTelemetryProvider telemetry, IHydraLogSource? logs = null,
         IMcpControlProvider? controls = null, McpTelemetryHistory? history = null)
     {
         _telemetry = telemetry;
@@ -2428,17 +2428,17 @@ public sealed partial class McpProtocolHandler
     /// Anchored pattern for a passing test line; the 20 ms timeout bounds the matching time per
     /// line. The named groups feed BuildYCruncherStatus.
     /// </summary>
-    private static readonly System.Text.RegularExpressions.Regex YCruncherResultPattern =
+    private static readonly Regex YCruncherResultPattern =
         new("^(?<test>BKT|BBP|SFTv4|SNT|SVT|FFTv4|NTT63|VSTv3): PASS - (?<value>[0-9]+(?:\\.[0-9]+)?) \\* 10\\^(?<exponent>[0-9]{1,2}) (?<unit>bits|terms) / sec$",
-            System.Text.RegularExpressions.RegexOptions.CultureInvariant,
+            RegexOptions.CultureInvariant,
             TimeSpan.FromMilliseconds(20));
 
     /// <summary>
     /// The core number has 1 to 4 digits, so it always fits an int.
     /// </summary>
-    private static readonly System.Text.RegularExpressions.Regex YCruncherCoreErrorPattern =
+    private static readonly Regex YCruncherCoreErrorPattern =
         new("^COMPUTATION ERROR ON LOGICAL CORE: ([0-9]{1,4})$",
-            System.Text.RegularExpressions.RegexOptions.CultureInvariant,
+            RegexOptions.CultureInvariant,
             TimeSpan.FromMilliseconds(20));
 
     /// <summary>
