@@ -567,10 +567,7 @@ public sealed partial class McpProtocolHandler
         // Tool names are read back from the serialized definitions because the definitions are
         // anonymous objects; the list therefore matches tools/list exactly.
         var toolNames = AvailableToolDefinitions().Select(tool =>
-        {
-            var element = JsonSerializer.SerializeToElement(tool, Protocol.Json);
-            return element.GetProperty("name").GetString()!;
-        }).ToArray();
+            JsonSerializer.SerializeToElement(tool, Protocol.Json).GetProperty("name").GetString()!).ToArray();
         // The per-domain read and write counts are literals, not read from HydraControlApi, so
         // they stay accurate only if kept in step by hand. websitePublicationPeriodMs follows the
         // snapshot's polling period when the website follows monitoring (null without a frame) and
