@@ -1275,7 +1275,7 @@ public sealed partial class McpProtocolHandler
         if (sensorIds.Count == 0) throw new ArgumentException("sensorIds must contain 1 to 32 sensor IDs.");
         // The window is 10..900 s (default 300) and the sample cap 2..300 (default 300); both are
         // passed to ReadWindow.
-        var seconds = OptionalInteger(arguments, "seconds", 300, 10, 900);
+        var seconds = OptionalInteger(arguments, "seconds", 300, 10, McpTelemetryHistory.MaximumHistorySeconds);
         var maximumSamples = OptionalInteger(arguments, "maxSamples", 300, 2, 300);
         var includeStale = OptionalBoolean(arguments, "includeStale", false);
         // The window ends at the timestamp of a freshly recorded snapshot and reaches the
@@ -1546,7 +1546,7 @@ public sealed partial class McpProtocolHandler
         string? requestedRunId = OptionalString(arguments, "runId", 64);
         if (string.IsNullOrEmpty(requestedRunId)) requestedRunId = null;
         // The sample cap is 2..900 with default 600.
-        var maximumSamples = OptionalInteger(arguments, "maxSamples", 600, 2, 900);
+        var maximumSamples = OptionalInteger(arguments, "maxSamples", 600, 2, McpTelemetryHistory.MaximumFrames);
 
         // The CB23 state is always read. The y-cruncher state is read only with that feature built
         // in, and a parse failure there leaves it null.
@@ -2585,7 +2585,7 @@ public sealed partial class McpProtocolHandler
                         type = "array", minItems = 1, maxItems = 32, uniqueItems = true,
                         items = new { type = "string", maxLength = 160 }
                     },
-                    seconds = new { type = "integer", minimum = 10, maximum = 900, @default = 300 },
+                    seconds = new { type = "integer", minimum = 10, maximum = McpTelemetryHistory.MaximumHistorySeconds, @default = 300 },
                     maxSamples = new { type = "integer", minimum = 2, maximum = 300, @default = 300 },
                     includeStale = new { type = "boolean", @default = false }
                 },
@@ -2618,7 +2618,7 @@ public sealed partial class McpProtocolHandler
                     kind = new { type = "string", @enum = new[] { "auto", "cb23", "ycruncher" }, @default = "auto" },
                     runId = new { type = "string", maxLength = 64 },
                     sensorIds = new { type = "array", maxItems = 128, uniqueItems = true, items = new { type = "string", maxLength = 160 } },
-                    maxSamples = new { type = "integer", minimum = 2, maximum = 900, @default = 600 }
+                    maxSamples = new { type = "integer", minimum = 2, maximum = McpTelemetryHistory.MaximumFrames, @default = 600 }
                 },
                 additionalProperties = false
             }),
