@@ -132,13 +132,13 @@ public sealed class ServerApiClient
     /// an object, or lacks those fields is returned trimmed. A blank body becomes a status message,
     /// e.g. "Server returned 502.".
     /// </summary>
-    public static string ParseErrorDetail(string detail, int statusCode)
+    public static string ParseErrorDetail(string responseBody, int statusCode)
     {
-        if (!string.IsNullOrWhiteSpace(detail))
+        if (!string.IsNullOrWhiteSpace(responseBody))
         {
             try
             {
-                using var document = JsonDocument.Parse(detail);
+                using var document = JsonDocument.Parse(responseBody);
                 foreach (string property in new[] { "error", "detail", "title" })
                 {
                     // The root-kind check runs inside the loop, so an array or plain-string JSON
@@ -155,7 +155,7 @@ public sealed class ServerApiClient
                 // Non-JSON proxy bodies also carry operator-readable information.
             }
 
-            return detail.Trim();
+            return responseBody.Trim();
         }
 
         return $"Server returned {statusCode}.";
@@ -166,12 +166,12 @@ public sealed class ServerApiClient
     /// "maintenance", compared case-sensitively; blank or non-JSON bodies give false instead of
     /// throwing.
     /// </summary>
-    internal static bool IsMaintenanceUnavailable(string detail)
+    internal static bool IsMaintenanceUnavailable(string responseBody)
     {
-        if (string.IsNullOrWhiteSpace(detail)) return false;
+        if (string.IsNullOrWhiteSpace(responseBody)) return false;
         try
         {
-            using var document = JsonDocument.Parse(detail);
+            using var document = JsonDocument.Parse(responseBody);
             return document.RootElement.ValueKind == JsonValueKind.Object &&
                 document.RootElement.TryGetProperty("code", out var code) &&
                 code.ValueKind == JsonValueKind.String &&
@@ -226,14 +226,14 @@ public sealed class ServerApiClient
             {
                 // The body is read first because both the maintenance check and the error message
                 // are derived from it.
-                string detail = await response.Content.ReadAsStringAsync(token);
+                string responseBody = await response.Content.ReadAsStringAsync(token);
                 // Only a 503 whose body carries the maintenance code becomes a classified fault;
                 // other 503s become an HttpRequestException with the parsed message and the status
                 // code.
-                if (response.StatusCode == HttpStatusCode.ServiceUnavailable && IsMaintenanceUnavailable(detail))
+                if (response.StatusCode == HttpStatusCode.ServiceUnavailable && IsMaintenanceUnavailable(responseBody))
                     throw new ClassifiedConnectionException(ConnectionFaultDomain.ServerResponse, "SERVER_MAINTENANCE",
                         "Server maintenance is active.");
-                throw new HttpRequestException(ParseErrorDetail(detail, (int)response.StatusCode),
+                throw new HttpRequestException(ParseErrorDetail(responseBody, (int)response.StatusCode),
                     null, response.StatusCode);
             }
 
@@ -254,9 +254,8 @@ public sealed class ServerApiClient
         }
         catch (OperationCanceledException ex) when (token.IsCancellationRequested)
         {
-            ConnectionFailure failure = ConnectionFaultClassifier.Classify(ex, phase, true);
             _diagnostics.Write(attempt, phase, "CANCELLED", transport, serverUrl,
-                duration: Stopwatch.GetElapsedTime(started), failure: failure);
+                duration: Stopwatch.GetElapsedTime(started), failure: ConnectionFaultClassifier.Classify(ex, phase, true));
             throw;
         }
         catch (Exception ex)
