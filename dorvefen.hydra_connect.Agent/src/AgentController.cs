@@ -565,10 +565,10 @@ public sealed partial class AgentController : IAsyncDisposable
             // pairing is completed.
             string deviceBindingSecret = Base64Url(
                 RandomNumberGenerator.GetBytes(32));
-            string deviceBindingProof = Base64Url(SHA256.HashData(
+            string deviceBindingHash = Base64Url(SHA256.HashData(
                 Encoding.ASCII.GetBytes(deviceBindingSecret)));
             var pairing = await _api.CreateDiscordPairingAsync(serverUrl, accessToken,
-                deviceFingerprint, isPrivate, deviceBindingProof, token, connectionAttempt);
+                deviceFingerprint, isPrivate, deviceBindingHash, token, connectionAttempt);
             // The handoff is registered under this pairing id before the browser opens, so a proof
             // that arrives early is not missed. Disposing it ends the registration on every exit
             // path.
@@ -1212,8 +1212,8 @@ public sealed partial class AgentController : IAsyncDisposable
             catch (Exception error) when (error is FileNotFoundException or IOException
                 or TimeoutException or UnauthorizedAccessException or JsonException)
             {
-                // Keep the last normalized sample ephemeral: clear it only after a
-                // longer grace period has elapsed with no fresh native snapshot.
+                // The last sample stays shown until the offline grace period has passed with no
+                // fresh snapshot.
                 if (!unavailableReported && (lastSuccessfulReadUtc is null ||
                 DateTimeOffset.UtcNow - lastSuccessfulReadUtc.Value >=
                     TelemetryPublisher.GetOfflineGracePeriod(lastPollingPeriodMs)))
