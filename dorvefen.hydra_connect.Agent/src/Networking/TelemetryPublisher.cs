@@ -415,7 +415,7 @@ public sealed class TelemetryPublisher
                             var hydraFailureCode = exception is FileNotFoundException
                                 ? "HYDRA_SHARED_MEMORY_UNAVAILABLE"
                                 : "HYDRA_READ_FAILED";
-                            var hydraAgentStatus = exception is FileNotFoundException
+                            var hydraStatusCode = exception is FileNotFoundException
                                 ? "shared_memory_unavailable"
                                 : "hydra_read_error";
                             _diagnostics.Write(
@@ -432,7 +432,7 @@ public sealed class TelemetryPublisher
                             sourceStatus = SourceStatusMessage.Create(
                                 true,
                                 false,
-                                hydraAgentStatus);
+                                hydraStatusCode);
                             await PublishSourceStatusAsync();
                             report(new AgentRuntimeState(
                                 "HYDRA telemetry unavailable",
