@@ -78,14 +78,14 @@ internal sealed partial class HydraPerCoreMetadataReader
             cppc = EmptyValues;
         }
 
-        IReadOnlyDictionary<int, double> co;
+        IReadOnlyDictionary<int, double> curveOptimizer;
         try
         {
-            co = ReadCurveOptimizer(coreIds);
+            curveOptimizer = ReadCurveOptimizer(coreIds);
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            co = EmptyValues;
+            curveOptimizer = EmptyValues;
         }
 
         IReadOnlyList<int>? shaper;
@@ -100,9 +100,9 @@ internal sealed partial class HydraPerCoreMetadataReader
 
         // Null only when all three sources came back empty, so a returned record always has
         // something to add.
-        return cppc.Count == 0 && co.Count == 0 && shaper is null
+        return cppc.Count == 0 && curveOptimizer.Count == 0 && shaper is null
             ? null
-            : new HydraPerCoreMetadataSnapshot(cppc, co, _timeProvider.GetUtcNow(), shaper);
+            : new HydraPerCoreMetadataSnapshot(cppc, curveOptimizer, _timeProvider.GetUtcNow(), shaper);
     }
 
     /// <summary>
@@ -346,11 +346,11 @@ internal static class HydraPerCoreMetadataAugmenter
         {
             var group = $"CPU Core {core:00}";
             metadata.Cppc.TryGetValue(core, out var cppc);
-            metadata.CurveOptimizer.TryGetValue(core, out var co);
+            metadata.CurveOptimizer.TryGetValue(core, out var curveOptimizer);
             Add($"cpu.core{core:00}.cppc", group, "CPPC Maximum Performance", "%",
                 metadata.Cppc.ContainsKey(core) ? cppc : null);
             Add($"cpu.core{core:00}.co", group, "AMD Curve Optimizer", "",
-                metadata.CurveOptimizer.ContainsKey(core) ? co : null);
+                metadata.CurveOptimizer.ContainsKey(core) ? curveOptimizer : null);
         }
         // Fifteen shaper sensors map to index presetIndex * 3 + temperatureIndex, so "high" at 50
         // is 3 * 3 + 1 = 10. The values are used only when exactly 15 are present; otherwise all
