@@ -202,11 +202,11 @@ public sealed class TelemetrySnapshotSource
         };
         // The connector is read at most once per second while connected or ungated. The timestamp
         // is set before the read, so a failed read still counts toward the throttle.
-        var readWireView = _wireViewConnection?.IsConnected != false &&
+        var wireViewReadDue = _wireViewConnection?.IsConnected != false &&
             (_lastWireViewRead is null ||
              _timeProvider.GetElapsedTime(_lastWireViewRead.Value) >= TimeSpan.FromSeconds(1));
         WireViewSnapshot? wire = null;
-        if (readWireView)
+        if (wireViewReadDue)
         {
             _lastWireViewRead = _timeProvider.GetTimestamp();
             wire = ReadWireView();
